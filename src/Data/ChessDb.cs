@@ -178,7 +178,7 @@ public sealed class ChessDb
         DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : fallback;
 
     public long InsertGame(string title, string red, string black, string result,
-        string moves, string pgn, int mode)
+        string moves, string pgn, int mode = 0)
     {
         using var conn = Open();
         using var cmd = conn.CreateCommand();

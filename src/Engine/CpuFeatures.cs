@@ -1,4 +1,6 @@
+#if NET5_0_OR_GREATER
 using System.Runtime.Intrinsics.X86;
+#endif
 
 namespace Chess.Engine;
 
@@ -6,7 +8,7 @@ namespace Chess.Engine;
 /// 当前 CPU 的指令集能力。<br/>
 /// 用 CPUID 读出指令集，并认出 BMI2 较慢的 AMD 型号。
 /// </summary>
-public sealed record CpuFeatures(IReadOnlySet<string> Flags, bool SlowBmi2)
+public sealed record CpuFeatures(ISet<string> Flags, bool SlowBmi2)
 {
     /// <summary>
     /// Names are matched ordinally, so a check must use the exact lowercase spelling the detector
@@ -22,6 +24,28 @@ public sealed record CpuFeatures(IReadOnlySet<string> Flags, bool SlowBmi2)
 
     // ——— 检测 ———
 
+#if !NET5_0_OR_GREATER
+    /// <summary>
+    /// .NET Framework 没有 CPUID 内建函数：Linux 上读 /proc/cpuinfo 的 flags 行（名字去掉下划线即与上面一致，
+    /// 如 sse4_1、avx512_vnni），Arm 没有 flags 行；读不到时不报任何指令集。
+    /// </summary>
+    private static CpuFeatures Detect()
+    {
+        var flags = new HashSet<string>(StringComparer.Ordinal);
+        string[] lines;
+        try { lines = File.Exists("/proc/cpuinfo") ? File.ReadAllLines("/proc/cpuinfo") : []; }
+        catch (IOException) { lines = []; }
+        string Field(string name) => lines.FirstOrDefault(l => l.StartsWith(name, StringComparison.Ordinal) && l.Contains(':')) is { } l
+            ? l[(l.IndexOf(':') + 1)..].Trim() : "";
+        foreach (string f in Field("flags").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            flags.Add(f.Replace("_", ""));
+        // 同 CPUID 版：没有 AVX2 就不报 BMI2、AVX-VNNI。
+        if (!flags.Contains("avx2")) { flags.Remove("bmi2"); flags.Remove("avxvnni"); }
+        bool amd = Field("vendor_id") == "AuthenticAMD";
+        int.TryParse(Field("cpu family"), out int family);
+        return new CpuFeatures(flags, amd && family is 0x15 or 0x17);
+    }
+#else
     private static CpuFeatures Detect()
     {
         // Without X86Base no CPUID can be issued, so non-x86 machines report no flags and never
@@ -80,6 +104,7 @@ public sealed record CpuFeatures(IReadOnlySet<string> Flags, bool SlowBmi2)
 
     private static int Leaf0Max() => X86Base.CpuId(0, 0).Eax;
     private static bool Bit(int reg, int bit) => ((reg >> bit) & 1) != 0;
+#endif
 
     /// <summary>能力摘要，供显示</summary>
     public string Describe()

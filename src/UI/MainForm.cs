@@ -195,9 +195,9 @@ internal sealed class MainForm : Form
         _netPage.CanReturn = () => _play.IsNetGame;
         _netPage.ReturnRequested += () => ShowPage(_play, PlayNav);
         _netPage.TimerChanged += _play.OnNetTimerEdited;
-        _play.LobbyStartAdjusted += fen => _netPage.UseStart(fen, "摆谱局面", jump: false);
+        _play.LobbyStartAdjusted += fen => _netPage.UseStart(fen, "摆谱局面", announce: false);
         foreach (var page in new[] { _endgames, _mates })
-            page.NetPlayRequested += (fen, name) => { _netPage.UseStart(fen, name, jump: true); ShowPage(_netPage, navNet); };
+            page.NetPlayRequested += (fen, name) => { _netPage.UseStart(fen, name, announce: true); ShowPage(_netPage, navNet); };
         _settingsPage.EngineChanged += _play.EngineSettingsChanged;
         _settingsPage.BackRequested += saved =>
         {

@@ -234,7 +234,7 @@ internal sealed partial class PlayPage : UserControl
     private MoveNode AlternativesFrom(MoveNode node)
     {
         if (_net != null || InLobby || _viewMode || _previewPos != null) return null;
-        if (_searching && _purpose == SearchPurpose.Move) return null;
+        if (_searching && _purpose == SearchPurpose.ComputerMove) return null;
         return node.Parent ?? node;
     }
 

@@ -59,7 +59,7 @@ internal sealed partial class PlayPage : UserControl
         }
         // The game's own move search would be cancelled by entering preview, so the player must
         // wait for the computer to move first.
-        if (_searching && _purpose == SearchPurpose.Play)
+        if (_searching && _purpose == SearchPurpose.ComputerMove)
         {
             Info("电脑正在思考，等它走完再推演。");
             return;
@@ -361,7 +361,7 @@ internal sealed partial class PlayPage : UserControl
         ResetAiPanel();
         if (!resume) return;
         UpdateStatus();
-        ScheduleEngine(sound: false);
+        ScheduleEngine(false);
     }
     // ------------------------------------------------------------ 分析 ------
 
@@ -387,7 +387,7 @@ internal sealed partial class PlayPage : UserControl
         side ??= _computerRed == _computerBlack ? null : (_computerRed ? 1 : 0);
         var dlg = new BlunderDialog(_game.StartFen, path, _settings.EngineThreads, side);
         dlg.JumpRequested += JumpBeforeMove;
-        dlg.FormClosed += (_, _) => ScheduleEngine(sound: false);    // 分析的是副本，不改当前局；关掉后接着走
+        dlg.FormClosed += (_, _) => ScheduleEngine(false);    // 分析的是副本，不改当前局；关掉后接着走
         dlg.Show(FindForm());
     }
 
@@ -545,7 +545,7 @@ internal sealed partial class PlayPage : UserControl
         }
         if (_clockStarted) return;
         BeginClock();
-        ScheduleEngine(sound: true);
+        ScheduleEngine(true);
     }
 
     /// <summary>开表：从现在起算时间。</summary>
@@ -665,18 +665,18 @@ internal sealed partial class PlayPage : UserControl
             {
                 switch (_purpose)
                 {
-                    case SearchPurpose.Play:
+                    case SearchPurpose.ComputerMove:
                     case SearchPurpose.PlayForSide:
                         // Rescheduling while paused stops the computer from finishing its move
                         // during the pause.
-                        ScheduleEngine(sound: false);
+                        ScheduleEngine(false);
                         break;
                 }
             }
         }
         else if (_game.Current.Children.Count == 0)
         {
-            ScheduleEngine(sound: true);
+            ScheduleEngine(true);
         }
         UpdatePauseButton();
         UpdateStatus();

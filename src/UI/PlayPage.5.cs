@@ -387,7 +387,7 @@ internal sealed partial class PlayPage
             _clockBar.InfoText[i] = noLimit ? setting : setting + " · 已用 " + FormatClock(_used[i]);
             long moveMs = running ? _moveElapsed : 0;
             string capText = TimerOn && MoveSeconds > 0 ? " / 步时 " + FormatClock(MoveSeconds * 1000L) : "";
-            _clockBar.SubText[i] = computer && running && _searching && _purpose == SearchPurpose.Move
+            _clockBar.SubText[i] = computer && running && _searching && _purpose == SearchPurpose.ComputerMove
                 ? $"电脑思考中 {moveMs / 1000.0:0.0} 秒" + capText
                 : "本步 " + FormatClock(moveMs) + capText;
             _clockBar.StepFraction[i] = TimerOn && MoveSeconds > 0 ? moveMs / (MoveSeconds * 1000f) : -1;

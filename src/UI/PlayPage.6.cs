@@ -380,7 +380,7 @@ internal sealed partial class PlayPage : UserControl
         _timerSignature = CurrentTimerSignature;
         _clockBar.Visible = true;
         ResetClock();
-        AfterChange(scrollLog: false, play: false);
+        AfterChange(false, false);
         var mode = (n.StartFen.Length > 0 ? n.StartLabel + "，" : "") + TimeControls.Describe(TimerOn, GameMinutes, MoveSeconds, ByoyomiSeconds);
         AppendSystem($"新对局：你执{Piece.SideName(n.LocalSide)}，{(n.LocalSide == _game.Position.Side ? "你先走" : "对方先走")}。{mode}。"
                      + (_clockStarted ? "" : "双方都点“开始对局”后开始。"));
@@ -444,7 +444,7 @@ internal sealed partial class PlayPage : UserControl
         _clockBar.Visible = true;
         _clockPaused = true;
         ModesChanged?.Invoke(this, EventArgs.Empty);
-        AfterChange(scrollLog: false, play: false);
+        AfterChange(false, false);
     }
 
     /// <summary>从网络对局抽身前确认；没开网络对局就没这回事。</summary>
@@ -540,7 +540,7 @@ internal sealed partial class PlayPage : UserControl
         if (_game.Current.Children.Count == 0) return;
         StopReplay();
         _game.ToEnd();
-        AfterChange(scrollLog: false, play: false);
+        AfterChange(false, false);
     }
 
     /// <summary>
@@ -646,7 +646,7 @@ internal sealed partial class PlayPage : UserControl
         }
         CancelIncomingRequest();
         _ = _game.Play(move);
-        AfterChange(scrollLog: false, play: true);
+        AfterChange(false, true);
         // The sender's own clock reading replaces ours only when timing is on, the sender reported
         // a value (negative means none), and this side's clock is not the unlimited long.MaxValue
         // sentinel.

@@ -445,7 +445,7 @@ internal sealed partial class PlayPage : UserControl
     private string WatchersText => _watcherNames.Count == 0 ? "" : $" · 观众 {_watcherNames.Count} 人";
 
     /// <summary>房主把当前棋局整盘告诉观战端（含棋钟与准备状态）。</summary>
-    private JsonObject BuildSync(JsonNode to)
+    private JsonObject BuildSync(JsonNode? to = null)
     {
         var setup = _net;
         var chain = new List<MoveNode>();
@@ -505,7 +505,7 @@ internal sealed partial class PlayPage : UserControl
             msg["start"] = StartLabel;
         }
 
-        public static (string Fen, string StartLabel) ReadStart(JsonObject msg)
+        public static (string Fen, string Label) ReadStart(JsonObject msg)
         {
             string fen = (string)msg["fen"] ?? "";
             if (fen.Length == 0) return ("", "标准开局");

@@ -82,9 +82,9 @@ internal sealed partial class PlayPage : UserControl
     private int? _previewStartRed;
     private int _previewDemoStep;
     private int[] _previewDemo = Array.Empty<int>();
-    private Task _previewTask = Task.CompletedTask;
+    private Task<SearchResult> _previewTask = Task.FromResult<SearchResult>(null!);
     private readonly System.Windows.Forms.Timer _previewTimer = new() { Interval = 900 };
-    private readonly List<(Position At, int Values, string Name, int? Eval, string Key)> _previewMoves = new();
+    private readonly List<(Position At, int move, string san, int? evalBefore, string BestNow)> _previewMoves = new();
     private int _previewGen;
     private int[] _previewBestPv = Array.Empty<int>();
     private IconButton _previewButton;
@@ -187,7 +187,7 @@ internal sealed partial class PlayPage : UserControl
     private string? _adjustFen;
     private int _adjustAtPly;
 
-    private readonly Dictionary<MoveNode, (int Eval, int Solid)> _reviewEval = new();
+    private readonly Dictionary<MoveNode, (int Score, int Best)> _reviewEval = new();
     private const int ReviewMsPikafish = 500, ReviewMsBuiltin = 1000;
     private const int QuickBudgetMs = 1200;
     private const int QuickMinMs = 50;

@@ -154,7 +154,7 @@ internal static class SoundFx {
 
     private static dynamic? CreateVoice(params (string category, string contains)[] choices) {
         try {
-            var type = Type.GetTypeFromProgID("SAPI.SpVoice");
+            var type = Stubs.Sapi.TypeFromProgID("SAPI.SpVoice");
             if (type is null) { return null; }
             dynamic? token = null;
             foreach (var (categoryId, nameContains) in choices) {
@@ -175,7 +175,7 @@ internal static class SoundFx {
     /// <summary>按描述里是否含 <paramref name="nameContains"/> 找令牌。</summary>
     private static dynamic? FindToken(string categoryId, string nameContains) {
         try {
-            var categoryType = Type.GetTypeFromProgID("SAPI.SpObjectTokenCategory");
+            var categoryType = Stubs.Sapi.TypeFromProgID("SAPI.SpObjectTokenCategory");
             if (categoryType is null) { return null; }
             dynamic category = Activator.CreateInstance(categoryType)!;
             // With false, SAPI does not create the category if it is missing. A missing category
