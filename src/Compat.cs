@@ -63,6 +63,20 @@ namespace Chess
             }
         }
 
+        // .NET Framework checks the token only when a socket read starts, so a read that is
+        // already waiting ends by closing the stream.
+        extension(NetworkStream stream)
+        {
+            public async Task<int> ReadAsync(byte[] buffer, CancellationToken token)
+            {
+                using (token.Register(stream.Close))
+                {
+                    try { return await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false); }
+                    catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+                }
+            }
+        }
+
         extension(Process process)
         {
             public void Kill(bool entireProcessTree) => process.Kill();

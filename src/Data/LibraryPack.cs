@@ -25,27 +25,31 @@ public static class LibraryPack
     public static Dictionary<LibraryKind, List<Entry>> Read(string path)
     {
         var result = new Dictionary<LibraryKind, List<Entry>>();
-        var block = new List<string>();
-        bool inMoves = false;
-        foreach (var line in File.ReadLines(path).Skip(1).Append("[End]"))
+        foreach (var game in Games(path))
         {
-            // A tag line after movetext starts the next game.
-            if (line.StartsWith("[") && inMoves)
-            {
-                var game = Chess.Core.Pgn.Read(string.Join("\n", block));
-                var kind = (LibraryKind)Enum.Parse(typeof(LibraryKind), game.Headers["Kind"]);
-                game.Headers.Remove("Kind");
-                if (!result.TryGetValue(kind, out var list)) result[kind] = list = [];
-                list.Add(new Entry(game.Headers.TryGetValue("Site", out var site) ? site : "",
-                    game.Headers.TryGetValue("Event", out var name) ? name : "",
-                    game.Root.Comment, Chess.Core.Pgn.Write(game)));
-                block.Clear();
-                inMoves = false;
-            }
-            if (!line.StartsWith("[") && line.Trim().Length > 0) inMoves = true;
-            block.Add(line);
+            var kind = (LibraryKind)Enum.Parse(typeof(LibraryKind), game.Headers["Kind"]);
+            game.Headers.Remove("Kind");
+            if (!result.TryGetValue(kind, out var list)) result[kind] = list = [];
+            list.Add(new Entry(game.Headers.TryGetValue("Site", out var site) ? site : "",
+                game.Headers.TryGetValue("Event", out var name) ? name : "",
+                game.Root.Comment, Chess.Core.Pgn.Write(game)));
         }
         return result;
+    }
+
+    /// The games of a pack file after its first line; a tag line after movetext starts the next.
+    internal static IEnumerable<Chess.Core.Game> Games(string path)
+    {
+        var block = new List<string>();
+        foreach (var line in File.ReadLines(path).Skip(1).Append("["))
+        {
+            if (line.StartsWith("[") && block.Any(l => !l.StartsWith("[") && l.Trim().Length > 0))
+            {
+                yield return Chess.Core.Pgn.Read(string.Join("\n", block));
+                block.Clear();
+            }
+            block.Add(line);
+        }
     }
 
     /// True when the pack on disk is newer than what this DB last took.

@@ -42,26 +42,16 @@ internal sealed class HelpDialog : Form
         ClientSize = Theme.S(720, 600);
         Load += (_, _) => PaperTheme.CenterOnOwner(this);
 
-        var text = new RichTextBox
-        {
-            Dock = DockStyle.Fill,
-            ReadOnly = true,
-            BorderStyle = BorderStyle.None,
-            BackColor = PaperTheme.Card,
-            ForeColor = PaperTheme.Ink,
-        };
+        var page = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = Theme.S(18, 8, 18, 8), BackColor = PaperTheme.Card };
         var heading = Theme.Font(12, FontStyle.Bold);
-        foreach (var (title, body) in Topics)
+        int width = ClientSize.Width - page.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth;
+        // 停靠按加入的倒序排，所以倒着加：每条先加正文、再加标题。
+        foreach (var (title, body) in Topics.Reverse())
         {
-            text.SelectionFont = heading;
-            text.SelectionColor = PaperTheme.Seal;
-            text.AppendText(title + "\n");
-            text.SelectionFont = Font;
-            text.SelectionColor = PaperTheme.Ink;
-            text.AppendText(body + "\n\n");
+            int height = TextRenderer.MeasureText(body, Font, new Size(width, 0), TextFormatFlags.WordBreak).Height + Theme.S(12);
+            page.Controls.Add(new Label { Dock = DockStyle.Top, Height = height, Text = body, ForeColor = PaperTheme.Ink });
+            page.Controls.Add(new Label { Dock = DockStyle.Top, Height = Theme.S(30), Text = title, Font = heading, ForeColor = PaperTheme.Seal, TextAlign = ContentAlignment.BottomLeft });
         }
-        var page = new Panel { Dock = DockStyle.Fill, Padding = Theme.S(18, 14, 18, 14), BackColor = PaperTheme.Card };
-        page.Controls.Add(text);
         Controls.Add(page);
         Controls.Add(CloseBar(this));
     }

@@ -69,7 +69,7 @@ internal sealed partial class PlayPage
         }
 
         // 只重算这盘线上没有评估过的局面（一般只有新下的那一着）。
-        var nodes = (line ?? _curveNodes).Where(n => !_evals.ContainsKey(n)).ToList();
+        var nodes = (line ?? _curveNodes).Where(n => !_reviewEval.ContainsKey(n)).ToList();
         if (nodes.Count == 0)
         {
             UpdateCurve();

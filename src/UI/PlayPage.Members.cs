@@ -83,7 +83,6 @@ internal sealed partial class PlayPage
         _curve.Clear();
         _openingHints.Clear();
         ResetClock();
-        ApplyTimerSettings();
         ApplyViewMode();
         ApplyBoardStyle();
         ModesChanged?.Invoke(this, EventArgs.Empty);
@@ -129,7 +128,7 @@ internal sealed partial class PlayPage
     /// <summary>AI 区显示设置里选的先手开局（null = 没选）。</summary>
     public void ShowAiOpening(string? description)
     {
-        _openingButton.Text = description ?? "先手开局：不指定";
+        _openingButton.Text = "先手开局：" + (description ?? "不指定");
         _tips.SetToolTip(_openingButton, (description ?? "没有选先手开局") + "。点这里选电脑执红时照哪套开局走。");
     }
 
@@ -278,6 +277,7 @@ internal sealed partial class PlayPage
         _openingButton.Size = Theme.S(220, 32);
         _openingButton.AutoEllipsis = true;
         _openingButton.FlatStyle = FlatStyle.Flat;
+        _openingButton.FlatAppearance.BorderColor = Theme.Border;
         _openingButton.BackColor = Theme.Card;
         _openingButton.ForeColor = Theme.AccentDark;
         _openingButton.Margin = Theme.S(0, 2, 0, 0);
@@ -435,7 +435,7 @@ internal sealed partial class PlayPage
     /// <summary>复盘的一路（在后台线程上）：逐个局面评分，结果交回界面线程。</summary>
     private void Review(Game game, UciEngine? engine, List<(MoveNode Node, Position After)> chunk, int ms, CancellationToken token)
     {
-        var builtin = engine == null ? new SearchEngine() : null;
+        var builtin = engine == null ? new SearchEngine(16) : null;
         try
         {
             foreach (var (node, after) in chunk)

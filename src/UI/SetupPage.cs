@@ -67,7 +67,7 @@ internal sealed class SetupPage : UserControl
         _saved.DoubleClick += (_, _) => LoadSelected();
         var savedTitle = new Label { Dock = DockStyle.Top, Height = Theme.S(28), Text = "局面库（含让子局）", Font = Theme.Font(10.5f, FontStyle.Bold), ForeColor = Theme.Text };
 
-        var right = new CardPanel { Dock = DockStyle.Right, Width = Theme.S(400), Padding = Theme.S(16, 12, 16, 12) };
+        var right = new CardPanel { Dock = DockStyle.Right, Width = Theme.S(440), Padding = Theme.S(16, 12, 16, 12) };
         // 停靠按加入的倒序排：最后加的排在最外边。
         right.Controls.Add(_saved);
         right.Controls.Add(savedButtons);
@@ -184,7 +184,7 @@ internal sealed class SetupPage : UserControl
         var row = new FlowLayoutPanel { Dock = dock, Height = Theme.S(48), BackColor = Theme.Card, WrapContents = false, Padding = Theme.S(0, 4, 0, 0) };
         foreach (var (glyph, text, click) in buttons)
         {
-            var button = new IconButton(glyph, text, ButtonKind.Flat) { Margin = Theme.S(0, 0, 8, 0) }.FitWidth(90);
+            var button = new IconButton(glyph, text, ButtonKind.Flat) { Margin = Theme.S(0, 0, 6, 0) }.FitWidth();
             button.Click += (_, _) => click();
             row.Controls.Add(button);
         }

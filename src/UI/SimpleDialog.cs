@@ -58,6 +58,13 @@ internal class SimpleDialog : Form
         if (label.Length > 0)
             row.Controls.Add(new Label { Text = label, Dock = DockStyle.Left, Width = Theme.S(100), ForeColor = PaperTheme.Ink, Padding = new Padding(0, Theme.S(5), 0, 0) });
         Controls.Add(row);
+        // 说明文字按实际需要的高度撑开这一行。
+        if (control is Label note)
+        {
+            int width = row.Width - (label.Length > 0 ? Theme.S(100) : 0);
+            int need = TextRenderer.MeasureText(note.Text, note.Font, new Size(width, 0), TextFormatFlags.WordBreak).Height;
+            row.Height = Math.Max(row.Height, need + row.Padding.Vertical);
+        }
         _y += row.Height;
         FitHeight();
         return control;

@@ -95,6 +95,17 @@ public class NetTests : IClassFixture<RelayProcess>
     }
 
     [Fact]
+    public async Task CancellingAWaitingRoomEndsTheWait()
+    {
+        using var cts = new CancellationTokenSource();
+        var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var creating = NetSession.CreateRoomAsync("127.0.0.1", _relay.Port, code.SetResult, cts.Token, "红方");
+        await Within(code.Task);
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Within(creating));
+    }
+
+    [Fact]
     public async Task JoinWithWrongCodeFails()
     {
         using var cts = new CancellationTokenSource(Limit);
