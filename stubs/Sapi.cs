@@ -33,7 +33,7 @@ internal sealed class SpObjectTokens(SpObjectToken[] tokens)
 /// <summary>Both voice categories SoundFx opens list the same three espeak-ng voices.</summary>
 internal sealed class SpObjectTokenCategory
 {
-    private static readonly SpObjectToken[] Voices =
+    internal static readonly SpObjectToken[] Voices =
     {
         new("Kangkang - 中文（普通话）男声", "cmn"),
         new("Huihui - 中文（普通话）女声", "cmn+f3"),
@@ -55,7 +55,7 @@ internal sealed class SpVoice
     private const int Async = 1, PurgeBeforeSpeak = 2;
     private Process? _speaking;
 
-    public SpObjectToken Voice { get; set; } = new SpObjectTokenCategory().EnumerateTokens().Item(0);
+    public SpObjectToken Voice { get; set; } = SpObjectTokenCategory.Voices[0];
     /// <summary>SAPI rate, -10 (a third as fast) to 10 (three times as fast).</summary>
     public int Rate { get; set; }
     public SpVoiceStatus Status => new(_speaking is { HasExited: false } ? 2 : 1);

@@ -3,7 +3,7 @@
 
 One JSON object per line over TCP. A client's first line is {"t":"room","op":"create"|"join"|"watch",...}:
 create answers {"ok":true,"code":"123456"} and later {"paired":true} when the guest arrives; join and
-watch answer {"ok":true} or {"ok":false}. Player lines go to the other player and the watchers with
+watch answer {"ok":true} or {"ok":false,"error":why}. Player lines go to the other player and the watchers with
 "from":"host"|"guest"; watcher chat goes to everyone with "from":"watcher" and the watcher's name;
 a watcher's arrival or "resync" sends {"t":"sync_req","to":id} to the host, whose {"t":"sync","to":id}
 goes back to that watcher alone. Ping is answered here; a player leaving ends the room.
@@ -92,7 +92,9 @@ async def handle(reader, writer):
             found = rooms.get(str(hello.get("code") or ""))
             # A room takes one guest; watching starts once both players are in.
             if not found or (found.guest is None) != (op == "join"):
-                Client(writer, "", "").send({"ok": False})
+                why = ("没有这个房间，请核对房间号" if not found
+                       else "房间里已经有对手了" if op == "join" else "对手还没进房间，暂时不能观战")
+                Client(writer, "", "").send({"ok": False, "error": why})
                 return
             room = found
             if op == "join":

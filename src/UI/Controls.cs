@@ -83,23 +83,24 @@ internal sealed class TurnStatusLabel : Label
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        if (SideToMove?.Invoke() is not int side)
-        {
-            base.OnPaint(e);
-            return;
-        }
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
+        int? side = SideToMove?.Invoke();
         var flags = TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding
             | (AutoEllipsis ? TextFormatFlags.EndEllipsis : 0);
-        float r = Height * 0.3f;
-        int gap = Theme.S(8);
-        int room = Math.Max(0, Width - Padding.Horizontal - (int)(r * 2) - gap);
-        int textWidth = Math.Min(TextRenderer.MeasureText(g, Text, Font, Size.Empty, flags).Width, room);
+        float r = side is null ? 0 : Height * 0.3f;
+        int gap = side is null ? 0 : Theme.S(8);
+        int room = Math.Max(1, Width - Padding.Horizontal - (int)(r * 2) - gap);
+        // 一行放不下就按比例缩小字号（半磅一档），整句都留在标签里。
+        var font = Font;
+        int natural = TextRenderer.MeasureText(g, Text, font, Size.Empty, flags).Width;
+        if (natural > room) font = Theme.Font(Math.Max(6f, (float)Math.Floor(Font.Size * room / natural * 2) / 2), Font.Style);
+        int textWidth = Math.Min(TextRenderer.MeasureText(g, Text, font, Size.Empty, flags).Width, room);
         float left = (Width - (r * 2 + gap + textWidth)) / 2;
-        PieceRenderer.Draw(g, new PointF(left + r, Height / 2f), r, Piece.Make(side, Piece.King), false,
-            StyleProvider?.Invoke() ?? BoardStyle.Wood);
-        TextRenderer.DrawText(g, Text, Font, new Rectangle((int)(left + r * 2 + gap), 0, textWidth, Height), ForeColor, flags);
+        if (side is int s)
+            PieceRenderer.Draw(g, new PointF(left + r, Height / 2f), r, Piece.Make(s, Piece.King), false,
+                StyleProvider?.Invoke() ?? BoardStyle.Wood);
+        TextRenderer.DrawText(g, Text, font, new Rectangle((int)(left + r * 2 + gap), 0, textWidth, Height), ForeColor, flags);
     }
 }
 

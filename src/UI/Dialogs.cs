@@ -138,6 +138,7 @@ internal sealed class EngineHost : IDisposable
     private UciEngine? _external;
     private readonly BuiltinEngine _builtin = new();
     private string _externalKey = "";
+    private Task<UciEngine>? _starting;
 
     public EngineHost(AppSettings settings) => _settings = settings;
 
@@ -166,6 +167,8 @@ internal sealed class EngineHost : IDisposable
         // Changing any of the three restarts the engine; changing UseBook does not.
         string key = $"{_settings.EnginePath}|{_settings.EngineThreads}|{_settings.EngineHashMb}";
         if (_external is not null && key == _externalKey) return _external;
+        // A caller that comes while this configuration is still starting shares that start.
+        if (_starting is not null && key == _externalKey) { try { return await _starting; } catch { return _builtin; } }
         DisposeExternal();
 
         // A configuration that already failed to start is not retried on every call;
@@ -180,8 +183,9 @@ internal sealed class EngineHost : IDisposable
             // NNUE file). Any problem is raised here so that it ends up in LastError.
             if (problem is not null) throw new InvalidOperationException(problem);
             Location = location;
-            _external = await UciEngine.StartAsync(location!.ExePath, _settings.EngineThreads,
+            _starting = UciEngine.StartAsync(location!.ExePath, _settings.EngineThreads,
                 _settings.EngineHashMb, location.EvalFile, "");
+            _external = await _starting;
             LastError = null;
             return _external;
         }
@@ -190,6 +194,7 @@ internal sealed class EngineHost : IDisposable
             LastError = ex.Message;
             return _builtin;   // fall back rather than leave the client with no move
         }
+        finally { _starting = null; }
     }
 
     /// <summary>Resolves <paramref name="path"/> (a folder or an exe) to the engine build for this CPU;

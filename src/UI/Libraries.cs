@@ -12,6 +12,8 @@ internal sealed class OpeningPickDialog : SimpleDialog
     private readonly TextBox _search;
     private readonly TreeView _tree;
     private readonly TextBox _moves;
+    /// <summary>关窗时选中的节点：Mono 关掉对话框后树就不再报告选中项。</summary>
+    private TreeNode? _closedOn;
 
     /// <summary>人机模式：开局库 + 飞刀库选当前开局（null=不指定）。</summary>
     public OpeningPickDialog(ChessDb db, long selectedId)
@@ -55,6 +57,7 @@ internal sealed class OpeningPickDialog : SimpleDialog
 
         _search.TextChanged += (_, _) => Fill(Selected?.Id ?? -1);
         _tree.AfterSelect += (_, _) => ShowMoves();
+        FormClosed += (_, _) => _closedOn = _tree.SelectedNode;
         _tree.NodeMouseDoubleClick += (_, e) =>
         {
             // Only a double-click on a library entry closes the dialog. Double-clicks on the
@@ -69,10 +72,10 @@ internal sealed class OpeningPickDialog : SimpleDialog
     }
 
     /// <summary>选中的库局（没选时为 null）。</summary>
-    public LibraryEntry? Selected => _tree.SelectedNode?.Tag as LibraryEntry;
+    public LibraryEntry? Selected => (_closedOn ?? _tree.SelectedNode)?.Tag as LibraryEntry;
 
     /// <summary>选了“不指定”哨兵：电脑自己走开局（仅人机模式；布局模式里等于没选）。</summary>
-    public bool ChoseNone => _tree.SelectedNode?.Tag == NoneTag;
+    public bool ChoseNone => (_closedOn ?? _tree.SelectedNode)?.Tag == NoneTag;
 
     /// <summary>
     /// This is a reference-identity sentinel. ChoseNone compares Tag against this exact object, so
@@ -329,7 +332,8 @@ internal sealed class PaperBox : Form
         ShowInTaskbar = false;
         BackColor = PaperTheme.Back;
         Font = Theme.Font(13);
-        int formW = Theme.S(480);
+        // Wide enough for all buttons in one row; otherwise the flow row wraps the leftmost one out of sight.
+        int formW = Math.Max(Theme.S(480), buttons.Sum(b => new PaperButton(b).Width + Theme.S(10)) + Theme.S(28));
         Font bodyFont = Theme.Font(13.5f);
         int innerW = formW - Theme.S(28) - Theme.S(56);
         // The message height is measured with the same font and inner width that CardPanel later

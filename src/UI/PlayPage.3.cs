@@ -15,6 +15,7 @@ internal sealed partial class PlayPage : UserControl
         if (!_game.Forward())
         {
             StopReplay();
+            ScheduleEngine(false);
             UpdateStatus();
             return;
         }

@@ -163,7 +163,12 @@ internal sealed class SetupPage : UserControl
             PaperBox.Tell(FindForm(), "保存局面", "局面不合规，不能保存：\n" + string.Join("\n", _issues));
             return;
         }
-        if (TextPromptDialog.Ask(FindForm(), "保存局面", "局面名称：", $"局面 {DateTime.Now:MM-dd HH:mm}") is not { Length: > 0 } name) return;
+        if (TextPromptDialog.Ask(FindForm(), "保存局面", "局面名称：", $"局面 {DateTime.Now:MM-dd HH:mm}") is not { } name) return;
+        if (name.Length == 0)
+        {
+            PaperBox.Tell(FindForm(), "保存局面", "没有填局面名称，局面没有保存。");
+            return;
+        }
         long id = SavedPositions.Add(_db, SavedPositions.MyGroup, name, fen);
         ReloadSavedPositions();
         _saved.SelectedItem = _saved.Items.Cast<SavedPosition>().FirstOrDefault(p => p.Id == id);

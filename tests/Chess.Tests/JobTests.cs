@@ -9,7 +9,7 @@ using Chess.UI;
 namespace Chess.Tests;
 
 /// <summary>One test per job, driven through MainForm on a database in a temporary folder.</summary>
-public class JobTests
+public partial class JobTests
 {
     static void WithMain(Action<MainForm, ChessDb> body)
     {

@@ -111,6 +111,6 @@ public class NetTests : IClassFixture<RelayProcess>
         using var cts = new CancellationTokenSource(Limit);
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             NetSession.JoinRoomAsync("127.0.0.1", _relay.Port, "000000", cts.Token, "黑方"));
-        Assert.Equal("加入失败", ex.Message);
+        Assert.Equal("没有这个房间，请核对房间号", ex.Message);
     }
 }
