@@ -11,7 +11,30 @@ namespace Chess.Tests;
 /// <summary>One test per job, driven through MainForm on a database in a temporary folder.</summary>
 public partial class JobTests
 {
-    static void WithMain(Action<MainForm, ChessDb> body)
+    // Mono's Windows Forms delivers posted callbacks (awaits, BeginInvoke) on the thread that made the
+    // first control, while xunit may run each test on another pool thread: every window lives here.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> UiQueue = [];
+    static readonly Thread UiThread = StartUiThread();
+
+    static Thread StartUiThread()
+    {
+        var thread = new Thread(() => { foreach (var work in UiQueue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    internal static void OnUiThread(Action body)
+    {
+        if (Thread.CurrentThread == UiThread) { body(); return; }
+        Exception? error = null;
+        using var done = new ManualResetEventSlim();
+        UiQueue.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        done.Wait();
+        if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    static void WithMain(Action<MainForm, ChessDb> body) => OnUiThread(() =>
     {
         var db = new ChessDb(Path.Combine(Path.GetTempPath(), "chess-jobs-" + Guid.NewGuid().ToString("N"), "chess.db"));
         db.Initialize();
@@ -38,7 +61,7 @@ public partial class JobTests
             form.Dispose();
             PaperBox.AnswerForTest = answer;
         }
-    }
+    });
 
     static bool Pump(Func<bool> done, int ms = 20000)
     {

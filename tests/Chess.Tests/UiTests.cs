@@ -24,7 +24,7 @@ public class UiTests
     }
 
     [Fact]
-    public void SetupPage_RefusesIllegalSetup_AndStartsLegalOne()
+    public void SetupPage_RefusesIllegalSetup_AndStartsLegalOne() => JobTests.OnUiThread(() =>
     {
         var db = new ChessDb(Path.Combine(Path.GetTempPath(), $"uidlg-{Guid.NewGuid():N}.db"));
         db.Initialize();
@@ -45,10 +45,10 @@ public class UiTests
         Assert.Null(Told(() => Click(start)));
         Assert.Equal((new Position(legal).ToFen(), Piece.Black), started);
         Assert.Equal(started!.Value.Fen, page.ValidFen);
-    }
+    });
 
     [Fact]
-    public void SimpleDialog_EmptyRequiredField_WarnsAndStaysOpen()
+    public void SimpleDialog_EmptyRequiredField_WarnsAndStaysOpen() => JobTests.OnUiThread(() =>
     {
         using var dialog = new LibraryEntryDialog("添加到开局布阵", "", "", "", ["中炮"]);
         var ok = (Control)dialog.AcceptButton;
@@ -59,10 +59,10 @@ public class UiTests
         Assert.Null(Told(() => Click(ok)));
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Equal("当头炮", dialog.EntryName);
-    }
+    });
 
     [Fact]
-    public void NewGameDialog_StartAndTimeRows()
+    public void NewGameDialog_StartAndTimeRows() => JobTests.OnUiThread(() =>
     {
         const string setup = "3k5/9/9/9/9/9/9/9/4R4/4K4 b - - 0 1";
         var saved = new List<SavedPosition> { new(7, SavedPositions.HandicapGroup, "让单马", Position.StartFen) };
@@ -73,7 +73,7 @@ public class UiTests
 
         using var unknown = new NewGameTimeDialog("新局", false, 30, 180, 60, "", startRows: true, startLabel: "残局：七星聚会", saved: saved);
         Assert.Equal(((string?)null, "标准开局", false), (unknown.StartFen, unknown.StartLabel, unknown.TimerOn));
-    }
+    });
 
     [Fact]
     public void TimeControls_DescribeAndNearest()
