@@ -92,6 +92,20 @@ public partial class JobTests
 
     static int Iccs(string move) => Notation.ParseIccs(move);
 
+    /// <summary>The guest takes the host's proposal, both start, and each side plays one move over the wire.</summary>
+    static void AgreeStartAndPlayTwoMoves(PlayPage host, PlayPage guest)
+    {
+        guest.AnswerNetRequest(true);
+        Assert.True(Pump(() => host.NetConnected && guest.NetConnected, 10000));
+        host.StartGame();
+        guest.StartGame();
+        Assert.True(Pump(() => host.GameStartedForTest && guest.GameStartedForTest, 10000));
+        host.PlayLocalMove(Iccs("h2e2"));
+        Assert.True(Pump(() => guest.Game.Current.Ply == 1, 10000));
+        guest.PlayLocalMove(Iccs("h9g7"));
+        Assert.True(Pump(() => host.Game.Current.Ply == 2, 10000));
+    }
+
     [Fact]
     public void Start_OpensMainWindowOnPlayPage() => WithMain((form, db) =>
     {
@@ -234,16 +248,7 @@ public partial class JobTests
         host.EnterLobby(new NetLobby(hosting.Result, true, "甲", null!));
         guest.EnterLobby(new NetLobby(joining.Result, false, "乙", null!));
         Assert.True(Pump(() => guest.NetPendingRequest == "setup", 10000));
-        guest.AnswerNetRequest(true);
-        Assert.True(Pump(() => host.NetConnected && guest.NetConnected, 10000));
-        host.StartGame();
-        guest.StartGame();
-        Assert.True(Pump(() => host.GameStartedForTest && guest.GameStartedForTest, 10000));
-
-        host.PlayLocalMove(Iccs("h2e2"));
-        Assert.True(Pump(() => guest.Game.Current.Ply == 1, 10000));
-        guest.PlayLocalMove(Iccs("h9g7"));
-        Assert.True(Pump(() => host.Game.Current.Ply == 2, 10000));
+        AgreeStartAndPlayTwoMoves(host, guest);
         Assert.Equal(new[] { "炮二平五", "马8进7" }, host.Game.MainLine().Select(n => n.Notation));
         Assert.Equal(0, host.NetLocalSide);
     }));

@@ -44,15 +44,7 @@ public partial class JobTests
         Assert.Contains(All(guestPage).OfType<Label>(), l => l.Text.Contains("没有这个房间"));
         var joining = guestPage.JoinRoomForTest(code!);
         Assert.True(Pump(() => creating.IsCompleted && joining.IsCompleted && guest.NetPendingRequest == "setup", 10000));
-        guest.AnswerNetRequest(true);
-        Assert.True(Pump(() => host.NetConnected && guest.NetConnected, 10000));
-        host.StartGame();
-        guest.StartGame();
-        Assert.True(Pump(() => host.GameStartedForTest && guest.GameStartedForTest, 10000));
-        host.PlayLocalMove(Iccs("h2e2"));
-        Assert.True(Pump(() => guest.Game.Current.Ply == 1, 10000));
-        guest.PlayLocalMove(Iccs("h9g7"));
-        Assert.True(Pump(() => host.Game.Current.Ply == 2, 10000));
+        AgreeStartAndPlayTwoMoves(host, guest);
 
         var watchPage = Page(c);
         All(watchPage).OfType<TextBox>().Single(t => t.MaxLength == 6).Text = code!;
