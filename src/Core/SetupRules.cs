@@ -4,8 +4,6 @@ namespace Chess.Core;
 public static class SetupRules
 {
     static readonly int[] MaxCount = { 0, 1, 2, 2, 2, 2, 2, 5 };
-    static readonly string[] RedNames = { "", "帅", "仕", "相", "马", "车", "炮", "兵" };
-    static readonly string[] BlackNames = { "", "将", "士", "象", "马", "车", "炮", "卒" };
 
     /// <summary>返回问题列表，空表示局面可用。side 为走子方。</summary>
     public static List<string> Validate(sbyte[] board, int side)
@@ -48,7 +46,7 @@ public static class SetupRules
         return problems;
     }
 
-    static string Name(int side, int type) => (side == Piece.Red ? RedNames : BlackNames)[type];
+    static string Name(int side, int type) => Piece.NotationName(Piece.Make(side, type)).Replace('砲', '炮');
 
     // 格子的说法，如“第 3 行第 5 列”（从红方底线、红方左手数起）。
     static string Place(int sq) => $"第 {10 - Sq.Row(sq)} 行第 {Sq.Col(sq) + 1} 列";

@@ -38,19 +38,8 @@ public static class LibraryPack
     }
 
     /// The games of a pack file after its first line; a tag line after movetext starts the next.
-    internal static IEnumerable<Chess.Core.Game> Games(string path)
-    {
-        var block = new List<string>();
-        foreach (var line in File.ReadLines(path).Skip(1).Append("["))
-        {
-            if (line.StartsWith("[") && block.Any(l => !l.StartsWith("[") && l.Trim().Length > 0))
-            {
-                yield return Chess.Core.Pgn.Read(string.Join("\n", block));
-                block.Clear();
-            }
-            block.Add(line);
-        }
-    }
+    internal static IEnumerable<Chess.Core.Game> Games(string path) =>
+        Chess.Core.GameFiles.PgnBlocks(string.Join("\n", File.ReadLines(path).Skip(1))).Select(Chess.Core.Pgn.Read);
 
     /// True when the pack on disk is newer than what this DB last took.
     public static bool NeedsImport(ChessDb db, string? path = null)

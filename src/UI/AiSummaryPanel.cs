@@ -56,15 +56,7 @@ internal sealed class AiSummaryPanel : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.Clear(Parent?.BackColor ?? Theme.Window);
-        g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var card = Theme.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), Theme.S(10f)))
-        {
-            using (var fill = new SolidBrush(Theme.Card))
-                g.FillPath(fill, card);
-            using var pen = new Pen(Theme.Border);
-            g.DrawPath(pen, card);
-        }
+        CardPanel.PaintCard(g, this);
 
         int pad = Theme.S(14), left = pad, width = Math.Max(0, Width - pad * 2);
         var line = TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis;

@@ -184,13 +184,15 @@ internal sealed class CardPanel : Panel
         BackColor = Theme.Card;
     }
 
-    protected override void OnPaintBackground(PaintEventArgs e)
+    protected override void OnPaintBackground(PaintEventArgs e) => PaintCard(e.Graphics, this);
+
+    /// <summary>在 control 上画卡片底板：外面是父控件底色，里面是 control 的底色，细边框。</summary>
+    internal static void PaintCard(Graphics g, Control control)
     {
-        var g = e.Graphics;
-        g.Clear(Parent?.BackColor ?? Theme.Window);
+        g.Clear(control.Parent?.BackColor ?? Theme.Window);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using var path = Theme.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), Theme.S(10f));
-        using (var fill = new SolidBrush(BackColor))
+        using var path = Theme.RoundRect(new RectangleF(0.5f, 0.5f, control.Width - 1.5f, control.Height - 1.5f), Theme.S(10f));
+        using (var fill = new SolidBrush(control.BackColor))
             g.FillPath(fill, path);
         using var pen = new Pen(Theme.Border);
         g.DrawPath(pen, path);

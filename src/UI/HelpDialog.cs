@@ -31,16 +31,11 @@ internal sealed class HelpDialog : Form
 
     public HelpDialog()
     {
-        Text = "帮助";
-        Icon = AppIcon.Create();
-        StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = AutoScaleMode.None;
-        ShowInTaskbar = false;
-        MinimizeBox = false;
-        BackColor = PaperTheme.Back;
-        Font = Theme.Font(10.5f);
+        SimpleDialog.Dress(this, "帮助");
+        // 帮助窗可以拉大、最大化。
+        FormBorderStyle = FormBorderStyle.Sizable;
+        MaximizeBox = true;
         ClientSize = Theme.S(720, 600);
-        Load += (_, _) => PaperTheme.CenterOnOwner(this);
 
         var page = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = Theme.S(18, 8, 18, 8), BackColor = PaperTheme.Card };
         var heading = Theme.Font(12, FontStyle.Bold);
@@ -59,7 +54,7 @@ internal sealed class HelpDialog : Form
     /// <summary>底部只有“关闭”的按钮条。</summary>
     internal static Control CloseBar(Form form)
     {
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = Theme.S(64), Padding = Theme.S(14, 12, 14, 12), BackColor = PaperTheme.Bar };
+        var bar = SimpleDialog.ButtonRow();
         var close = new PaperButton("关闭", primary: true) { Margin = Padding.Empty, DialogResult = DialogResult.Cancel };
         bar.Controls.Add(close);
         form.AcceptButton = form.CancelButton = close;
@@ -72,17 +67,8 @@ internal sealed class AboutDialog : Form
 {
     public AboutDialog(string engineName)
     {
-        Text = "关于";
-        Icon = AppIcon.Create();
-        StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = AutoScaleMode.None;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        BackColor = PaperTheme.Back;
-        Font = Theme.Font(10.5f);
+        SimpleDialog.Dress(this, "关于");
         ClientSize = Theme.S(460, 300);
-        Load += (_, _) => PaperTheme.CenterOnOwner(this);
 
         var info = new Label
         {

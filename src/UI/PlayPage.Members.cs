@@ -488,7 +488,7 @@ internal sealed partial class PlayPage
     {
         string value = EngineScore.IsMate(score)
             ? (score > 0 ? $"{EngineScore.MateInMoves(score)} 步杀" : $"被 {-EngineScore.MateInMoves(score)} 步杀")
-            : $"{score / 100.0:+0.00;-0.00;0.00}";
+            : DescribeScore(score).ScoreText;
         string gap = score < best ? $"，比最优少 {(Centipawns(best) - Centipawns(score)) / 100.0:0.0} 兵" : "";
         var item = new ToolStripMenuItem($"\u3000{(rank.Length > 0 ? rank + "：" : "")}{Notation.ToChinese(before, move)}"
                                          + $"（{value}{gap}{(tried.Contains(move) ? "，已走过" : "")}）");

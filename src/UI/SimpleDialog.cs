@@ -12,25 +12,10 @@ internal class SimpleDialog : Form
 
     public SimpleDialog(string title, int width)
     {
-        Text = title;
-        Icon = AppIcon.Create();
-        StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = AutoScaleMode.None;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        BackColor = PaperTheme.Back;
-        Font = Theme.Font(10.5f);
+        Dress(this, title);
         _width = Theme.S(width);
         _y = Theme.S(16);
-        _buttons = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Bottom,
-            FlowDirection = FlowDirection.RightToLeft,
-            Height = Theme.S(64),
-            Padding = Theme.S(14, 12, 14, 12),
-            BackColor = PaperTheme.Bar,
-        };
+        _buttons = ButtonRow();
         var cancel = new PaperButton("取消") { Margin = Padding.Empty, DialogResult = DialogResult.Cancel };
         var ok = new PaperButton("确定", primary: true) { Margin = Theme.S(0, 0, 10, 0) };
         ok.Click += (_, _) => { if (ValidateInput()) DialogResult = DialogResult.OK; };
@@ -39,9 +24,33 @@ internal class SimpleDialog : Form
         Controls.Add(_buttons);
         AcceptButton = ok;
         CancelButton = cancel;
-        Load += (_, _) => PaperTheme.CenterOnOwner(this);
         FitHeight();
     }
+
+    /// <summary>纸色对话框的共同外观：固定边框、不进任务栏，打开时居中到主窗口上。</summary>
+    internal static void Dress(Form form, string title)
+    {
+        form.Text = title;
+        form.Icon = AppIcon.Create();
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.AutoScaleMode = AutoScaleMode.None;
+        form.FormBorderStyle = FormBorderStyle.FixedDialog;
+        form.MaximizeBox = form.MinimizeBox = false;
+        form.ShowInTaskbar = false;
+        form.BackColor = PaperTheme.Back;
+        form.Font = Theme.Font(10.5f);
+        form.Load += (_, _) => PaperTheme.CenterOnOwner(form);
+    }
+
+    /// <summary>对话框底部靠右排的按钮条。</summary>
+    internal static FlowLayoutPanel ButtonRow() => new()
+    {
+        Dock = DockStyle.Bottom,
+        FlowDirection = FlowDirection.RightToLeft,
+        Height = Theme.S(64),
+        Padding = Theme.S(14, 12, 14, 12),
+        BackColor = PaperTheme.Bar,
+    };
 
     /// <summary>加一行；标签为空时控件占满整行。height 是未缩放的像素。</summary>
     protected T AddRow<T>(string label, T control, int height) where T : Control
