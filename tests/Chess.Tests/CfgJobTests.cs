@@ -7,13 +7,6 @@ namespace Chess.Tests;
 
 public partial class JobTests
 {
-    static string StubsFolder()
-    {
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(repo.FullName, "stubs", "pikafish"))) repo = repo.Parent!;
-        return Path.Combine(repo.FullName, "stubs");
-    }
-
     [Fact]
     public void ExternalEngine_SetInSettings_FallsBackThenAnswersOverUci() => WithMain((form, _) =>
     {
@@ -35,7 +28,7 @@ public partial class JobTests
         Assert.Contains(told, m => m.Contains("引擎路径不存在：/no/such/engine"));
 
         form.ClickNavForTest("设置");
-        path.Text = StubsFolder();
+        path.Text = RepoFile("stubs");
         // One engine thread, so only one review engine is warmed beside the playing one.
         All(page).OfType<NumericUpDown>().Single(n => n.Maximum == 256).Value = 1;
         Click(save);
@@ -47,7 +40,7 @@ public partial class JobTests
     [Fact]
     public async Task EngineHost_CallersDuringAStartShareOneEngine()
     {
-        using var host = new EngineHost(new AppSettings { UseExternalEngine = true, EnginePath = StubsFolder(), EngineThreads = 1, EngineHashMb = 16 });
+        using var host = new EngineHost(new AppSettings { UseExternalEngine = true, EnginePath = RepoFile("stubs"), EngineThreads = 1, EngineHashMb = 16 });
         var engines = await Task.WhenAll(host.EnsureAsync(), host.EnsureAsync());
         Assert.IsType<UciEngine>(engines[0]);
         Assert.Same(engines[0], engines[1]);

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Chess.Core;
 using Chess.Data;
 using Chess.UI;
@@ -13,9 +12,6 @@ public class DataPackTests : IDisposable
     {
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
-
-    private static string RepoFile(string name, [CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", name));
 
     [Fact]
     public void StartImportFillsFamousAndLibrariesOnce()
@@ -60,7 +56,7 @@ public class DataPackTests : IDisposable
     [Fact]
     public void FamousPackIsMadeFromItsSource()
     {
-        var source = RepoFile("data/famous.pgn");
+        var source = JobTests.RepoFile("data/famous.pgn");
         int version = int.Parse(File.ReadLines(source).First().Split(' ')[1]);
         var games = new List<FamousGame>();
         foreach (var game in LibraryPack.Games(source))
@@ -71,7 +67,7 @@ public class DataPackTests : IDisposable
         }
         var remade = Path.Combine(AppContext.BaseDirectory, "famous.remade.bin");
         FamousPack.Write(remade, version, games);
-        var shipped = FamousPack.Read(RepoFile("data/famous.bin"));
+        var shipped = FamousPack.Read(JobTests.RepoFile("data/famous.bin"));
         Assert.True(shipped is { } s && s.Version == version && s.Games.SequenceEqual(games),
             $"data/famous.bin is not made from data/famous.pgn; copy {remade} over it.");
     }

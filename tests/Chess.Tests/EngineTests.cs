@@ -40,7 +40,7 @@ public class EngineTests
     [Fact]
     public async Task UciEngine_ThroughStandIn_PlaysLegalMoveAfterMoves()
     {
-        string stubs = Path.Combine(RepoRoot(), "stubs");
+        string stubs = JobTests.RepoFile("stubs");
         var settings = new AppSettings { UseExternalEngine = true, EnginePath = stubs, EngineThreads = 1, EngineHashMb = 16 };
         using var host = new EngineHost(settings);
         var engine = await host.EnsureAsync();
@@ -83,13 +83,6 @@ public class EngineTests
             Assert.Null(EngineLocator.Resolve(Path.Combine(root, "missing"), CpuFeatures.FromFlags(false)));
         }
         finally { Directory.Delete(root, true); }
-    }
-
-    static string RepoRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", "pikafish"))) return dir.FullName;
-        throw new DirectoryNotFoundException("stubs/pikafish");
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Chess.Core;
 using Chess.Data;
 using Chess.Net;
@@ -70,10 +71,14 @@ public partial class JobTests
         return done();
     }
 
-    static IEnumerable<Control> All(Control root) =>
+    /// <summary>A file or folder of the repository, found from this source file's place in it.</summary>
+    internal static string RepoFile(string name, [CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", name));
+
+    internal static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-    static void Click(Control control) =>
+    internal static void Click(Control control) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
     /// <summary>Clicks a control that opens a modal dialog of type T, letting <paramref name="fill"/> act on it.</summary>

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Chess.Net;
 
@@ -15,16 +14,13 @@ public sealed class RelayProcess : IDisposable
 
     public RelayProcess()
     {
-        _process = Process.Start(new ProcessStartInfo("python3", $"\"{RelayScript()}\" {Port}") { UseShellExecute = false })!;
+        _process = Process.Start(new ProcessStartInfo("python3", $"\"{JobTests.RepoFile("stubs/relay.py")}\" {Port}") { UseShellExecute = false })!;
         for (var wait = Stopwatch.StartNew(); ; Thread.Sleep(50))
         {
             try { using var probe = new TcpClient("127.0.0.1", Port); return; }
             catch (SocketException) when (wait.ElapsedMilliseconds < 10_000) { }
         }
     }
-
-    private static string RelayScript([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "relay.py"));
 
     public void Dispose()
     {

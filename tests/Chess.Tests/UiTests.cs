@@ -1,4 +1,3 @@
-using System.Reflection;
 using Chess.Core;
 using Chess.Data;
 using Chess.UI;
@@ -7,12 +6,6 @@ namespace Chess.Tests;
 
 public class UiTests
 {
-    static void Click(Control control) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
-
-    static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
     /// <summary>Runs the action with message boxes answered at once; returns the last message shown.</summary>
     static string? Told(Action action)
     {
@@ -31,18 +24,18 @@ public class UiTests
         using var page = new SetupPage(db, () => new Position());
         (string Fen, int Mode)? started = null;
         page.StartRequested += (fen, mode) => started = (fen, mode);
-        var start = All(page).OfType<IconButton>().Single(b => b.Kind == ButtonKind.Success);
+        var start = JobTests.All(page).OfType<IconButton>().Single(b => b.Kind == ButtonKind.Success);
 
         const string noBlackKing = "9/9/9/9/9/9/9/9/9/4K4 w - - 0 1";
         var problems = SetupRules.Validate(new Position(noBlackKing).CopyBoard(), Piece.Red);
         page.LoadForEdit(noBlackKing, null);
-        Assert.Contains(problems[0], Told(() => Click(start)));
+        Assert.Contains(problems[0], Told(() => JobTests.Click(start)));
         Assert.Null(started);
         Assert.Null(page.ValidFen);
 
         const string legal = "3k5/9/9/9/9/9/9/9/4R4/4K4 b - - 0 1";
         page.LoadForEdit(legal, null);
-        Assert.Null(Told(() => Click(start)));
+        Assert.Null(Told(() => JobTests.Click(start)));
         Assert.Equal((new Position(legal).ToFen(), Piece.Black), started);
         Assert.Equal(started!.Value.Fen, page.ValidFen);
     });
@@ -52,11 +45,11 @@ public class UiTests
     {
         using var dialog = new LibraryEntryDialog("添加到开局布阵", "", "", "", ["中炮"]);
         var ok = (Control)dialog.AcceptButton;
-        Assert.Equal("请填写名称。", Told(() => Click(ok)));
+        Assert.Equal("请填写名称。", Told(() => JobTests.Click(ok)));
         Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
 
-        All(dialog).OfType<TextBox>().First().Text = " 当头炮 ";
-        Assert.Null(Told(() => Click(ok)));
+        JobTests.All(dialog).OfType<TextBox>().First().Text = " 当头炮 ";
+        Assert.Null(Told(() => JobTests.Click(ok)));
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
         Assert.Equal("当头炮", dialog.EntryName);
     });
