@@ -152,9 +152,11 @@ internal sealed class AiSummaryPanel : Control
             if (Curve[i] is not int score) continue;
             var p = At(i, score);
             Color? mark = i < CurveMarks.Length ? CurveMarks[i] : null;
-            float d = i == CurveCurrent ? Theme.S(9f) : mark != null ? Theme.S(6f) : 0;
+            // A score with no scored neighbour makes no line, so it gets a small dot of the line's colour.
+            bool alone = (i == 0 || Curve[i - 1] == null) && (i == n - 1 || Curve[i + 1] == null);
+            float d = i == CurveCurrent ? Theme.S(9f) : mark != null ? Theme.S(6f) : alone ? Theme.S(4f) : 0;
             if (d == 0) continue;
-            using var dot = new SolidBrush(mark ?? Theme.Accent);
+            using var dot = new SolidBrush(mark ?? (i == CurveCurrent ? Theme.Accent : Theme.Text));
             g.FillEllipse(dot, p.X - d / 2, p.Y - d / 2, d, d);
             if (i != CurveCurrent) continue;
             using var ring = new Pen(Color.White, Theme.S(1.5f));

@@ -131,6 +131,7 @@ internal sealed class SetupPage : UserControl
         _issues = SetupRules.Validate(_cells, Side);
         _problems.ForeColor = _issues.Count > 0 ? Theme.Red : Theme.Green;
         _problems.Text = _issues.Count > 0 ? "局面不合规：\n" + string.Join("\n", _issues) : "局面合规，可以开局。";
+        _problems.Height = Math.Max(Theme.S(84), TextRenderer.MeasureText(_problems.Text, _problems.Font).Height + _problems.Padding.Vertical + Theme.S(8));
     }
 
     private void OnSquareClicked(int sq, MouseButtons button)
