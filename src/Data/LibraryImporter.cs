@@ -39,8 +39,7 @@ public static class LibraryImporter
         long? last = null;
         // The root folder comes first, then all subfolders in case-insensitive path order; groups
         // are named by the leaf name only, so two folders with the same name feed one group.
-        foreach (var dir in new[] { folder }.Concat(Directory.EnumerateDirectories(folder, "*",
-            System.IO.SearchOption.AllDirectories)
+        foreach (var dir in new[] { folder }.Concat(Chess.Core.GameFiles.SubfoldersIn(folder)
             .OrderBy(d => d, StringComparer.OrdinalIgnoreCase)))
         {
             var files = Chess.Core.GameFiles.FilesIn(dir).ToList();

@@ -236,6 +236,7 @@ public sealed class NetSession : IDisposable
                 try { msg = JsonNode.Parse(line) as JsonObject; }
                 catch (JsonException) { continue; }                 // 一行坏报文不影响后续
                 if (msg == null) continue;
+                if (msg["t"] is { } type && type.GetValueKind() != JsonValueKind.String) continue;
 
                 var t = (string?)msg["t"] ?? "";
                 // Heartbeats are answered here and never raised to the UI.

@@ -217,12 +217,14 @@ internal sealed class BlunderDialog : Form
                     // a dialog closed before the callback runs.
                     BeginInvoke(() => { if (!IsDisposed) _progress.Value = Math.Min(_progress.Maximum, done); });
                     // An illegal move ends replay, and the remaining slots keep score 0 and a null
-                    // PV. Fill stops at the same move, because MakeMove fails there too.
+                    // PV. Fill stops before that move, at the first unsearched slot.
                     if (i < _line.Count && !position.MakeMove(_line[i].Move)) break;
                 }
             }, token);
         }
-        catch (OperationCanceledException) { return; }
+        // Closing the dialog cancels first, so a progress post that then meets the destroyed
+        // window ends the analysis like the cancel itself.
+        catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested) { return; }
         // A cancelled search can return normally rather than throw, so cancellation is checked
         // again before filling the table.
         if (token.IsCancellationRequested || IsDisposed) return;
@@ -276,6 +278,8 @@ internal sealed class BlunderDialog : Form
 
         for (int i = 0; i < _line.Count; i++)
         {
+            // The move that failed to replay has no searched score after it and gets no verdict.
+            if (pvs[i + 1] == null) break;
             int move = _line[i].Move;
             int side = position.Side;
             int[] pv = pvs[i] ?? [];

@@ -192,6 +192,7 @@ internal sealed class EngineHost : IDisposable
         catch (Exception ex)
         {
             LastError = ex.Message;
+            Location = null;
             return _builtin;   // fall back rather than leave the client with no move
         }
         finally { _starting = null; }
@@ -263,6 +264,7 @@ internal sealed class EngineHost : IDisposable
         // configuration until the settings change or Reset is called.
         DisposeExternal();
         LastError = message;
+        Location = null;
     }
 
     private void DisposeExternal()

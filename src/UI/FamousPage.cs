@@ -144,9 +144,9 @@ internal sealed class FamousPage : UserControl
         foreach (var src in _groups.GroupBy(g => g.Category.Length > 0 ? g.Category : MyImports))
         {
             var node = _tree.Nodes.Add($"{src.Key}（{src.Sum(g => g.Count)}）");
-            // Uses the stored Category, which may be empty, not the display key. A group shown as
-            // 我的导入 because its category is empty still filters on "".
-            node.Tag = new Filter(src.First().Category, null, null);
+            // Uses the display key: 我的导入 also holds the groups whose category is empty, and
+            // Query lists those with it.
+            node.Tag = new Filter(src.Key, null, null);
             if (keep == (Filter)node.Tag) restore = node;
             foreach (var g in src)
             {
@@ -180,6 +180,7 @@ internal sealed class FamousPage : UserControl
         {
             const int Cap = 3000;                      // 单次最多 3000 局
             var list = _db.QueryFamous(f.Category, f.Collection, f.Player, keyword, Cap);
+            if (f.Category == MyImports && f.Collection == null) list.AddRange(_db.QueryFamous("", null, f.Player, keyword, Cap));
             var where = f.Player ?? f.Collection ?? f.Category ?? "全部";
             // A result of exactly Cap rows counts as truncated, because the query cannot show
             // whether more rows exist.
@@ -273,6 +274,7 @@ internal sealed class FamousPage : UserControl
         {
             _moves.Text = "棋谱无法解析：" + e.Message;
             _preview.Position = new Position();
+            _preview.LastMove = 0;
         }
     }
 
@@ -375,7 +377,7 @@ internal sealed class FamousPage : UserControl
             var skipped = new List<string>();
             // The chosen folder comes first, then every subfolder at any depth in case-insensitive
             // name order. Each folder's games go into a collection named after that folder.
-            var folders = new[] { dlg.SelectedPath }.Concat(Directory.EnumerateDirectories(dlg.SelectedPath, "*", SearchOption.AllDirectories).OrderBy(d => d, StringComparer.OrdinalIgnoreCase));
+            var folders = new[] { dlg.SelectedPath }.Concat(Chess.Core.GameFiles.SubfoldersIn(dlg.SelectedPath).OrderBy(d => d, StringComparer.OrdinalIgnoreCase));
             foreach (var dir in folders)
                 foreach (var f in Chess.Core.GameFiles.FilesIn(dir))
                 {

@@ -55,7 +55,7 @@ internal sealed class OpeningPickDialog : SimpleDialog
         }, height: 130);
         AddRow("", new Label { Text = note }, height: 40);
 
-        _search.TextChanged += (_, _) => Fill(Selected?.Id ?? -1);
+        _search.TextChanged += (_, _) => Fill(ChoseNone ? 0 : Selected?.Id ?? -1);
         _tree.AfterSelect += (_, _) => ShowMoves();
         FormClosed += (_, _) => _closedOn = _tree.SelectedNode;
         _tree.NodeMouseDoubleClick += (_, e) =>
@@ -105,9 +105,9 @@ internal sealed class OpeningPickDialog : SimpleDialog
         var none = _tree.Nodes.Add("不指定（电脑自己走）");
         none.Tag = NoneTag;
         // A selectId of 0 preselects the "none" sentinel. The public constructor for layout mode
-        // passes 0, so that dialog opens with "none" selected. The search box passes the current
-        // Id, or -1 when nothing is selected, so typing keeps the current pick when it is still
-        // shown and otherwise leaves the tree with no selection.
+        // passes 0, so that dialog opens with "none" selected. The search box passes 0 while
+        // "none" is selected, else the current Id, or -1 when nothing is selected, so typing keeps
+        // the current pick when it is still shown and otherwise leaves the tree with no selection.
         TreeNode? toSelect = selectId == 0 ? none : null;
         foreach (LibraryKind kind in new[] { LibraryKind.Opening, LibraryKind.Trap })
         {

@@ -270,7 +270,7 @@ internal sealed class LibraryPage : UserControl
             // preview sits at the start.
             _preview.LastMove = game.Current.Parent is not null ? game.Current.Move : 0;
         }
-        catch (FormatException ex) { _moves.Text = "棋谱无法解析：" + ex.Message; _preview.Position = new Position(); }
+        catch (FormatException ex) { _moves.Text = "棋谱无法解析：" + ex.Message; _preview.Position = new Position(); _preview.LastMove = 0; }
     }
 
     internal static string FormatMoves(Game game)

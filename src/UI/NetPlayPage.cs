@@ -182,8 +182,8 @@ internal sealed class NetPlayPage : UserControl
         _roomInput.KeyDown += async (_, e) =>
         {
             // SuppressKeyPress keeps Enter from reaching the single-line TextBox, which stops the
-            // system beep.
-            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await JoinRoomAsync(); }
+            // system beep. Like the button, Enter does nothing while a wait is running.
+            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; if (_joinRoomButton.Enabled) await JoinRoomAsync(); }
         };
         _roomInput.Margin = new Padding(0, Theme.S(6), Theme.S(12), 0);
         Row("加入 / 观战", BarFlow(_roomInput, _joinRoomButton, _watchButton), 50);
@@ -205,7 +205,7 @@ internal sealed class NetPlayPage : UserControl
         _joinButton.Click += async (_, _) => await JoinAsync();
         _address.KeyDown += async (_, e) =>
         {
-            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await JoinAsync(); }
+            if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; if (_joinButton.Enabled) await JoinAsync(); }
         };
         Row("地址", BarFlow(_address, _joinButton), 50);
 

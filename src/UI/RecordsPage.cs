@@ -51,15 +51,15 @@ internal sealed class RecordsPage : UserControl
         foreach (var r in _records)
         {
             var result = r.Result switch { "1-0" => "红胜", "0-1" => "黑胜", "1/2-1/2" => "和棋", _ => "未结束" };
-            _grid.Rows.Add(r.Title.Length > 0 ? r.Title : $"对局 #{r.Id}", r.Red, r.Black, result, r.PlyCount, r.UpdatedAt.ToString("yyyy-MM-dd HH:mm"));
+            _grid.Rows[_grid.Rows.Add(r.Title.Length > 0 ? r.Title : $"对局 #{r.Id}", r.Red, r.Black, result, r.PlyCount, r.UpdatedAt.ToString("yyyy-MM-dd HH:mm"))].Tag = r;
         }
     }
 
     /// <summary>
-    /// Grid rows are filled in the same order as _records, so the row index maps straight to a
-    /// record; an out-of-range or missing row gives null.
+    /// Each row carries its record in Tag, so it still maps to it after the user sorts by a column
+    /// header; a missing row gives null.
     /// </summary>
-    private GameRecord? Selected => _grid.CurrentRow is { Index: >= 0 } row && row.Index < _records.Count ? _records[row.Index] : null;
+    private GameRecord? Selected => _grid.CurrentRow?.Tag as GameRecord;
 
     private static Game ToGame(GameRecord r)
     {

@@ -267,10 +267,10 @@ internal sealed class XiangqiBoard : Control
         Graphics g = e.Graphics;
 
         long now = _fxClock.ElapsedMilliseconds;
-        // During a capture shake the whole frame is offset by a random amount that shrinks
-        // linearly to zero as _shakeUntil nears. Clearing first keeps the strip uncovered by the
-        // shifted background from showing the previous frame.
-        if (now < _shakeUntil)
+        // During a capture shake, the ShakeMs after the move animation, the whole frame is offset
+        // by a random amount that shrinks linearly to zero as _shakeUntil nears. Clearing first
+        // keeps the strip uncovered by the shifted background from showing the previous frame.
+        if (now < _shakeUntil && _shakeUntil - now <= ShakeMs)
         {
             // Amplitude example: halfway through the 180 ms shake window it is Theme.S(3) * 90 /
             // 180, half the full offset.

@@ -81,6 +81,26 @@ public partial class JobTests
     internal static void Click(Control control) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
+    internal static void PressEnter(Control control) =>
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [new KeyEventArgs(Keys.Enter)]);
+
+    /// <summary>Enter twice in <paramref name="box"/>, pointed at a server that never answers, connects once.</summary>
+    static void EnterTwiceConnectsOnce(NetPlayPage page, TextBox box, Action<string> pointAt)
+    {
+        var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            pointAt("127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
+            PressEnter(box);
+            PressEnter(box);
+            Assert.True(Pump(silent.Pending, 5000));
+            silent.AcceptTcpClient().Close();
+            Assert.False(Pump(silent.Pending, 1000));
+        }
+        finally { page.CancelWaiting("已取消"); silent.Stop(); }
+    }
+
     /// <summary>Clicks a control that opens a modal dialog of type T, letting <paramref name="fill"/> act on it.</summary>
     static void ClickWithDialog<T>(Control control, Action<T> fill) where T : Form
     {
@@ -198,6 +218,15 @@ public partial class JobTests
         Assert.True(play.Visible);
         Assert.Equal(record.Id, play.Game.DbId);
         Assert.Equal(new[] { "炮二平五", "马8进7" }, play.Game.MainLine().Select(n => n.Notation));
+
+        // Sorted by 步数, the saved game comes first though the newer empty one is listed first.
+        db.InsertGame("", "", "", "*", "", "");
+        form.ClickNavForTest("棋谱修炼");
+        records.Reload();
+        grid.Sort(grid.Columns[4], System.ComponentModel.ListSortDirection.Descending);
+        grid.CurrentCell = grid.Rows[0].Cells[0];
+        Click(All(records).OfType<IconButton>().Single(b => b.Text == "打开"));
+        Assert.Equal(record.Id, play.Game.DbId);
     });
 
     [Fact]
@@ -245,6 +274,11 @@ public partial class JobTests
     [Fact]
     public void Lan_TwoWindowsAgreeAndPlayOverLoopback() => WithMain((a, _) => WithMain((b, _) =>
     {
+        // Enter twice in the address box while 直连：加入 connects makes one connection.
+        var page = All(a).OfType<NetPlayPage>().Single();
+        var address = All(page).OfType<TextBox>().Single(t => t.PlaceholderText.Contains("IP"));
+        EnterTwiceConnectsOnce(page, address, text => address.Text = text);
+
         int port = NetTests.FreePort();
         var hosting = NetSession.HostAsync(port, CancellationToken.None, IPAddress.Loopback);
         var joining = NetSession.JoinAsync("127.0.0.1", port, CancellationToken.None);

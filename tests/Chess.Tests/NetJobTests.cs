@@ -32,6 +32,11 @@ public partial class JobTests
             return page;
         }
         var (host, guest, watcher) = (a.PlayForTest, b.PlayForTest, c.PlayForTest);
+        // Enter twice in the room box while 加入对局 connects makes one connection.
+        var watchPage = All(c).OfType<NetPlayPage>().Single();
+        var roomBox = All(watchPage).OfType<TextBox>().Single(t => t.MaxLength == 6);
+        roomBox.Text = "123456";
+        EnterTwiceConnectsOnce(watchPage, roomBox, watchPage.SetServerForTest);
         var hostPage = Page(a);
         var creating = hostPage.CreateRoomForTest();
         string? code = null;
@@ -46,8 +51,8 @@ public partial class JobTests
         Assert.True(Pump(() => creating.IsCompleted && joining.IsCompleted && guest.NetPendingRequest == "setup", 10000));
         AgreeStartAndPlayTwoMoves(host, guest);
 
-        var watchPage = Page(c);
-        All(watchPage).OfType<TextBox>().Single(t => t.MaxLength == 6).Text = code!;
+        Page(c);
+        roomBox.Text = code!;
         Click(All(watchPage).OfType<IconButton>().Single(x => x.Text == "观战"));
         Assert.True(Pump(() => watcher.Game.Current.Ply == 2, 10000));
         host.PlayLocalMove(Iccs("h0g2"));
