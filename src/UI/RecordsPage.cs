@@ -9,7 +9,6 @@ internal sealed class RecordsPage : UserControl
 {
     private readonly ChessDb _db;
     private readonly DataGridView _grid = new() { Dock = DockStyle.Fill };
-    private List<GameRecord> _records = new();
 
     public RecordsPage(ChessDb db)
     {
@@ -46,9 +45,8 @@ internal sealed class RecordsPage : UserControl
 
     public void Reload()
     {
-        _records = _db.GetGames();
         _grid.Rows.Clear();
-        foreach (var r in _records)
+        foreach (var r in _db.GetGames())
         {
             var result = r.Result switch { "1-0" => "红胜", "0-1" => "黑胜", "1/2-1/2" => "和棋", _ => "未结束" };
             _grid.Rows[_grid.Rows.Add(r.Title.Length > 0 ? r.Title : $"对局 #{r.Id}", r.Red, r.Black, result, r.PlyCount, r.UpdatedAt.ToString("yyyy-MM-dd HH:mm"))].Tag = r;
@@ -96,7 +94,7 @@ internal sealed class RecordsPage : UserControl
         if (Selected is not { } r) return;
         if (!PaperBox.Ask(FindForm(), "删除", $"删除棋谱「{(r.Title.Length > 0 ? r.Title : "#" + r.Id)}」？", "删除", "取消")) return;
         _db.DeleteGame(r.Id);
-        // Reloading after delete keeps the grid and _records aligned with the database.
+        // Reloading after delete keeps the grid aligned with the database.
         Reload();
     }
 
