@@ -836,13 +836,13 @@ public sealed class Position
             }
         }
 
-        var (redV, redM) = vr(redAllCheck, redAllForcing, redCheckedAny);
-        var (blackV, blackM) = vr(blackAllCheck, blackAllForcing, blackCheckedAny);
+        var (redV, redM) = SideViolation(redAllCheck, redAllForcing, redCheckedAny);
+        var (blackV, blackM) = SideViolation(blackAllCheck, blackAllForcing, blackCheckedAny);
         return (redV, redM, blackV, blackM);
     }
 
     // 循环内一方的违例性质与说明。
-    internal static (RepetitionViolation kind, string msg) vr(bool allCheck, bool allForcing, bool checkedAny)
+    internal static (RepetitionViolation kind, string msg) SideViolation(bool allCheck, bool allForcing, bool checkedAny)
     {
         // Check outranks chase. A side that mixes checks and chases in every move is reported as
         // chasing, labelled as check and chase alternated.
