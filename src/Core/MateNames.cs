@@ -97,9 +97,9 @@ public static class MateNames
         private readonly bool _quietBefore;
         private readonly List<int> _checkers;
         /// <summary>
-        /// ben holds the attacker squares that cover the exit once the king stands there.
+        /// attackers holds the squares of the attacking pieces that cover the exit once the king stands there.
         /// </summary>
-        private readonly List<(int sq, bool own, List<int> ben)> _exits = new();
+        private readonly List<(int sq, bool own, List<int> attackers)> _exits = new();
 
         // Rows measured from the defender's side.
         private int Row(int sq) => _def == P.Black ? Sq.Row(sq) : 9 - Sq.Row(sq);
@@ -127,7 +127,7 @@ public static class MateNames
         /// <summary>
         /// Counts the empty or capturable exits that this piece covers.
         /// </summary>
-        private int Controls(int piece) => _exits.Count(e => !e.own && e.ben.Contains(piece));
+        private int Controls(int piece) => _exits.Count(e => !e.own && e.attackers.Contains(piece));
         private bool Involved(int piece) => _checkers.Contains(piece) || Controls(piece) > 0;
 
         // Pieces (and facing kings) attacking a square of this position.
@@ -204,9 +204,9 @@ public static class MateNames
             var rooks = Att(P.Rook).ToList();
             var knights = Att(P.Knight).ToList();
             var pawns = Att(P.Pawn).ToList();
-            var cC = _checkers.Where(s => Is(s, P.Cannon)).ToList();
-            var rC = _checkers.Where(s => Is(s, P.Rook)).ToList();
-            var nC = _checkers.Where(s => Is(s, P.Knight)).ToList();
+            var cannonCheckers = _checkers.Where(s => Is(s, P.Cannon)).ToList();
+            var rookCheckers = _checkers.Where(s => Is(s, P.Rook)).ToList();
+            var knightCheckers = _checkers.Where(s => Is(s, P.Knight)).ToList();
             int kingCol = Col(_king);
 
             // Checks run from most to least specific and the first match wins, so moving a test
@@ -224,26 +224,26 @@ public static class MateNames
                 return "大胆穿心";
             }
             // Two or more rooks take part, and some exit is covered only by the attacking king.
-            if (rooks.Count(Involved) >= 2 && _exits.Any(e => !e.own && e.ben.Count == 1 && Is(e.ben[0], P.King)))
+            if (rooks.Count(Involved) >= 2 && _exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], P.King)))
                 return "三车闹士";
-            foreach (int cannon in cC)
+            foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
                 if (screen is int sc && Is(sc, P.Cannon)) return "重炮";
             }
-            if (cC.Count > 0 && cannons.Count >= 2 &&
+            if (cannonCheckers.Count > 0 && cannons.Count >= 2 &&
                 cannons.Any(c => Col(c) == kingCol && Between(c, _king).Count >= 1) &&
                 cannons.Any(c => Row(c) == Row(_king) && Row(c) == 0))
                 return "天地炮";
-            foreach (int cannon in cC)
+            foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
                 if (screen is int sc && Is(sc, P.Knight)) return "马后炮";
             }
-            foreach (int cannon in cC)
+            foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
-                if (screen is int sc && rC.Contains(sc)) return "夹车炮";
+                if (screen is int sc && rookCheckers.Contains(sc)) return "夹车炮";
             }
             if (_checkers.Any(s => (Is(s, P.Rook) || Is(s, P.Pawn)) && Row(s) == Row(_king) &&
                     Math.Abs(Col(s) - kingCol) == 1) &&
@@ -252,16 +252,16 @@ public static class MateNames
             if (_moved == P.Cannon && _checkers.Contains(_to) && Row(_from) == 0 && Row(_to) == 0 &&
                 (_captured == P.Advisor || _captured == P.Bishop))
                 return "炮碾丹砂";
-            foreach (int cannon in cC)
+            foreach (int cannon in cannonCheckers)
             {
                 var others = _exits.Where(e => !e.own).ToList();
                 // Needs at least one exit blocked by the defender's own piece. Every other exit
                 // must be covered by this checking cannon along a line; when all exits are
                 // blocked, the All test is true with nothing to check.
-                if (_exits.Any(e => e.own) && others.All(e => e.ben.Contains(cannon) && OnLine(cannon, e.sq)))
+                if (_exits.Any(e => e.own) && others.All(e => e.attackers.Contains(cannon) && OnLine(cannon, e.sq)))
                     return "闷宫杀";
             }
-            if (cC.Count > 0 && cannons.Count(Involved) >= 2) return "双杯献酒";
+            if (cannonCheckers.Count > 0 && cannons.Count(Involved) >= 2) return "双杯献酒";
             // A discovered check: a rook or cannon that did not move, checking along a line, with
             // the square the move came from lying strictly between it and the king.
             if (_checkers.Where(s => s != _to && (Is(s, P.Rook) || Is(s, P.Cannon)) &&
@@ -270,8 +270,8 @@ public static class MateNames
                 return _moved == P.Knight ? "拔簧马" : "车炮抽杀";
             // Only the first knight that gives check is set aside here. Any other knight that
             // covers an exit makes the double-horse name.
-            if (nC.Count > 0 && knights.Count(k => k != nC[0] && Controls(k) > 0) > 0) return "双马饮泉";
-            foreach (int k in nC)
+            if (knightCheckers.Count > 0 && knights.Count(k => k != knightCheckers[0] && Controls(k) > 0) > 0) return "双马饮泉";
+            foreach (int k in knightCheckers)
             {
                 if (Row(k) == 1 && (Col(k) == 2 || Col(k) == 6)) return "卧槽马";
                 if (Row(k) is 0 or 2 && (Col(k) == 3 || Col(k) == 5)) return "挂角马";
@@ -286,10 +286,10 @@ public static class MateNames
             }
             // Row less than the king's means nearer the defender's own back edge, so the rook
             // checks from behind.
-            if (rC.Any(r => Col(r) == kingCol && Row(r) < Row(_king))) return "海底捞月";
-            if (rC.Count > 0 && rooks.Count(r => !_checkers.Contains(r) && Controls(r) > 0) > 0) return "双车错";
+            if (rookCheckers.Any(r => Col(r) == kingCol && Row(r) < Row(_king))) return "海底捞月";
+            if (rookCheckers.Count > 0 && rooks.Count(r => !_checkers.Contains(r) && Controls(r) > 0) > 0) return "双车错";
             if (pawns.Any(p => Row(p) <= 2 && Col(p) == 3) && pawns.Any(p => Row(p) <= 2 && Col(p) == 5)) return "二鬼拍门";
-            if (_exits.Any(e => !e.own && e.ben.Count == 1 && Is(e.ben[0], P.King))) return "白脸将";
+            if (_exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], P.King))) return "白脸将";
             if (_exits.Count > 0 && _exits.All(e => e.own)) return "闷杀";
             if (_quietBefore)
             {
@@ -297,9 +297,9 @@ public static class MateNames
                 if (ri && ni) return "车马冷着";
                 if (ri && cannons.Any(Involved)) return "车炮冷着";
             }
-            var fort = Enumerable.Range(0, 90)
+            var onDefenderHalf = Enumerable.Range(0, 90)
                 .Where(s => IsAtt(s) && Type(s) is P.Rook or P.Cannon or P.Knight && Row(s) <= 4).ToList();
-            if (fort.Count(s => Col(s) <= 3) >= 3 || fort.Count(s => Col(s) >= 5) >= 3) return "三子归边";
+            if (onDefenderHalf.Count(s => Col(s) <= 3) >= 3 || onDefenderHalf.Count(s => Col(s) >= 5) >= 3) return "三子归边";
             return null;
         }
 
