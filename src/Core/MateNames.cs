@@ -58,7 +58,7 @@ public static class MateNames
         {
             // Copied so that the exit probes below can clone and change the board without touching
             // the position.
-            for (int s = 0; s < 90; s++) _b[s] = pos[s];
+            for (int s = 0; s < Sq.Count; s++) _b[s] = pos[s];
             _def = pos.Side;
             _att = _def ^ 1;
             _king = pos.KingSquare(_def);
@@ -91,7 +91,7 @@ public static class MateNames
             }
         }
 
-        private readonly sbyte[] _b = new sbyte[90];
+        private readonly sbyte[] _b = new sbyte[Sq.Count];
         private readonly int _def, _att, _king, _from, _to;
         private readonly sbyte _moved, _captured;
         private readonly bool _quietBefore;
@@ -106,7 +106,7 @@ public static class MateNames
         private static int Col(int sq) => Sq.Col(sq);
         private int Type(int sq) => Piece.TypeOf(_b[sq]);
         private bool IsAtt(int sq) => _b[sq] != P.Empty && Piece.SideOf(_b[sq]) == _att;
-        private IEnumerable<int> Att(int type) => Enumerable.Range(0, 90).Where(s => IsAtt(s) && Type(s) == type);
+        private IEnumerable<int> Att(int type) => Enumerable.Range(0, Sq.Count).Where(s => IsAtt(s) && Type(s) == type);
         private bool Is(int sq, int type) => IsAtt(sq) && Type(sq) == type;
 
         private List<int> Between(int a, int b)
@@ -297,7 +297,7 @@ public static class MateNames
                 if (ri && ni) return "车马冷着";
                 if (ri && cannons.Any(Involved)) return "车炮冷着";
             }
-            var onDefenderHalf = Enumerable.Range(0, 90)
+            var onDefenderHalf = Enumerable.Range(0, Sq.Count)
                 .Where(s => IsAtt(s) && Type(s) is P.Rook or P.Cannon or P.Knight && Row(s) <= 4).ToList();
             if (onDefenderHalf.Count(s => Col(s) <= 3) >= 3 || onDefenderHalf.Count(s => Col(s) >= 5) >= 3) return "三子归边";
             return null;
