@@ -266,7 +266,7 @@ public static class MateNames
             // the square the move came from lying strictly between it and the king.
             if (_checkers.Where(s => s != _to && (Is(s, P.Rook) || Is(s, P.Cannon)) &&
                     OnLine(s, _king) && OnLine(s, _from) && OnLine(_from, _king) &&
-                    IsBetween(_from, s, _king)).ToList() is { Count: > 0 } discovered)
+                    IsBetween(_from, s, _king)).ToList() is { Count: > 0 })
                 return _moved == P.Knight ? "拔簧马" : "车炮抽杀";
             // Only the first knight that gives check is set aside here. Any other knight that
             // covers an exit makes the double-horse name.
