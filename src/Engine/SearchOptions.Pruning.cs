@@ -15,12 +15,12 @@ namespace Chess.Engine
         {
             _pvLength[ply] = ply;
             if ((++Nodes & 2047) == 0 && _isMain) CheckTime();
-            if (_s.Stop) return 0;
+            if (_shared.Stop) return 0;
             // Beyond MaxPly the per-ply arrays end, so the static evaluation is returned.
             if (ply >= MaxPly) return Evaluate();
 
             // a quiescence TT entry (stored by an earlier qsearch node) is just another bound
-            if (_f.QsTt && ply > 0 && _s.Tt.Probe(_pos.Hash, out var ttq))
+            if (_features.QsTt && ply > 0 && _shared.Tt.Probe(_pos.Hash, out var ttq))
             {
                 int ttScore = FromTt(ttq.Score, ply);
                 if (ttq.Flag == 1 || (ttq.Flag == 2 && ttScore >= beta) || (ttq.Flag == 3 && ttScore <= alpha)) return ttScore;
@@ -73,7 +73,7 @@ namespace Chess.Engine
                 int score = -Quiesce(-beta, -alpha, ply + 1);
                 _pos.UnmakeMove();
                 _nnue?.Pop();
-                if (_s.Stop) return 0;
+                if (_shared.Stop) return 0;
 
                 if (score > best)
                 {
@@ -104,7 +104,7 @@ namespace Chess.Engine
                 else if (captured != 0) scores[i] = 1_000_000 + MvvValue[Piece.TypeOf(captured)] * 16 - MvvValue[Piece.TypeOf(_pos[Mv.From(m)])];
                 else if (m == _killers[ply, 0]) scores[i] = 900_000;
                 else if (m == _killers[ply, 1]) scores[i] = 800_000;
-                else if (_f.CounterMove && ply > 0 && _moveStack[ply - 1] != 0 && m == _counter[PieceSquare(_pieceStack[ply - 1], Mv.To(_moveStack[ply - 1]))]) scores[i] = 700_000;
+                else if (_features.CounterMove && ply > 0 && _moveStack[ply - 1] != 0 && m == _counter[PieceSquare(_pieceStack[ply - 1], Mv.To(_moveStack[ply - 1]))]) scores[i] = 700_000;
                 else scores[i] = QuietHistory(m, _pos[Mv.From(m)], ply);
             }
         }

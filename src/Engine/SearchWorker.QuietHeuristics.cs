@@ -75,7 +75,7 @@ namespace Chess.Engine
         private void UpdateQuietStats(int move, int ply, int bonus)
         {
             UpdateHistory(move, bonus);
-            if (_cont == null || !_f.ContHist) return;
+            if (_cont == null || !_features.ContHist) return;
             int key = PieceSquare(_pos[Mv.From(move)], Mv.To(move));
             for (int back = 1; back <= 2; back++)
             {
@@ -92,7 +92,7 @@ namespace Chess.Engine
         private int QuietHistory(int move, sbyte piece, int ply)
         {
             int h = _history[Mv.From(move) * 90 + Mv.To(move)];
-            if (_cont == null || !_f.ContHist) return h;
+            if (_cont == null || !_features.ContHist) return h;
             int key = PieceSquare(piece, Mv.To(move));
             for (int back = 1; back <= 2; back++)
             {

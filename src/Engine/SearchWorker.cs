@@ -77,8 +77,8 @@ namespace Chess.Engine
         /// </summary>
         private short[] _cont; // continuation history, allocated when ContHist is on
 
-        private SearchFeatures _f = new SearchFeatures();
-        private SearchShared _s;
+        private SearchFeatures _features = new SearchFeatures();
+        private SearchShared _shared;
 
         private bool _isMain;
 
@@ -156,16 +156,16 @@ namespace Chess.Engine
         /// </summary>
         public void Begin(Position root, SearchShared shared, bool isMain, NnueNetwork network = null, SearchFeatures features = null)
         {
-            _f = features ?? SearchFeatures.Default;
+            _features = features ?? SearchFeatures.Default;
             // Once allocated, the continuation table is kept even if a later search turns ContHist
             // off; QuietHistory and UpdateQuietStats check the flag as well.
-            if (_f.ContHist && _cont == null) _cont = new short[PieceSquares * PieceSquares];
+            if (_features.ContHist && _cont == null) _cont = new short[PieceSquares * PieceSquares];
 
             // A search interrupted inside a singular verification can return before resetting its
             // entry, so stale exclusions are wiped here.
             Array.Clear(_excluded); // no stale move is excluded at the start of a new search
             _pos = root.Clone();
-            _s = shared;
+            _shared = shared;
             _isMain = isMain;
             // NNUE switched off forces the classical evaluation
             NnueNetwork net = SearchOptions.Nnue ? (network ?? SearchOptions.NetworkOverride ?? NnueNetwork.Default) : null;
@@ -197,7 +197,7 @@ namespace Chess.Engine
             // Helpers get no aspiration window and no per-depth result; their only output is what
             // they store in the shared table.
             int depth = 1 + offset;
-            while (depth <= maxDepth && !_s.Stop)
+            while (depth <= maxDepth && !_shared.Stop)
             {
                 SearchRoot(depth, null);
                 depth++;
@@ -213,14 +213,14 @@ namespace Chess.Engine
                 int score = previous.Value;
                 // On a fail the window edge moves by delta and delta doubles: 25, 50, 100 ... Past
                 // 1000 the window opens to full width so re-searches stop.
-                int delta = _f.AspSmall ? 25 : 40;
+                int delta = _features.AspSmall ? 25 : 40;
                 int alpha = Math.Max(-Infinity, score - delta);
                 int beta = Math.Min(Infinity, score + delta);
                 while (true)
                 {
                     int v = Node(depth, alpha, beta, ply: 0, false);
                     // A stopped search returns a partial score that the caller discards.
-                    if (_s.Stop) return v;
+                    if (_shared.Stop) return v;
                     if (v <= alpha) alpha = Math.Max(-Infinity, alpha - delta);
                     else if (v >= beta) beta = Math.Min(Infinity, beta + delta);
                     else return v;
@@ -246,12 +246,12 @@ namespace Chess.Engine
         private void CheckTime()
         {
             // Only the main worker calls this; helpers learn of the stop through the shared flag.
-            if (_s.Token.IsCancellationRequested || _s.Clock.ElapsedMilliseconds >= _s.TimeLimitMs)
+            if (_shared.Token.IsCancellationRequested || _shared.Clock.ElapsedMilliseconds >= _shared.TimeLimitMs)
             {
-                _s.Stop = true;
+                _shared.Stop = true;
                 return;
             }
-            if (_s.MaxNodes > 0 && (_s.TotalNodes?.Invoke() ?? Nodes) >= _s.MaxNodes) _s.Stop = true;
+            if (_shared.MaxNodes > 0 && (_shared.TotalNodes?.Invoke() ?? Nodes) >= _shared.MaxNodes) _shared.Stop = true;
         }
 
         // ===================================================================
@@ -263,7 +263,7 @@ namespace Chess.Engine
             _pvLength[ply] = ply;
             // The clock is read once every 2048 nodes to keep timing checks cheap.
             if ((++Nodes & 2047) == 0 && _isMain) CheckTime();
-            if (_s.Stop) return 0;
+            if (_shared.Stop) return 0;
 
             bool pvNode = beta - alpha > 1;
 
@@ -298,7 +298,7 @@ namespace Chess.Engine
             TtEntry entry = default;
             // While a move is excluded the stored entry describes the full node, so the probe is
             // skipped and the hash move is not taken from it.
-            bool ttHit = excluded == 0 && _s.Tt.Probe(_pos.Hash, out entry);
+            bool ttHit = excluded == 0 && _shared.Tt.Probe(_pos.Hash, out entry);
             if (ttHit)
             {
                 ttMove = entry.Move;
@@ -316,10 +316,10 @@ namespace Chess.Engine
             // Static evaluation (used by several pruning techniques)
             int eval = inCheck ? -Infinity : Evaluate();
             _evalStack[ply] = eval;
-            bool improving = _f.Improving && !inCheck && ply >= 2 && _evalStack[ply - 2] != -Infinity && eval > _evalStack[ply - 2];
+            bool improving = _features.Improving && !inCheck && ply >= 2 && _evalStack[ply - 2] != -Infinity && eval > _evalStack[ply - 2];
 
             // Internal Iterative Reduction: no hash move to drive the ordering, so search less.
-            if (_f.Iir && depth >= 4 && ttMove == 0 && excluded == 0) depth--;
+            if (_features.Iir && depth >= 4 && ttMove == 0 && excluded == 0) depth--;
 
             // --- internal search pruning before the move loop ---
             if (!pvNode && !inCheck && excluded == 0 && Math.Abs(beta) < MateThreshold)
@@ -328,17 +328,17 @@ namespace Chess.Engine
                 // evaluation, assume the search would fail high.
                 if (SearchOptions.ReverseFutility)
                 {
-                    int maxDepth = _f.RfpDeep ? 7 : 4;
+                    int maxDepth = _features.RfpDeep ? 7 : 4;
                     // Depth 3, not improving: a cut needs eval >= beta + 330; when improving, eval
                     // >= beta + 220 is enough.
                     if (depth <= maxDepth && eval - 110 * (depth - (improving ? 1 : 0)) >= beta) return eval;
                 }
 
                 // Razoring.
-                if (_f.Razor && depth <= 2 && eval + 300 * depth < alpha)
+                if (_features.Razor && depth <= 2 && eval + 300 * depth < alpha)
                 {
                     int v = Quiesce(alpha - 1, alpha, ply);
-                    if (_s.Stop) return 0;
+                    if (_shared.Stop) return 0;
                     if (v < alpha) return v;
                 }
 
@@ -349,7 +349,7 @@ namespace Chess.Engine
                 {
                     // Default R = 2 + depth/4, for example 4 at depth 8; the child depth depth-1-R
                     // may drop to or below zero and go straight into quiescence.
-                    int r = _f.NullDyn ? 3 + depth / 3 + Math.Min((eval - beta) / 200, 3) : (_f.NullDyn2 ? 3 + depth / 4 : 2 + depth / 4);
+                    int r = _features.NullDyn ? 3 + depth / 3 + Math.Min((eval - beta) / 200, 3) : (_features.NullDyn2 ? 3 + depth / 4 : 2 + depth / 4);
                     // A zero move at this ply stops the child from using counter-move or
                     // continuation history keyed on the null move.
                     _moveStack[ply] = 0;
@@ -359,7 +359,7 @@ namespace Chess.Engine
                     int score = -Node(depth - 1 - r, -beta, -beta + 1, ply + 1, allowNull: false);
                     _pos.UnmakeMove();
                     _nnue?.Pop();
-                    if (_s.Stop) return 0;
+                    if (_shared.Stop) return 0;
                     if (score >= beta)
                     {
                         // A mate score from a null-move search is not a proven mate, so beta is
@@ -375,7 +375,7 @@ namespace Chess.Engine
             // If none reaches the TT score minus a depth margin, the hash move is singular and gets
             // one extra ply; if that reduced search already reaches beta, the node is cut.
             int extension = 0;
-            if (_f.Singular && ply > 0 && depth >= 7 && ttHit && ttMove != 0
+            if (_features.Singular && ply > 0 && depth >= 7 && ttHit && ttMove != 0
                 && entry.Depth >= depth - 3 && entry.Flag != 3
                 && Math.Abs(entry.Score) < MateThreshold)
             {
@@ -386,7 +386,7 @@ namespace Chess.Engine
                 // This re-enters the same ply with the same position; only _excluded[ply] differs.
                 int verification = Node((depth - 1) / 2, singularBeta - 1, singularBeta, ply, allowNull: false);
                 _excluded[ply] = 0;
-                if (_s.Stop) return 0;
+                if (_shared.Stop) return 0;
                 if (verification < singularBeta) extension = 1;
                 else if (!pvNode && singularBeta >= beta) return singularBeta;
             }
@@ -419,16 +419,16 @@ namespace Chess.Engine
                 // Late-move pruning.
                 if (SearchOptions.LateMovePruning && !pvNode && !inCheck && quiet && searched > 0)
                 {
-                    int maxDepth = _f.LmpDeep ? 5 : 3;
+                    int maxDepth = _features.LmpDeep ? 5 : 3;
                     // The quiet-move limit is 3 + 2*depth², for example 11 at depth 2; it is
                     // halved when Improving is switched on but the node is not improving, and
                     // raised by 2 when improving.
-                    if (depth <= maxDepth && nQuiet >= (3 + 2 * depth * depth) / (_f.Improving && !improving ? 2 : 1) + (improving ? 2 : 0)) continue;
+                    if (depth <= maxDepth && nQuiet >= (3 + 2 * depth * depth) / (_features.Improving && !improving ? 2 : 1) + (improving ? 2 : 0)) continue;
                 }
 
                 // Bad-capture pruning: a capture by a more valuable piece onto a square the
                 // opponent attacks.
-                if (_f.BadCapPrune && !pvNode && !inCheck && !quiet && searched > 0 && depth <= 4 && move != ttMove)
+                if (_features.BadCapPrune && !pvNode && !inCheck && !quiet && searched > 0 && depth <= 4 && move != ttMove)
                 {
                     int cap = SeeValue[Piece.TypeOf(_pos[Mv.To(move)])];
                     int atk = SeeValue[Piece.TypeOf(_pos[Mv.From(move)])];
@@ -472,10 +472,10 @@ namespace Chess.Engine
                         reduction = Lmr[Math.Min(depth, 63), Math.Min(searched, 63)];
                         if (pvNode) reduction--;
                         if (move == _killers[ply, 0] || move == _killers[ply, 1]) reduction--;
-                        if (_f.Improving && !improving) reduction++;
+                        if (_features.Improving && !improving) reduction++;
                         int quietHistory = QuietHistory(move, movingPiece, ply);
-                        if (_f.HistLmr) reduction -= quietHistory / 8192;         // high-history quiets searched deeper
-                        if (_f.HistLmr2) reduction -= Math.Clamp(quietHistory / 16384, -2, 2);
+                        if (_features.HistLmr) reduction -= quietHistory / 8192;         // high-history quiets searched deeper
+                        if (_features.HistLmr2) reduction -= Math.Clamp(quietHistory / 16384, -2, 2);
                         reduction = Math.Clamp(reduction, 0, depth - 2);
                     }
 
@@ -494,7 +494,7 @@ namespace Chess.Engine
 
                 _pos.UnmakeMove();
                 _nnue?.Pop();
-                if (_s.Stop) return 0;
+                if (_shared.Stop) return 0;
 
                 if (score > best)
                 {
@@ -530,7 +530,7 @@ namespace Chess.Engine
                                     UpdateQuietStats(other, ply, other == move ? bonus : -bonus);
                                 }
                                 // counter move
-                                if (_f.CounterMove && ply > 0 && _moveStack[ply - 1] != 0)
+                                if (_features.CounterMove && ply > 0 && _moveStack[ply - 1] != 0)
                                 {
                                     _counter[PieceSquare(_pieceStack[ply - 1], Mv.To(_moveStack[ply - 1]))] = move;
                                 }
@@ -550,7 +550,7 @@ namespace Chess.Engine
             // Scores from an exclusion search leave out the best move, so storing them would
             // corrupt this position's entry.
             if (excluded == 0)
-                _s.Tt.Store(_pos.Hash, bestMove, ToTt(best, ply), depth, flag);
+                _shared.Tt.Store(_pos.Hash, bestMove, ToTt(best, ply), depth, flag);
             return best;
         }
     }
