@@ -10,7 +10,7 @@ namespace Chess.Engine;
 /// </summary>
 public sealed class NnueNetwork
 {
-    internal const int Inputs = 14 * 90, QA = 255, QB = 64, Scale = 400;
+    internal const int Inputs = 14 * Sq.Count, QA = 255, QB = 64, Scale = 400;
 
     internal readonly int Hidden;
     internal readonly short[] Weights, Bias, OutWeights;
@@ -51,7 +51,7 @@ public sealed class NnueNetwork
     {
         int kind = Piece.TypeOf(piece) - 1 + (Piece.SideOf(piece) == side ? 0 : 7);
         int s = side == Piece.Red ? sq : Sq.Make(9 - Sq.Row(sq), Sq.Col(sq));
-        return kind * 90 + s;
+        return kind * Sq.Count + s;
     }
 }
 

@@ -81,7 +81,7 @@ namespace Chess.Engine
             var legal = position.LegalMoves();
             if (legal.Count == 0)
             {
-                return new SearchResult(0, -30000, 0, Array.Empty<int>(), 0, 0); // no legal move: lost
+                return new SearchResult(0, -EngineScore.Mate, 0, Array.Empty<int>(), 0, 0); // no legal move: lost
             }
 
             var shared = new SearchShared(_tt, token, timeLimitMs) { MaxNodes = maxNodes };
@@ -164,9 +164,9 @@ namespace Chess.Engine
                 // With a single legal move, depth 2 is enough to report a score; deeper search
                 // cannot change the move.
                 if (legal.Count == 1 && depth >= 2) break;
-                // 29000 matches MateThreshold: once a forced mate is found, deeper plies only
+                // Once a forced mate is found, deeper plies only
                 // confirm it.
-                if (Math.Abs(score) >= 29000 && depth >= 2) break; // a mate score
+                if (Math.Abs(score) >= EngineScore.MateThreshold && depth >= 2) break; // a mate score
                 // if we have already used half the time budget don't start another full ply
                 if (shared.Clock.ElapsedMilliseconds * 2 > timeLimitMs) break;
             }

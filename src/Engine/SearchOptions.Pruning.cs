@@ -23,7 +23,7 @@ namespace Chess.Engine
             if (_features.QsTt && ply > 0 && _shared.Tt.Probe(_pos.Hash, out var ttq))
             {
                 int ttScore = FromTt(ttq.Score, ply);
-                if (ttq.Flag == 1 || (ttq.Flag == 2 && ttScore >= beta) || (ttq.Flag == 3 && ttScore <= alpha)) return ttScore;
+                if (ttq.Flag == TranspositionTable.FlagExact || (ttq.Flag == TranspositionTable.FlagLower && ttScore >= beta) || (ttq.Flag == TranspositionTable.FlagUpper && ttScore <= alpha)) return ttScore;
             }
 
             bool inCheck = ply == 0 ? _pos.InCheck : _pos.LastMoveGaveCheck;
@@ -31,7 +31,7 @@ namespace Chess.Engine
             int eval = 0;
             if (!inCheck)
             {
-                int stand = _pos.Side == 0 ? _pos.Material : -_pos.Material;
+                int stand = _pos.Side == Piece.Red ? _pos.Material : -_pos.Material;
                 // The material-only bound is trusted only with the classical evaluator; NNUE
                 // scores can stray too far from material for the 400 margin.
                 if (SearchOptions.LazyEval && _nnue == null && stand - LazyMargin >= beta) return stand - LazyMargin; // only safe for the classical eval

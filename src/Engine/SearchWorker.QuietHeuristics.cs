@@ -62,7 +62,7 @@ namespace Chess.Engine
         /// <summary>gravity-style history update: entries saturate near ±16384.</summary>
         private void UpdateHistory(int move, int bonus)
         {
-            ref int h = ref _history[Mv.From(move) * 90 + Mv.To(move)];
+            ref int h = ref _history[Mv.From(move) * Sq.Count + Mv.To(move)];
             // The gravity term shrinks entries near the limit: at h = 16384 a +400 bonus adds
             // nothing, and a -400 malus removes 800.
             h += bonus - h * Math.Abs(bonus) / 16384;
@@ -91,7 +91,7 @@ namespace Chess.Engine
 
         private int QuietHistory(int move, sbyte piece, int ply)
         {
-            int h = _history[Mv.From(move) * 90 + Mv.To(move)];
+            int h = _history[Mv.From(move) * Sq.Count + Mv.To(move)];
             if (_cont == null || !_features.ContHist) return h;
             int key = PieceSquare(piece, Mv.To(move));
             for (int back = 1; back <= 2; back++)

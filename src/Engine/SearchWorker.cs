@@ -44,8 +44,8 @@ namespace Chess.Engine
     internal sealed partial class SearchWorker
     {
         public const int MaxPly = 64;
-        private const int Mate = 30000;
-        private const int MateThreshold = 29000;
+        private const int Mate = EngineScore.Mate;
+        private const int MateThreshold = EngineScore.MateThreshold;
         private const int Infinity = 32000;
 
         /// <summary>lazy-eval margin (in <see cref="Infinity"/> score units)</summary>
@@ -56,7 +56,7 @@ namespace Chess.Engine
 
         /// <summary>two killer moves per ply</summary>
         private readonly int[,] _killers = new int[MaxPly + 2, 2];
-        private readonly int[] _history = new int[90 * 90];
+        private readonly int[] _history = new int[Sq.Count * Sq.Count];
         private readonly int[][] _moves = new int[MaxPly + 2][];
         private readonly int[][] _scores = new int[MaxPly + 2][];
         private readonly int[,] _pv = new int[MaxPly + 2, MaxPly + 2];
@@ -101,9 +101,9 @@ namespace Chess.Engine
             {
                 // 256 slots per ply bound the number of moves GenerateMoves may write for one
                 // position.
-                _moves[i] = new int[256];
-                _scores[i] = new int[256];
-                _quietsTried[i] = new int[256];
+                _moves[i] = new int[Position.MaxMoves];
+                _scores[i] = new int[Position.MaxMoves];
+                _quietsTried[i] = new int[Position.MaxMoves];
             }
         }
 
@@ -146,7 +146,7 @@ namespace Chess.Engine
         }
 
         /// <summary>piece-square key (piece offset by 7) for the counter-move and continuation tables</summary>
-        private static int PieceSquare(sbyte piece, int sq) => (piece + 7) * 90 + sq;
+        private static int PieceSquare(sbyte piece, int sq) => (piece + 7) * Sq.Count + sq;
 
         /// <summary>
         /// Prepare this worker for a new search. <paramref name="network"/> selects the NNUE network
@@ -273,8 +273,8 @@ namespace Chess.Engine
                 var verdict = _pos.CheckRepetition(1, out _);
                 // A repetition decided for one side scores ±(10000 - ply), below the mate range,
                 // so a shorter path to the same verdict is preferred.
-                if (verdict == RepetitionVerdict.SideToMoveWins) return 10000 - ply;
-                if (verdict == RepetitionVerdict.SideToMoveLoses) return -10000 + ply;
+                if (verdict == RepetitionVerdict.SideToMoveWins) return EngineScore.Ban - ply;
+                if (verdict == RepetitionVerdict.SideToMoveLoses) return -EngineScore.Ban + ply;
                 if (verdict == RepetitionVerdict.Draw) return 0;
                 if ((_pos.HalfmoveClock >= 120)) return 0;
 
@@ -307,9 +307,9 @@ namespace Chess.Engine
                 if (ply > 0 && !pvNode && entry.Depth >= depth)
                 {
                     int score = FromTt(entry.Score, ply);
-                    if (entry.Flag == 1) return score;
-                    if (entry.Flag == 2 && score >= beta) return score;
-                    if (entry.Flag == 3 && score <= alpha) return score;
+                    if (entry.Flag == TranspositionTable.FlagExact) return score;
+                    if (entry.Flag == TranspositionTable.FlagLower && score >= beta) return score;
+                    if (entry.Flag == TranspositionTable.FlagUpper && score <= alpha) return score;
                 }
             }
 
@@ -376,7 +376,7 @@ namespace Chess.Engine
             // one extra ply; if that reduced search already reaches beta, the node is cut.
             int extension = 0;
             if (_features.Singular && ply > 0 && depth >= 7 && ttHit && ttMove != 0
-                && entry.Depth >= depth - 3 && entry.Flag != 3
+                && entry.Depth >= depth - 3 && entry.Flag != TranspositionTable.FlagUpper
                 && Math.Abs(entry.Score) < MateThreshold)
             {
                 // The margin grows with depth: at depth 8 the other moves must stay 16 below the
@@ -546,7 +546,7 @@ namespace Chess.Engine
 
             // Flag codes: 2 = lower bound (fail high), 1 = exact, 3 = upper bound (fail low); the
             // TT probes rely on these values.
-            int flag = best >= beta ? 2 : (best > origAlpha ? 1 : 3);
+            int flag = best >= beta ? TranspositionTable.FlagLower : (best > origAlpha ? TranspositionTable.FlagExact : TranspositionTable.FlagUpper);
             // Scores from an exclusion search leave out the best move, so storing them would
             // corrupt this position's entry.
             if (excluded == 0)

@@ -315,7 +315,7 @@ public sealed class UciEngine : IChessEngine
                         hasScore = true;
                         score = tokens[i + 1] switch
                         {
-                            "mate" => v > 0 ? 30000 - (2 * v - 1) : -30000 + (2 * -v),
+                            "mate" => v > 0 ? EngineScore.Mate - (2 * v - 1) : -EngineScore.Mate + (2 * -v),
                             _ => v,
                         };
                     }
@@ -376,7 +376,7 @@ public sealed class UciEngine : IChessEngine
         // 搜索没有给出可用着法（少数引擎在绝杀时会返回 (none)）：
         // 若局面上实际无子可动，则补全为杀棋评分，避免后续当作和棋。
         if (best == 0 && !s.Root.HasLegalMove())
-            score = -30000;
+            score = -EngineScore.Mate;
         // A final info line is not required. Without one, depth, score and nodes default to 0.
         s.Done.TrySetResult(new SearchResult(best, score, info?.Depth ?? 0, pv, info?.Nodes ?? 0, 0));
     }
