@@ -11,7 +11,7 @@ public sealed record EngineLocation(
     public string ArchDescription => Arch switch
     {
         "universal" => "通用版，运行时自动选指令集",
-        _ when Arch == "x86-64" => "基础版",
+        "x86-64" => "基础版",
         _ => Arch.ToUpperInvariant() + " 版",
     };
 }

@@ -237,7 +237,7 @@ namespace Chess.Engine
             // A PV whose first move is not the chosen best move, such as after an interrupted ply,
             // is replaced by just that move.
             if (_pvLength[0] <= 0 || _pv[0, 0] != bestMove) return new[] { bestMove };
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, _pvLength[0]), i => _pv[0, i]));
+            return Enumerable.Range(0, _pvLength[0]).Select(i => _pv[0, i]).ToArray();
         }
 
         /// <summary>Quiescence score from the root of the worker's position.</summary>
@@ -276,7 +276,7 @@ namespace Chess.Engine
                 if (verdict == RepetitionVerdict.SideToMoveWins) return EngineScore.Ban - ply;
                 if (verdict == RepetitionVerdict.SideToMoveLoses) return -EngineScore.Ban + ply;
                 if (verdict == RepetitionVerdict.Draw) return 0;
-                if ((_pos.HalfmoveClock >= 120)) return 0;
+                if (_pos.HalfmoveClock >= 120) return 0;
 
                 // Mate-distance pruning: no score from here can beat a mate already found nearer
                 // the root, so the window is narrowed to what is still reachable.
@@ -440,10 +440,9 @@ namespace Chess.Engine
                 var from = Mv.From(move);
                 var to = Mv.To(move);
                 var captured = _pos[to];
-                bool madeMove = _pos.MakeMove(move);
                 // GenerateMoves yields pseudo-legal moves; MakeMove rejects illegal ones and they
                 // are not counted in 'searched'.
-                if (!madeMove) continue;
+                if (!_pos.MakeMove(move)) continue;
                 _nnue?.Push(_pos, movingPiece, from, to, captured);
                 bool givesCheck = _pos.LastMoveGaveCheck;
 
