@@ -16,7 +16,7 @@ namespace Chess.Engine
         /// 大优/大劣局面损失减半；损失>200=差，>80=中，>30=良，否则优。</summary>
         public static MoveGrade Grade(int before, int after, bool playedBest, out int loss)
         {
-            const int Mate = EngineScore.MateThreshold;
+            const int MateThreshold = EngineScore.MateThreshold;
             // Clamping first keeps mate scores from producing huge losses; 29990 to 100 counts as
             // 1500 - 100 = 1400.
             loss = Math.Max(0, Clamp(before) - Clamp(after));
@@ -25,8 +25,8 @@ namespace Chess.Engine
 
             // These checks use raw scores, since clamped values can never reach the mate
             // threshold.
-            if (before >= Mate && after < Mate) return MoveGrade.Poor;    // 丢掉绝杀
-            if (after <= -Mate && before > -Mate) return MoveGrade.Poor;  // 走进被将杀
+            if (before >= MateThreshold && after < MateThreshold) return MoveGrade.Poor;    // 丢掉绝杀
+            if (after <= -MateThreshold && before > -MateThreshold) return MoveGrade.Poor;  // 走进被将杀
 
             // 走后已大优或走前已大劣时损失只按一半算
             if (Clamp(after) >= 600 || Clamp(before) <= -600) loss /= 2;
