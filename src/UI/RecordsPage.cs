@@ -63,7 +63,7 @@ internal sealed class RecordsPage : UserControl
     {
         // An empty PGN opens as a fresh game instead of failing to parse.
         var g = r.Pgn.Length > 0 ? Pgn.Read(r.Pgn) : new Game();
-        g.DbId = r.Id;   // 回看载入时记下 DB Id，重新载入仍能 UPDATE（同 gameplan164）
+        g.DbId = r.Id;   // 回看载入时记下 DB Id，重新载入仍能 UPDATE
         return g;
     }
 
@@ -108,7 +108,7 @@ internal sealed class RecordsPage : UserControl
         int ok = 0; var errors = new List<string>();
         foreach (var path in dlg.FileNames)
         {
-            // 文件级格式解析见 GameFiles（gameplan131）
+            // 文件级格式解析见 GameFiles
             var (games, fileErrors) = GameFiles.Load(path);
             errors.AddRange(fileErrors);
             foreach (var (g, gTitle) in games)
