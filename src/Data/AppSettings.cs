@@ -4,7 +4,7 @@ namespace Chess.Data;
 
 /// <summary>
 /// 应用设置（方案 AppSettings）：持久化在本地数据库的 settings 键值表里。走子档位 / 提示 / 音效 / 引擎
-/// 都是单机的；连线对弈的「昵称」（项目二十）也存在这里——账号是设备自动生成的，可选昵称读得回来。
+/// 都是单机的；连线对弈的「昵称」也存在这里——账号是设备自动生成的，可选昵称读得回来。
 /// </summary>
 public sealed class AppSettings
 {
@@ -21,7 +21,7 @@ public sealed class AppSettings
         new("大乘期", 0, 2000, true, 0, 2000, 0) { Realm = "大乘", Motto = "棋道巅峰", Sense = "数万里", Plane = "灵界", RealmColor = Color.FromArgb(208, 69, 59) },
     ];
 
-    /// <summary>个人信息（项目三十二）的「主修」备选：20 个修仙流派。</summary>
+    /// <summary>个人信息的「主修」备选：20 个修仙流派。</summary>
     public static readonly string[] Arts =
     ["剑修", "法修", "体修", "神识修", "魂修", "魔修", "鬼修", "毒修", "血修", "阵法修", "符箓修", "傀儡修", "御兽修", "炼丹修", "炼器修", "雷修", "冰火修", "幻术修", "遁术修", "妖修 / 真灵修"];
 
@@ -29,32 +29,32 @@ public sealed class AppSettings
     /// This is an index into Levels, not a strength number; 3 is the fifth entry's predecessor, the
     /// fourth row.
     /// </summary>
-    public int AiLevel { get; set; } = 3;          // 默认 金丹（项目三十，见 Levels）
-    /// <summary>上一轮开局（项目九十五条）：FEN，「人机开局」记住了登场盘面；空 = 从原开局。</summary>
+    public int AiLevel { get; set; } = 3;          // 默认 金丹（见 Levels）
+    /// <summary>上一轮开局：FEN，「人机开局」记住了登场盘面；空 = 从原开局。</summary>
     public string AiStart { get; set; } = "";
-    /// <summary>开局书开关（项目四十七）：仅对现在这盘人机塞到内置开局书头几步生效。</summary>
+    /// <summary>开局书开关：仅对现在这盘人机塞到内置开局书头几步生效。</summary>
     public bool AiUseOpenings { get; set; } = true;
-    /// <summary>0 = 玩家执红先，1 = 玩家执黑后（项目七十七）。</summary>
+    /// <summary>0 = 玩家执红先，1 = 玩家执黑后。</summary>
     public int AiHumanSide { get; set; }
-    /// <summary>本轮随机开局的 PGN 头棋（项目四十八）；0 = 从原开局。</summary>
+    /// <summary>本轮随机开局的 PGN 头棋；0 = 从原开局。</summary>
     public long AiOpening { get; set; }
-    /// <summary>末体拣选开关（项目八十五）。</summary>
+    /// <summary>末体拣选开关。</summary>
     public bool AiPickReply { get; set; }
     /// <summary>走子提示开关。</summary>
     public bool ShowHint { get; set; }
-    /// <summary>行棋节奏：「AI 是人不是虫子」（项目七十五）。</summary>
+    /// <summary>行棋节奏：「AI 是人不是虫子」。</summary>
     public bool HumanManners { get; set; } = true;
-    /// <summary>自动升级开关（项目四十二）：从弃子 / 内卷角度攒「虚拟经验」，过线就升一档。</summary>
+    /// <summary>自动升级开关：从弃子 / 内卷角度攒「虚拟经验」，过线就升一档。</summary>
     public bool AutoLevelUp { get; set; } = true;
     /// <summary>走子提示时长（秒）：默认 3，最长 60。</summary>
     public int HintSeconds { get; set; } = 3;
-    /// <summary>研究用棋力（项目二十六）：外挂引擎算几手（最小 0 = 即时评估）；引擎 / 分析面板读它。</summary>
+    /// <summary>研究用棋力：外挂引擎算几手（最小 0 = 即时评估）；引擎 / 分析面板读它。</summary>
     public int AnalysisDepth { get; set; } = 16;
-    /// <summary>显示合法走法角标开关（项目十）。</summary>
+    /// <summary>显示合法走法角标开关。</summary>
     public bool ShowLegalMoves { get; set; } = true;
-    /// <summary>显示上一步余晖开关（项目十）。</summary>
+    /// <summary>显示上一步余晖开关。</summary>
     public bool ShowLastMove { get; set; } = true;
-    /// <summary>终局报告开关（项目十）。</summary>
+    /// <summary>终局报告开关。</summary>
     public bool GameReport { get; set; } = true;
     /// <summary>
     /// An empty path is what Load also yields when the key is missing.
@@ -62,26 +62,26 @@ public sealed class AppSettings
     public string EnginePath { get; set; } = ""; // 外挂引擎的路径（目录或可执行文件）
     /// <summary>是否使用外挂引擎。</summary>
     public bool UseExternalEngine { get; set; }
-    /// <summary>引擎线程数（项目一）：UCI Threads；默认逻辑核数一半。</summary>
+    /// <summary>引擎线程数：UCI Threads；默认逻辑核数一半。</summary>
     public int EngineThreads { get; set; } = Math.Max(1, Environment.ProcessorCount / 2);
     /// <summary>引擎哈希表大小（MB）；默认 256。</summary>
     public int EngineHashMb { get; set; } = 256;
-    /// <summary>开局书开关（项目一）；方案路线 B。</summary>
+    /// <summary>开局书开关。</summary>
     public bool UseBook { get; set; } = true;
-    /// <summary>演出档位：0 照常、1 标亮（默认）、2 精简（项目二十六）。</summary>
+    /// <summary>演出档位：0 照常、1 标亮（默认）、2 精简。</summary>
     public int EffectsMode { get; set; } = 1;
     public bool SoundOn { get; set; } = true;
     public bool VoiceOn { get; set; } = true; // 「将军！」这类语音（消音开关之外）
-    public bool Muted { get; set; }           // 项目二十一：一键消音（把声音和点子音关掉）
-    public bool AnnounceMoves { get; set; }   // 项目三十七：报点（每步念棋谱记号）；默认关
+    public bool Muted { get; set; }           // 一键消音（把声音和点子音关掉）
+    public bool AnnounceMoves { get; set; }   // 报点（每步念棋谱记号）；默认关
 
-    // —— 时限棋（项目十八）——
+    // —— 时限棋 ——
     public bool TimerOn { get; set; } = true;
     public int GameMinutes { get; set; } = 30;     // 每方本局用时；0 = 不限
-    public int MoveSeconds { get; set; } = 180;    // 加棋时（每步加的秒数）；值为三分钟（项目四十六）
+    public int MoveSeconds { get; set; } = 180;    // 加棋时（每步加的秒数）；值为三分钟
     public int ByoyomiSeconds { get; set; } = 60;  // 读秒；0 = 不读秒
 
-    // —— 个人信息 + 连线偏好（项目三十二：改成「个人信息」）——
+    // —— 个人信息 + 连线偏好（改成「个人信息」）——
     /// <summary>回显用的昵称（账号真正的身份标 = 设备自动生成的令牌 + 昵称，都在服务器端）。</summary>
     public string NetName { get; set; } = Environment.UserName;
     /// <summary>棋龄（年数）：正数、上限 100；0 = 未填。</summary>
@@ -98,12 +98,12 @@ public sealed class AppSettings
     /// <summary>
     /// An empty value leaves the address box blank when the online screen opens.
     /// </summary>
-    public string NetAddress { get; set; } = "";          // 打开连线界面时地址栏预填（项目十八）
+    public string NetAddress { get; set; } = "";          // 打开连线界面时地址栏预填
     public int NetPort { get; set; } = 52300;
-    /// <summary>棋盘样式（项目三十五，进连线前自己在棋盘上点选的）：空 = 不改、进房间后听对手的；
+    /// <summary>棋盘样式（进连线前自己在棋盘上点选的）：空 = 不改、进房间后听对手的；
     /// 自建房间时用它当房规「双方棋盘样式」。</summary>
     public string NetBoardStyle { get; set; } = "";
-    /// <summary>默认服务器（项目三十六）：连线界面的下拉框，有 chess.rentetra.us:52301 自动连。</summary>
+    /// <summary>默认服务器：连线界面的下拉框，有 chess.rentetra.us:52301 自动连。</summary>
     public string NetServer { get; set; } = "chess.rentetra.us:52301";
 
     // —— 持久化（进程启动时一次性读回来，改了就立刻写回去）——
@@ -121,7 +121,7 @@ public sealed class AppSettings
         static bool Bool(ChessDb db, string key, bool fallback)
             => db.GetSetting(key) is { } v ? v == "1" : fallback;
 
-        // 行棋强度（项目三十）：旧设置 AiLevel 的档位索引换算成现在的修仙境界档位下标。
+        // 行棋强度：旧设置 AiLevel 的档位索引换算成现在的修仙境界档位下标。
         int[] oldToNew = [1, 3, 5, 6];
         // AiStrength is read first; when it is absent, the older AiLevel key holds a four-step
         // index that is clamped to 0..3 and mapped through oldToNew, so an old stored 2 becomes
@@ -183,7 +183,7 @@ public sealed class AppSettings
         return s;
     }
 
-    /// <summary>当前全部设置的快照（项目三十三）：预览 = 把快照复原、再把界面上改了的值叠上去。</summary>
+    /// <summary>当前全部设置的快照：预览 = 把快照复原、再把界面上改了的值叠上去。</summary>
     public AppSettings Clone() => (AppSettings)MemberwiseClone();
 
     /// <summary>看值是否和另一份快照一样。</summary>
