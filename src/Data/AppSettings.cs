@@ -99,7 +99,7 @@ public sealed class AppSettings
     /// An empty value leaves the address box blank when the online screen opens.
     /// </summary>
     public string NetAddress { get; set; } = "";          // 打开连线界面时地址栏预填
-    public int NetPort { get; set; } = 52300;
+    public int NetPort { get; set; } = Chess.Net.NetSession.DefaultPort;
     /// <summary>棋盘样式（进连线前自己在棋盘上点选的）：空 = 不改、进房间后听对手的；
     /// 自建房间时用它当房规「双方棋盘样式」。</summary>
     public string NetBoardStyle { get; set; } = "";

@@ -35,7 +35,7 @@ public static class SavedPositions
         var batch = new List<LibraryPack.Entry>();
         // Every handicap is written once for each side. Describe takes the color, so each side
         // gets its own name.
-        foreach (var color in new[] { 0, 1 })
+        foreach (var color in new[] { Piece.Red, Piece.Black })
             foreach (var h in Handicaps.All)
             {
                 string name = Handicaps.Describe(h, color);

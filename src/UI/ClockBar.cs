@@ -42,8 +42,8 @@ internal sealed class ClockBar : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         int note = Theme.S(150), gap = Theme.S(8);
         int face = Math.Max(0, (Width - note - gap * 2) / 2);
-        DrawFace(g, 0, new Rectangle(0, Theme.S(4), face, Height - Theme.S(10)));
-        DrawFace(g, 1, new Rectangle(Width - face, Theme.S(4), face, Height - Theme.S(10)));
+        DrawFace(g, Piece.Red, new Rectangle(0, Theme.S(4), face, Height - Theme.S(10)));
+        DrawFace(g, Piece.Black, new Rectangle(Width - face, Theme.S(4), face, Height - Theme.S(10)));
         TextRenderer.DrawText(g, Note, Theme.Font(10f, FontStyle.Bold), new Rectangle(face + gap, 0, note, Height),
             NoteAccent.IsEmpty ? Theme.TextMuted : NoteAccent,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
