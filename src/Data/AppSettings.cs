@@ -126,12 +126,12 @@ public sealed class AppSettings
         // AiStrength is read first; when it is absent, the older AiLevel key holds a four-step
         // index that is clamped to 0..3 and mapped through oldToNew, so an old stored 2 becomes
         // level 5. With neither key the default 3 stays.
-        var aiStr = db.GetSetting("AiStrength") is not null ? Int(db, "AiStrength", s.AiLevel)
+        var level = db.GetSetting("AiStrength") is not null ? Int(db, "AiStrength", s.AiLevel)
             : db.GetSetting("AiLevel") is not null ? oldToNew[Math.Clamp(Int(db, "AiLevel", 1), 0, oldToNew.Length - 1)]
             : s.AiLevel;
         // Clamping keeps AiLevel a valid index into Levels (0..7) even when the stored number came
         // from a wider or damaged value.
-        s.AiLevel = Math.Clamp(aiStr, 0, Levels.Length - 1);
+        s.AiLevel = Math.Clamp(level, 0, Levels.Length - 1);
         s.HumanManners = Bool(db, "HumanManners", s.HumanManners);
         s.AutoLevelUp = Bool(db, "AutoLevelUp", s.AutoLevelUp);
         s.AiHumanSide = Math.Clamp(Int(db, "AiHumanSide", s.AiHumanSide), 0, 1);

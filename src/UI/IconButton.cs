@@ -56,9 +56,9 @@ internal sealed class IconButton : Control
     {
         // 32 scaled px of side padding, plus 28 more when a glyph is shown; e.g. a 60 px caption
         // with an icon gives 120 at 100% scaling.
-        int texty = System.Windows.Forms.TextRenderer.MeasureText(Text, Font).Width + Theme.S(32);
-        if (_glyph.Length > 0) texty += Theme.S(28);
-        Width = Math.Max(texty, Theme.S(minWidth));
+        int fitWidth = System.Windows.Forms.TextRenderer.MeasureText(Text, Font).Width + Theme.S(32);
+        if (_glyph.Length > 0) fitWidth += Theme.S(28);
+        Width = Math.Max(fitWidth, Theme.S(minWidth));
         return this;
     }
 
