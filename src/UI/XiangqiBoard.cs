@@ -299,10 +299,10 @@ internal sealed class XiangqiBoard : Control
         // The check glow is painted before the pieces so it sits under the king as a halo.
         if (!EditMode && _position.InCheck)
         {
-            int kk = _position.KingSquare(_position.Side);
-            if (kk >= 0)
+            int kingSq = _position.KingSquare(_position.Side);
+            if (kingSq >= 0)
             {
-                PointF k = Point(kk);
+                PointF k = Point(kingSq);
                 using var b = new SolidBrush(Color.FromArgb(110, 230, 30, 30));
                 g.FillEllipse(b, k.X - r * 1.22f, k.Y - r * 1.22f, r * 2.44f, r * 2.44f);
             }
@@ -629,7 +629,7 @@ internal sealed class XiangqiBoard : Control
     /// This rectangle must stay identical to frameRect in DrawBoard so that the checkmate dim
     /// covers exactly the board and frame.
     /// </summary>
-    RectangleF WoodRect() => new(_ox - _cell * 0.95f, _oy - _cell * 0.95f, _cell * 9.9f, _cell * 10.9f);
+    RectangleF FrameRect() => new(_ox - _cell * 0.95f, _oy - _cell * 0.95f, _cell * 9.9f, _cell * 10.9f);
 
     void DrawCheckmate(Graphics g, float r, long now)
     {
@@ -640,7 +640,7 @@ internal sealed class XiangqiBoard : Control
         float dim = Math.Clamp(e / 400f, 0, 1) * (_resultTitle != null || e < MateMs ? 1 : 0);
         if (dim > 0)
             using (SolidBrush b = new(Color.FromArgb((int)(110 * dim), 0, 0, 0)))
-            using (GraphicsPath p = Theme.RoundRect(WoodRect(), Theme.S(8)))
+            using (GraphicsPath p = Theme.RoundRect(FrameRect(), Theme.S(8)))
                 g.FillPath(b, p);
         if (e >= MateMs) return;
         PointF c = Point(_mateSq);
@@ -680,11 +680,11 @@ internal sealed class XiangqiBoard : Control
             float appear = EaseOut(e / 180f);
             float scale = 1.35f - 0.35f * appear;
             float alpha = fade * Math.Clamp(e / 120f, 0, 1);
-            // Here h is the stamp's on-screen width and w its height: the height follows the
-            // image's aspect ratio. The capture stamp is drawn smaller than the others.
-            float h = _cell * (text == "吃" ? 3.8f : 6.2f) * scale;
-            float w = h * stamp.Height / stamp.Width;
-            RectangleF dest = new(c.X - h / 2, c.Y - w / 2, h, w);
+            // The height follows the image's aspect ratio. The capture stamp is drawn smaller than
+            // the others.
+            float w = _cell * (text == "吃" ? 3.8f : 6.2f) * scale;
+            float h = w * stamp.Height / stamp.Width;
+            RectangleF dest = new(c.X - w / 2, c.Y - h / 2, w, h);
             using (GraphicsPath halo = new())
             {
                 halo.AddEllipse(RectangleF.Inflate(dest, _cell * 0.3f, _cell * 0.25f));
@@ -708,8 +708,8 @@ internal sealed class XiangqiBoard : Control
             return;
         }
         // The text fallback pops from 0.7x to full size over 160 ms.
-        float scale2 = 0.7f + 0.3f * EaseOut(e / 160f);
-        using Font font = new(Theme.FirstInstalledFont("KaiTi", "楷体", "SimSun"), _cell * 0.95f * scale2,
+        float textScale = 0.7f + 0.3f * EaseOut(e / 160f);
+        using Font font = new(Theme.FirstInstalledFont("KaiTi", "楷体", "SimSun"), _cell * 0.95f * textScale,
                               FontStyle.Bold, GraphicsUnit.Pixel);
         SizeF size = g.MeasureString(_banner, font);
         RectangleF box = new(c.X - size.Width / 2 - _cell * 0.5f, c.Y - size.Height / 2 - _cell * 0.15f,
@@ -772,8 +772,8 @@ internal sealed class XiangqiBoard : Control
             using SolidBrush title = new(Color.FromArgb((int)(255 * k), titleColor));
             g.DrawString(_resultTitle, bigFont, title, new RectangleF(panel.X, panel.Y + _cell * 0.15f, panel.Width, _cell * 1.2f), fmt);
         }
-        using (SolidBrush rule = new(Color.FromArgb((int)(255 * k), 80, 60, 40)))
-            g.DrawString(_resultSubtitle ?? "", sub, rule,
+        using (SolidBrush subtitleBrush = new(Color.FromArgb((int)(255 * k), 80, 60, 40)))
+            g.DrawString(_resultSubtitle ?? "", sub, subtitleBrush,
                          new RectangleF(c.X - maxW / 2f, panel.Y + _cell * 1.3f, maxW, _cell * 0.6f + extra), fmt);
         using (var hint = new Font("Microsoft YaHei UI", _cell * 0.2f, FontStyle.Regular, GraphicsUnit.Pixel))
         using (SolidBrush hintBrush = new(Color.FromArgb((int)(200 * k), 140, 120, 100)))
@@ -878,10 +878,10 @@ internal sealed class XiangqiBoard : Control
                 {
                     float x = frameRect.Left + (float)rnd.NextDouble() * frameRect.Width;
                     float y = frameRect.Top + (float)rnd.NextDouble() * frameRect.Height;
-                    float wav = cell * (2 + (float)rnd.NextDouble() * 3) * (rnd.Next(2) == 0 ? 1 : -1);
+                    float wave = cell * (2 + (float)rnd.NextDouble() * 3) * (rnd.Next(2) == 0 ? 1 : -1);
                     float len = cell * (1 + (float)rnd.NextDouble() * 2.5f);
                     using Pen vein = new(Color.FromArgb(80 + rnd.Next(60), st.Grain), 0.6f + (float)rnd.NextDouble() * 1.4f);
-                    g.DrawBezier(vein, x, y, x + wav * 0.3f, y + len * 0.6f, x + wav * 0.7f, y + len * 0.2f, x + wav, y + len);
+                    g.DrawBezier(vein, x, y, x + wave * 0.3f, y + len * 0.6f, x + wave * 0.7f, y + len * 0.2f, x + wave, y + len);
                 }
             }
             else if (st.Texture == BoardTexture.Leather)
@@ -1002,14 +1002,14 @@ internal sealed class XiangqiBoard : Control
             int bottom = _flipped ? 1 : 0; // side shown at the bottom
             for (int c = 0; c < 9; c++)
             {
-                int bc = _flipped ? 8 - c : c;
+                int logicalCol = _flipped ? 8 - c : c;
                 // The top row shows the labels of the side that is not at the bottom, so each
                 // player's labels sit on their own edge.
-                string bl = FileLabel(1 - bottom, bc);
-                string tl = FileLabel(bottom, bc);
+                string topLabel = FileLabel(1 - bottom, logicalCol);
+                string bottomLabel = FileLabel(bottom, logicalCol);
                 float x = _ox + c * cell;
-                g.DrawString(bl, coord, cb, new RectangleF(x - cell / 2, _oy - cell * 0.92f, cell, cell * 0.4f), fmt);
-                g.DrawString(tl, coord, cb, new RectangleF(x - cell / 2, _oy + 9 * cell + cell * 0.52f, cell, cell * 0.4f), fmt);
+                g.DrawString(topLabel, coord, cb, new RectangleF(x - cell / 2, _oy - cell * 0.92f, cell, cell * 0.4f), fmt);
+                g.DrawString(bottomLabel, coord, cb, new RectangleF(x - cell / 2, _oy + 9 * cell + cell * 0.52f, cell, cell * 0.4f), fmt);
             }
         }
     }
@@ -1140,7 +1140,7 @@ internal sealed class XiangqiBoard : Control
             g.FillPath(pg, cloud);
         }
         // Faint fern fronds: each segment sweeps to one side along a spine
-        (float sx, float sy, float span, int a)[] fronds = { (0.18f, 0.30f, 3.2f, 34), (0.62f, 0.24f, 3.6f, 28),
+        (float nx, float ny, float len, int alpha)[] fronds = { (0.18f, 0.30f, 3.2f, 34), (0.62f, 0.24f, 3.6f, 28),
                                                              (0.12f, 0.72f, 3.4f, 30), (0.58f, 0.78f, 3.8f, 36) };
         foreach ((float nx, float ny, float len, int alpha) in fronds)
         {
@@ -1252,15 +1252,15 @@ internal sealed class XiangqiBoard : Control
         g.TranslateTransform(corner.X, corner.Y);
         g.ScaleTransform(sx * cell, sy * cell);
         PointF head = new(0.05f, 0.05f);
-        PointF[] P = { new(0.68f, 0.10f), new(0.60f, 0.38f), new(0.38f, 0.60f), new(0.10f, 0.68f) };
+        PointF[] bodyPoints = { new(0.68f, 0.10f), new(0.60f, 0.38f), new(0.38f, 0.60f), new(0.10f, 0.68f) };
 
         // Body: an outline through the points, filled with a gold gradient.
         using (GraphicsPath body = new())
         {
-            body.AddLine(head, P[0]);
-            for (int i = 0; i < P.Length - 1; i++)
+            body.AddLine(head, bodyPoints[0]);
+            for (int i = 0; i < bodyPoints.Length - 1; i++)
             {
-                PointF a = P[i], b = P[i + 1];
+                PointF a = bodyPoints[i], b = bodyPoints[i + 1];
                 PointF m = new((a.X + b.X) / 2, (a.Y + b.Y) / 2);
                 // Each bezier is pulled 32% toward the head, so the outline bulges inward between
                 // the body points.
@@ -1268,7 +1268,7 @@ internal sealed class XiangqiBoard : Control
                 body.AddBezier(a, new PointF((a.X + f.X) / 2, (a.Y + f.Y) / 2),
                                new PointF((b.X + f.X) / 2, (b.Y + f.Y) / 2), b);
             }
-            body.AddLine(P[P.Length - 1], head);
+            body.AddLine(bodyPoints[bodyPoints.Length - 1], head);
             body.CloseFigure();
             using var gold = new LinearGradientBrush(new RectangleF(0, 0, 0.85f, 0.85f),
                                                      st.FrameLight, st.PieceRim, 45f);
@@ -1277,15 +1277,15 @@ internal sealed class XiangqiBoard : Control
             g.DrawPath(shell, body);
         }
         using (Pen ridge = new(Color.FromArgb(150, st.Line), 0.010f)) // dorsal midline
-            for (int i = 0; i < P.Length - 1; i++)
+            for (int i = 0; i < bodyPoints.Length - 1; i++)
             {
-                PointF a = P[i], b = P[i + 1];
+                PointF a = bodyPoints[i], b = bodyPoints[i + 1];
                 PointF mid = new((a.X + b.X) / 2 * 0.72f, (a.Y + b.Y) / 2 * 0.72f);
                 g.DrawLine(ridge, new PointF(head.X + 0.08f, head.Y + 0.08f), mid);
             }
 
         // Spines: curved strokes from the head out to each body point.
-        foreach (PointF s in P)
+        foreach (PointF s in bodyPoints)
         {
             PointF toward = new(s.X * 0.5f + (s.Y - head.Y) * 0.06f, s.Y * 0.5f - (s.X - head.X) * 0.06f);
             using Pen dark = new(st.Line, 0.05f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
@@ -1297,10 +1297,10 @@ internal sealed class XiangqiBoard : Control
         // Round knob at the corner
         using (SolidBrush plate = new(st.PieceRim))
             g.FillEllipse(plate, 0.05f - 0.07f, 0.05f - 0.07f, 0.14f, 0.14f);
-        using (Pen white = new(st.Line, 0.020f))
-            g.DrawEllipse(white, 0.05f - 0.07f, 0.05f - 0.07f, 0.14f, 0.14f);
+        using (Pen knobEdge = new(st.Line, 0.020f))
+            g.DrawEllipse(knobEdge, 0.05f - 0.07f, 0.05f - 0.07f, 0.14f, 0.14f);
 
-        DrawTalon(g, P[0], new PointF(1f, 0.12f), 0.1f, st);
+        DrawTalon(g, bodyPoints[0], new PointF(1f, 0.12f), 0.1f, st);
         // The saved state must be restored, or the scaling would distort everything drawn after
         // this.
         g.Restore(state);
@@ -1329,8 +1329,8 @@ internal sealed class XiangqiBoard : Control
             {
                 using Pen pen = new(color, width) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
                 g.DrawLine(pen, start, mid);
-                using Pen pen2 = new(color, width * 0.75f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-                g.DrawLine(pen2, mid, tip);
+                using Pen tipPen = new(color, width * 0.75f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+                g.DrawLine(tipPen, mid, tip);
             }
             using Pen detail = new(Color.FromArgb(170, st.Line), 0.012f); // scale lines across the toe
             for (int i = 1; i <= 3; i++)
@@ -1368,19 +1368,19 @@ internal sealed class XiangqiBoard : Control
         float width = len * 0.42f;
         PointF rootL = new(tip.X - px * width / 2, tip.Y - py * width / 2);
         PointF rootR = new(tip.X + px * width / 2, tip.Y + py * width / 2);
-        PointF guard = new(tip.X + dir.X * len + px * len * 0.45f, tip.Y + dir.Y * len + py * len * 0.45f);
+        PointF hookTip = new(tip.X + dir.X * len + px * len * 0.45f, tip.Y + dir.Y * len + py * len * 0.45f);
         using GraphicsPath blade = new();
         blade.AddBezier(rootL, new PointF(rootL.X + dir.X * len * 0.7f, rootL.Y + dir.Y * len * 0.7f),
-                        new PointF(guard.X - px * len * 0.2f, guard.Y - py * len * 0.2f), guard);
-        blade.AddBezier(guard, new PointF(guard.X - dir.X * len * 0.25f, guard.Y - dir.Y * len * 0.25f),
+                        new PointF(hookTip.X - px * len * 0.2f, hookTip.Y - py * len * 0.2f), hookTip);
+        blade.AddBezier(hookTip, new PointF(hookTip.X - dir.X * len * 0.25f, hookTip.Y - dir.Y * len * 0.25f),
                         new PointF(rootR.X + dir.X * len * 0.35f, rootR.Y + dir.Y * len * 0.35f), rootR);
         blade.CloseFigure();
         using SolidBrush fill = new(Color.FromArgb(70, 45, 20));
         g.FillPath(fill, blade);
-        using Pen spear = new(Color.FromArgb(160, st.FrameLight), len * 0.08f); // highlight along the blade
-        g.DrawBezier(spear, tip, new PointF(tip.X + dir.X * len * 0.5f, tip.Y + dir.Y * len * 0.5f),
-                     new PointF(guard.X - px * len * 0.25f - dir.X * len * 0.2f, guard.Y - py * len * 0.25f - dir.Y * len * 0.2f),
-                     new PointF(guard.X - dir.X * len * 0.12f, guard.Y - dir.Y * len * 0.12f));
+        using Pen highlight = new(Color.FromArgb(160, st.FrameLight), len * 0.08f); // highlight along the blade
+        g.DrawBezier(highlight, tip, new PointF(tip.X + dir.X * len * 0.5f, tip.Y + dir.Y * len * 0.5f),
+                     new PointF(hookTip.X - px * len * 0.25f - dir.X * len * 0.2f, hookTip.Y - py * len * 0.25f - dir.Y * len * 0.2f),
+                     new PointF(hookTip.X - dir.X * len * 0.12f, hookTip.Y - dir.Y * len * 0.12f));
     }
 
     // Pearl roundel: ten vermilion petals around a pearl disc, flanked by pearl-chain scrolls
@@ -1511,17 +1511,17 @@ internal sealed class XiangqiBoard : Control
             float x0 = cx - dirX * inset * 0.45f, y0 = cy - dirY * inset * 0.45f;
             using var metal = new LinearGradientBrush(new RectangleF(x0 - len, y0 - len, 2 * len, 2 * len),
                                                       st.FrameLight, st.Line, 45f);
-            using GraphicsPath cusp = new();
-            cusp.AddPolygon(new[] { new PointF(x0, y0), new PointF(x0 + dirX * len, y0), new PointF(x0 + dirX * len, y0 + dirY * cut),
+            using GraphicsPath bracket = new();
+            bracket.AddPolygon(new[] { new PointF(x0, y0), new PointF(x0 + dirX * len, y0), new PointF(x0 + dirX * len, y0 + dirY * cut),
                                     new PointF(x0 + dirX * cut, y0 + dirY * cut), new PointF(x0 + dirX * cut, y0 + dirY * len),
                                     new PointF(x0, y0 + dirY * len) });
-            g.FillPath(metal, cusp); // flat metal fill
-            using GraphicsPath chamfer = new();
-            chamfer.AddPolygon(new[] { new PointF(x0 + dirX * cut, y0 + dirY * cut), new PointF(x0 + dirX * len * 0.45f, y0 + dirY * cut),
+            g.FillPath(metal, bracket); // flat metal fill
+            using GraphicsPath gusset = new();
+            gusset.AddPolygon(new[] { new PointF(x0 + dirX * cut, y0 + dirY * cut), new PointF(x0 + dirX * len * 0.45f, y0 + dirY * cut),
                                        new PointF(x0 + dirX * cut, y0 + dirY * len * 0.45f) });
-            g.FillPath(metal, chamfer);
+            g.FillPath(metal, gusset);
             using Pen edge = new(Color.FromArgb(180, st.EdgeDark), 1f);
-            g.DrawPath(edge, cusp);
+            g.DrawPath(edge, bracket);
         }
     }
 
@@ -1562,10 +1562,10 @@ internal sealed class XiangqiBoard : Control
             // neighbouring strips do not line up their nodes.
             for (float ny = rect.Top + cell * (0.6f + i % 3 * 0.7f); ny < rect.Bottom; ny += nodePitch)
             {
-                using Pen node = new(Color.FromArgb(70, st.Grain), Math.Max(1f, cell * 0.03f));
-                using Pen node2 = new(Color.FromArgb(70, 255, 248, 228), Math.Max(1f, cell * 0.02f));
-                g.DrawLine(node, x + 1, ny, x + strip - 1, ny);
-                g.DrawLine(node2, x + 1, ny + cell * 0.035f, x + strip - 1, ny + cell * 0.035f);
+                using Pen nodeDark = new(Color.FromArgb(70, st.Grain), Math.Max(1f, cell * 0.03f));
+                using Pen nodeLight = new(Color.FromArgb(70, 255, 248, 228), Math.Max(1f, cell * 0.02f));
+                g.DrawLine(nodeDark, x + 1, ny, x + strip - 1, ny);
+                g.DrawLine(nodeLight, x + 1, ny + cell * 0.035f, x + strip - 1, ny + cell * 0.035f);
             }
             i++;
         }
@@ -1650,7 +1650,7 @@ internal sealed class XiangqiBoard : Control
 
     static void DrawLeafCluster(Graphics g, PointF stem, float cell, BoardStyle st, bool mirror)
     {
-        (float angle, float len, int shade, bool dark)[] leaves =
+        (float angleDeg, float len, int alpha, bool deep)[] leaves =
         {
             (-70, .85f, 150, true), (-40, .75f, 120, true), (-100, .6f, 110, false), (-15, .55f, 90, false), (60, .7f, 130, true)
         };
