@@ -315,7 +315,7 @@ internal sealed class XiangqiBoard : Control
         bool animating = _animTo >= 0 && now - _animStart < AnimMs;
         // The square being animated is skipped only while the slide lasts. After AnimMs the board
         // draws the piece normally again.
-        for (int sq = 0; sq < 90; sq++)
+        for (int sq = 0; sq < Sq.Count; sq++)
         {
             sbyte piece = _position[sq];
             // The selected piece is skipped here and drawn last in its lifted form, so it stays on
@@ -732,7 +732,7 @@ internal sealed class XiangqiBoard : Control
         // This pulse has a period of about 1.9 s, since 2π times 300 ms is roughly 1885 ms.
         float pulse = 0.6f + 0.4f * MathF.Sin((now - _resultStart) / 300f);
         using SolidBrush b = new(Color.FromArgb((int)(120 * pulse), 255, 200, 60));
-        for (int sq = 0; sq < 90; sq++)
+        for (int sq = 0; sq < Sq.Count; sq++)
             if (_position[sq] != Piece.None && Piece.SideOf(_position[sq]) == _resultWinner)
             {
                 PointF c = Point(sq);
@@ -999,7 +999,7 @@ internal sealed class XiangqiBoard : Control
         {
             // The labels are computed with the logical column, so after a flip each side still
             // reads its own numbering from its own right.
-            int bottom = _flipped ? 1 : 0; // side shown at the bottom
+            int bottom = _flipped ? Side.Black : Side.Red; // side shown at the bottom
             for (int c = 0; c < 9; c++)
             {
                 int logicalCol = _flipped ? 8 - c : c;
