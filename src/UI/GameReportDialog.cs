@@ -185,22 +185,22 @@ internal sealed class GameReportDialog : Form {
             string Value(Func<Engine.GameReport, string> f) => report is null ? "…" : f(report);
 
             // 标题行
-            var tiFont = Theme.Font(12.5f);
+            var labelFont = Theme.Font(12.5f);
             // Measured width positions the title right after the label without a gap.
-            int tiWidth = TextRenderer.MeasureText(g, "棋局点评：", tiFont, System.Drawing.Size.Empty, TextFormatFlags.NoPadding).Width;
-            TextRenderer.DrawText(g, "棋局点评：", tiFont, new Rectangle((int)left, (int)y, tiWidth + Theme.S(4), Theme.S(50)), Ink,
+            int labelWidth = TextRenderer.MeasureText(g, "棋局点评：", labelFont, System.Drawing.Size.Empty, TextFormatFlags.NoPadding).Width;
+            TextRenderer.DrawText(g, "棋局点评：", labelFont, new Rectangle((int)left, (int)y, labelWidth + Theme.S(4), Theme.S(50)), Ink,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             string title = report?.Title ?? "评定中…";
-            var tileRect = new RectangleF(left + tiWidth, y, Theme.S(200), Theme.S(50));
+            var titleRect = new RectangleF(left + labelWidth, y, Theme.S(200), Theme.S(50));
             using (var brush = new SolidBrush(report is null ? Faded : Seal))
                 using (var sf = new StringFormat { LineAlignment = StringAlignment.Center })
-                    g.DrawString(title, report is null ? Theme.Font(14) : _titleFont, brush, tileRect, sf);
+                    g.DrawString(title, report is null ? Theme.Font(14) : _titleFont, brush, titleRect, sf);
             // Title width is measured with the same font used to draw it, so the accuracy text
             // sits just after it.
-            float tileWidth = g.MeasureString(title, report is null ? Theme.Font(14) : _titleFont).Width;
+            float titleWidth = g.MeasureString(title, report is null ? Theme.Font(14) : _titleFont).Width;
             if (report != null)
                 TextRenderer.DrawText(g, $"准确率 {report.Accuracy}%", Theme.Font(10),
-                    new Rectangle((int)(tileRect.X + tileWidth + Theme.S(4)), (int)y + Theme.S(6), Theme.S(110), Theme.S(44)), Faded,
+                    new Rectangle((int)(titleRect.X + titleWidth + Theme.S(4)), (int)y + Theme.S(6), Theme.S(110), Theme.S(44)), Faded,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             // 「查看详情」椭圆按钮
             _detail = new RectangleF(right - Theme.S(108), y + Theme.S(8), Theme.S(108), Theme.S(34));
@@ -256,9 +256,9 @@ internal sealed class GameReportDialog : Form {
         }
 
         private static void Metric(Graphics g, float x, float y, string name, string value, string note) {
-            var nf = Theme.Font(11.5f);
-            int w = TextRenderer.MeasureText(g, name + "：", nf, System.Drawing.Size.Empty, TextFormatFlags.NoPadding).Width;
-            TextRenderer.DrawText(g, name + "：", nf, new Rectangle((int)x, (int)y + Theme.S(12), w + Theme.S(2), Theme.S(28)), Ink,
+            var nameFont = Theme.Font(11.5f);
+            int w = TextRenderer.MeasureText(g, name + "：", nameFont, System.Drawing.Size.Empty, TextFormatFlags.NoPadding).Width;
+            TextRenderer.DrawText(g, name + "：", nameFont, new Rectangle((int)x, (int)y + Theme.S(12), w + Theme.S(2), Theme.S(28)), Ink,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, value, Theme.Font(12.5f, FontStyle.Bold), new Rectangle((int)x + w, (int)y + Theme.S(12), Theme.S(150), Theme.S(28)), Seal,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
