@@ -162,7 +162,7 @@ internal sealed class GameReportDialog : Form {
                     using (var path = Theme.RoundRect(r, Theme.S(14f))) {
                         // Active tab is red for side 0 and dark for other sides; inactive tabs
                         // share one pale fill.
-                        using var fill = new SolidBrush(on ? s == 0 ? Seal : Color.FromArgb(0x32, 0x28, 0x1e) : Color.FromArgb(0xf4, 0xea, 0xd4));
+                        using var fill = new SolidBrush(on ? s == Core.Piece.Red ? Seal : Color.FromArgb(0x32, 0x28, 0x1e) : Color.FromArgb(0xf4, 0xea, 0xd4));
                         g.FillPath(fill, path);
                     }
 
