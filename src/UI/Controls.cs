@@ -68,8 +68,8 @@ internal sealed class ToggleSwitch : Control
             g.FillEllipse(shade, x, track.Y + Theme.S(4f), knob, knob);
         using (var white = new SolidBrush(Color.White))
             g.FillEllipse(white, x, track.Y + Theme.S(3f), knob, knob);
-        var text = new Rectangle((int)track.Right + Theme.S(8), 0, Width - (int)track.Right - Theme.S(8), Height);
-        TextRenderer.DrawText(g, Text, Font, text, Enabled ? Theme.Text : Color.FromArgb(170, 160, 145),
+        var textRect = new Rectangle((int)track.Right + Theme.S(8), 0, Width - (int)track.Right - Theme.S(8), Height);
+        TextRenderer.DrawText(g, Text, Font, textRect, Enabled ? Theme.Text : Color.FromArgb(170, 160, 145),
             TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
     }
 }
@@ -245,8 +245,8 @@ internal sealed class PageHeader : Control
     {
         base.OnSizeChanged(e);
         if (Width <= Theme.S(40)) return;
-        int text = TextRenderer.MeasureText(_description, Font, new Size(Width - Theme.S(20), 0), TextFormatFlags.WordBreak).Height;
-        int height = DescriptionTop + text + Theme.S(14);
+        int textHeight = TextRenderer.MeasureText(_description, Font, new Size(Width - Theme.S(20), 0), TextFormatFlags.WordBreak).Height;
+        int height = DescriptionTop + textHeight + Theme.S(14);
         if (height != Height) Height = height;
     }
 
@@ -283,10 +283,10 @@ internal sealed class LogoHeader : Control
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         float r = Theme.S(24f);
         PieceRenderer.Draw(g, new PointF(Theme.S(14f) + r, Height / 2f), r, Piece.Make(Piece.Red, Piece.King), false, BoardStyle.Wood);
-        using var name = PaperTheme.KaiTi(Theme.S(26));
+        using var nameFont = PaperTheme.KaiTi(Theme.S(26));
         using var seal = new SolidBrush(PaperTheme.Seal);
         using var format = new StringFormat { LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap };
-        g.DrawString(AppInfo.Name, name, seal, new RectangleF(Theme.S(24f) + r * 2, 0, Width, Height), format);
+        g.DrawString(AppInfo.Name, nameFont, seal, new RectangleF(Theme.S(24f) + r * 2, 0, Width, Height), format);
         using var rule = new Pen(Theme.Border);
         g.DrawLine(rule, Theme.S(8), Height - 1, Width - Theme.S(8), Height - 1);
     }
