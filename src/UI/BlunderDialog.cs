@@ -285,7 +285,7 @@ internal sealed class BlunderDialog : Form
             int[] pv = pvs[i] ?? [];
             // Only the engine's first move is compared with the move actually played; an empty PV
             // yields 0, so the move never counts as best and is classified on its scores.
-            int played = pv.Length > 0 ? pv[0] : 0;
+            int bestMove = pv.Length > 0 ? pv[0] : 0;
             // Scores are from the side to move: scores[i+1] belongs to the opponent, so it is
             // negated to get the mover's score after the move.
             int before = scores[i], after = -scores[i + 1];
@@ -293,7 +293,7 @@ internal sealed class BlunderDialog : Form
             // "expected" only from the second move on; for i == 0 it gets null.
             int lastAfter = i > 0 ? -scores[i - 1] : before;
 
-            int kind = Classify(before, after, i > 0 ? lastAfter : null, move == played, out int loss, out int gain);
+            int kind = Classify(before, after, i > 0 ? lastAfter : null, move == bestMove, out int loss, out int gain);
             counted[side]++;
             // Each move's loss is capped at 10 pawns for the average, so one mate swing does not
             // swamp it. Every move counts, including ones with no problem.
@@ -325,7 +325,7 @@ internal sealed class BlunderDialog : Form
                     _ => $"比 AI 推荐少得 {loss / 100.0:0.0} 兵，走后 {ScoreText(redAfter)}；应走 {best}（{ScoreText(redBest)}）。"
                 };
                 var where = pvText.Count > 1 ? "\n推荐变化：" + string.Join(" ", pvText) : "";
-                var row = new Row(side, kind, item, header + reason + where, _line[i], played);
+                var row = new Row(side, kind, item, header + reason + where, _line[i], bestMove);
                 item.Tag = row;
                 _rows.Add(row);
             }

@@ -117,14 +117,14 @@ internal sealed class FamousPage : UserControl
         TreeNode? restore = null;
 
         // 「名家」：按年代分组的棋手
-        var all = _db.CountFamousByPlayers(Chess.Data.FamousPlayers.All);
+        var counts = _db.CountFamousByPlayers(Chess.Data.FamousPlayers.All);
         var era = _tree.Nodes.Add("名家");
         foreach (var (title, players) in Chess.Data.FamousPlayers.ByEra)
         {
             TreeNode? band = null;
             foreach (var p in players)
             {
-                int n = all[p];
+                int n = counts[p];
                 // Players with no games are skipped. The era node is created only on the first
                 // player who has games, so empty eras never appear.
                 if (n == 0) continue;
@@ -359,8 +359,8 @@ internal sealed class FamousPage : UserControl
 
         // Inserts nothing when no game was parsed. The returned id is used to select the new game
         // after the reload.
-        long? keep = items.Count > 0 ? _db.InsertFamousBatch(items) : null;
-        if (items.Count > 0) Reload(keep, new Filter(items[0].Category, items[0].Collection, null));
+        long? newId = items.Count > 0 ? _db.InsertFamousBatch(items) : null;
+        if (items.Count > 0) Reload(newId, new Filter(items[0].Category, items[0].Collection, null));
         // Shown even when nothing was imported, so skipped files are still reported.
         RecordsPage.ShowImportSummary(FindForm(), items.Count, skipped);
     }
@@ -386,10 +386,10 @@ internal sealed class FamousPage : UserControl
                     skipped.AddRange(skip.Select(e => "[" + Path.GetFileName(dir) + "] " + e));
                     items.AddRange(games.Select(x => FromGame(x.Item1, x.Item2, MyImports, Path.GetFileName(dir))));
                 }
-            long? keep = items.Count > 0 ? _db.InsertFamousBatch(items) : null;
+            long? newId = items.Count > 0 ? _db.InsertFamousBatch(items) : null;
             // Selects the collection of the last game inserted, matching the id returned by the
             // batch insert.
-            if (items.Count > 0) Reload(keep, new Filter(MyImports, items[^1].Collection, null));
+            if (items.Count > 0) Reload(newId, new Filter(MyImports, items[^1].Collection, null));
             RecordsPage.ShowImportSummary(FindForm(), items.Count, skipped);
         }
         finally

@@ -436,8 +436,8 @@ internal sealed class LibraryPage : UserControl
         // 分组默认用文件名，导入前可改（改掉手机复制来的「(1)」这类名字）。
         string group = dlg.FileNames.Length == 1 ? Path.GetFileNameWithoutExtension(dlg.FileName) : KindName;
         if (TextPromptDialog.Ask(FindForm(), "导入", "分组名称：", group) is not { } name) return;
-        var (count, failures, firstId) = LibraryImporter.ImportFiles(_db, _kind, name, dlg.FileNames);
-        Reload(firstId);
+        var (count, failures, lastId) = LibraryImporter.ImportFiles(_db, _kind, name, dlg.FileNames);
+        Reload(lastId);
         RecordsPage.ShowImportSummary(FindForm(), count, failures);
     }
 
@@ -454,9 +454,9 @@ internal sealed class LibraryPage : UserControl
         Cursor = Cursors.WaitCursor;
         try
         {
-            var (count, groups, firstId) = LibraryImporter.ImportFolder(_db, _kind, dlg.SelectedPath);
-            Reload(firstId);
-            RecordsPage.ShowImportSummary(FindForm(), count, groups);
+            var (count, skipped, lastId) = LibraryImporter.ImportFolder(_db, _kind, dlg.SelectedPath);
+            Reload(lastId);
+            RecordsPage.ShowImportSummary(FindForm(), count, skipped);
         }
         finally { Cursor = Cursors.Default; }
     }

@@ -367,8 +367,8 @@ internal sealed class MainForm : Form
         _play.StartAiGame(_settings.AiHumanSide == 1 ? 1 : 0, start, opening);
         // The key has to be taken after StartAiGame so it matches what the board actually began
         // with. AfterSettingsSaved later compares the settings against it.
-        var (key, idRaw) = AiStartKey();                   // 记下来，电脑设置点「保存」时才知道变没变
-        _aiStarted = (_settings.AiHumanSide, key, idRaw, _play.Game);
+        var (label, openingId) = AiStartKey();                   // 记下来，电脑设置点「保存」时才知道变没变
+        _aiStarted = (_settings.AiHumanSide, label, openingId, _play.Game);
         ShowPage(_play, _navAi);
     }
 
@@ -378,7 +378,7 @@ internal sealed class MainForm : Form
 
     /// <summary>这盘人机局实际照哪套开局开——点「保存」时拿它和当前设置比，没变就不重开。
     /// 照开局谱开时是（""、开局id），否则是（自选开局名或 ""、0）。</summary>
-    private (string Label, long IdRaw) AiStartKey()
+    private (string Label, long OpeningId) AiStartKey()
     {
         // When the opening line applies, the label is empty and the id identifies it. Otherwise
         // the id is 0 and the label is the start name, or "" when that name no longer resolves to
@@ -532,11 +532,11 @@ internal sealed class MainForm : Form
         // When no AI game has been started yet, the fallback tuple has a null game, so the played
         // != _play.Game test returns early. The same happens if the board has since been replaced
         // by another game.
-        var (side, start, idRaw, played) = _aiStarted ?? (-1, "", 0L, (Game?)null);
+        var (side, start, openingId, played) = _aiStarted ?? (-1, "", 0L, (Game?)null);
         // The comparison is only against the key taken when the game started. Side, chosen start
         // name or opening id each trigger a restart only when they differ from that key. Any other
         // saved setting leaves the game alone.
-        if (!InAiGame || played != _play.Game || side == _settings.AiHumanSide && start == AiStartKey().Item1 && idRaw == AiStartKey().IdRaw) return;
+        if (!InAiGame || played != _play.Game || side == _settings.AiHumanSide && start == AiStartKey().Item1 && openingId == AiStartKey().OpeningId) return;
         // A game with no moves yet restarts without asking. Choosing to continue keeps this game,
         // and _aiStarted stays unchanged.
         if (_play.Game.HasMoves && !PaperBox.Ask(this, "人机对战", "执子方、开局或电脑开局改了，按新设置重新开一局吗？\n\n选“接着下”就继续这一局，下次开局再按新设置。", "重新开局", "接着下", false)) return;

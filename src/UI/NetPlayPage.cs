@@ -387,10 +387,10 @@ internal sealed class NetPlayPage : UserControl
     private (int side, bool timer, int minutes, int moveSeconds, int byoyomi, string fen, string name) HostSetup()
     {
         // Only index 1 (black) gives 1. Red, or no selection at all (-1), gives 0.
-        var red = _side.SelectedIndex == 1 ? 1 : 0;
+        var side = _side.SelectedIndex == 1 ? 1 : 0;
         // The plain "标准开局" string item is not a SavedPosition, so it yields an empty FEN and the
         // default name.
-        return (red, _settings.TimerOn, _settings.GameMinutes, _settings.MoveSeconds,
+        return (side, _settings.TimerOn, _settings.GameMinutes, _settings.MoveSeconds,
             _settings.ByoyomiSeconds, _start.SelectedItem is SavedPosition position ? position.Fen : "",
             _start.SelectedItem is SavedPosition current ? current.Name : "标准开局");
     }
@@ -407,11 +407,11 @@ internal sealed class NetPlayPage : UserControl
         if (_extraStart != null) _start.Items.Add(_extraStart);
         _start.EndUpdate();
         // 清空列表会丢掉原来的选择：记住的开局能留下就留下，否则退回"标准开局"
-        var again = keep == null ? -1 : _start.Items.Cast<object>()
+        var keptIndex = keep == null ? -1 : _start.Items.Cast<object>()
             .ToList().FindIndex(o => o is SavedPosition position && position.Display == keep);
-        // If the remembered opening is gone (deleted, or nothing was remembered), again is -1 and
+        // If the remembered opening is gone (deleted, or nothing was remembered), keptIndex is -1 and
         // the selection falls back to index 0, the standard opening.
-        _start.SelectedIndex = Math.Max(0, again);
+        _start.SelectedIndex = Math.Max(0, keptIndex);
     }
 
     /// <summary>先保存再解析服务器地址。</summary>

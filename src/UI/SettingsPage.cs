@@ -68,11 +68,11 @@ internal sealed class SettingsPage : UserControl
         // ── 我的信息 ──
         Section("我的信息");
         Labeled("昵称", _nickName, 40, 260);
-        var yomi = new FlowLayoutPanel { Height = Theme.S(34), BackColor = Theme.Card, WrapContents = false, Margin = Padding.Empty };
+        var yearsRow = new FlowLayoutPanel { Height = Theme.S(34), BackColor = Theme.Card, WrapContents = false, Margin = Padding.Empty };
         _chessYears.Width = Theme.S(90); _chessYears.Margin = new Padding(0, Theme.S(4), Theme.S(6), 0);
-        yomi.Controls.Add(_chessYears);
-        yomi.Controls.Add(new Label { Text = "年", AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, Theme.S(8), 0, 0) });
-        Labeled("棋龄", yomi, 40, 200);
+        yearsRow.Controls.Add(_chessYears);
+        yearsRow.Controls.Add(new Label { Text = "年", AutoSize = true, ForeColor = Theme.Text, Margin = new Padding(0, Theme.S(8), 0, 0) });
+        Labeled("棋龄", yearsRow, 40, 200);
         Labeled("门派", _sect, 40, 260);
         _mainArt.Items.Add("（未选）");
         foreach (string name in AppSettings.Arts)
