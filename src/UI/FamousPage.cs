@@ -337,7 +337,7 @@ internal sealed class FamousPage : UserControl
         {
             var (games, skip) = Chess.Core.GameFiles.Load(path);
             skipped.AddRange(skip);
-            items.AddRange(games.Select(x => FromGame(x.Item1, x.Item2, MyImports, group)));
+            items.AddRange(games.Select(x => FromGame(x.Game, x.Title, MyImports, group)));
         }
 
         if (items.Count == 1)
@@ -384,7 +384,7 @@ internal sealed class FamousPage : UserControl
                     var (games, skip) = Chess.Core.GameFiles.Load(f);
                     // 跳过的条目前面加上文件夹名
                     skipped.AddRange(skip.Select(e => "[" + Path.GetFileName(dir) + "] " + e));
-                    items.AddRange(games.Select(x => FromGame(x.Item1, x.Item2, MyImports, Path.GetFileName(dir))));
+                    items.AddRange(games.Select(x => FromGame(x.Game, x.Title, MyImports, Path.GetFileName(dir))));
                 }
             long? newId = items.Count > 0 ? _db.InsertFamousBatch(items) : null;
             // Selects the collection of the last game inserted, matching the id returned by the

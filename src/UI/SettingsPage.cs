@@ -535,8 +535,8 @@ internal sealed class SettingsPage : UserControl
             PaperBox.Tell(FindForm(), "自动检测", "没有找到 Pikafish。已查找：\n" + where);
             return;
         }
-        // Item1 is the path passed on. Any other tuple parts are ignored here.
-        SetEnginePath(found.Value.Item1);
+        // Only the path is passed on. The location part of the tuple is ignored here.
+        SetEnginePath(found.Value.Path);
     }
 
     void SetEnginePath(string path)
