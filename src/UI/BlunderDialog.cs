@@ -238,7 +238,7 @@ internal sealed class BlunderDialog : Form
     /// <param name="expected">上一步之后这边的分数；第一步时为空。</param>
     internal static int Classify(int before, int after, int? expected, bool playedBest, out int loss, out int gain)
     {
-        const int winning = 29000;
+        const int winning = EngineScore.MateThreshold;
         // Playing the engine's own choice always costs 0, even if a deeper search scored it
         // differently. Example: before 350, after 120 gives loss 230 (a mistake).
         loss = playedBest ? 0 : Math.Max(0, Clamp(before) - Clamp(after));
@@ -394,9 +394,9 @@ internal sealed class BlunderDialog : Form
     /// <summary>把红方视角的分数写成人能看懂的话。</summary>
     internal static string ScoreText(int redScore)
     {
-        // 29000 matches the mate band used in Classify; at or beyond it the score reads as a mate
-        // count.
-        if (Math.Abs(redScore) >= 29000) return $"{(redScore > 0 ? "红" : "黑")}方 {EngineScore.MateInMoves(Math.Abs(redScore))} 步杀";
+        // MateThreshold (29000) matches the mate band used in Classify; at or beyond it the score
+        // reads as a mate count.
+        if (Math.Abs(redScore) >= EngineScore.MateThreshold) return $"{(redScore > 0 ? "红" : "黑")}方 {EngineScore.MateInMoves(Math.Abs(redScore))} 步杀";
         return redScore switch { > 300 => $"红优 {redScore / 100.0:+0.0}", < -300 => $"黑优 {redScore / 100.0:0.0}", _ => $"均势 {redScore / 100.0:+0.0;-0.0;0.0}" };
     }
 

@@ -565,11 +565,10 @@ internal sealed class MainForm : Form
     private string? SetupFen()
     {
         var fen = _setup.ValidFen;
-        const string standardFen = "rnbakabnr/9/1c5c1/p1p1p1p1p/9/9/P1P1P1P1P/1C5C1/9/RNBAKABNR w - - 0 1";
         // A FEN counts as non-standard if its board field differs from the standard one or the
         // side to move is not "w". For example, the standard board with "b" to move is still
         // passed on. A null ValidFen gives null.
-        return fen != null && (fen.Split(' ')[0] != standardFen.Split(' ')[0] || fen.Split(' ')[1] != "w") ? fen : null;
+        return fen != null && (fen.Split(' ')[0] != Position.StartFen.Split(' ')[0] || fen.Split(' ')[1] != "w") ? fen : null;
     }
 
     private bool SaveGame()

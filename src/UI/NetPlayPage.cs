@@ -418,8 +418,9 @@ internal sealed class NetPlayPage : UserControl
     private bool TryServer(out string host, out int port)
     {
         SaveServer();
-        // The last argument, 52301, is passed as the default port for the server address.
-        if (NetSession.TryParseAddress(_settings.NetServer, out host, out port, 52301))
+        // The last argument, RelayPort (52301), is passed as the default port for the server
+        // address.
+        if (NetSession.TryParseAddress(_settings.NetServer, out host, out port, NetSession.RelayPort))
             return true;
         SetStatus(@"服务器地址格式不对，应该像 chess.server.example:52301", true);
         return false;
@@ -559,7 +560,7 @@ internal sealed class NetPlayPage : UserControl
     private async Task JoinAsync()
     {
         // Direct connect passes 52300 as its default port instead of the server's 52301.
-        if (!NetSession.TryParseAddress(_address.Text, out var host, out var port, 52300))
+        if (!NetSession.TryParseAddress(_address.Text, out var host, out var port, NetSession.DefaultPort))
         {
             SetStatus(@"地址格式不对，应该像 192.168.1.5:52300", true);
             return;
