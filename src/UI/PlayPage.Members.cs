@@ -61,14 +61,14 @@ internal sealed partial class PlayPage
         BeginGame(game, null, false);
     }
 
-    /// <summary>载入一盘棋回看；flag 为 true 时是看谱（古谱、残局、名局……）。</summary>
-    public void LoadGame(Game game, bool toEnd = false, BoardStyle? style = null, bool flag = false)
+    /// <summary>载入一盘棋回看；viewMode 为 true 时是看谱（古谱、残局、名局……）。</summary>
+    public void LoadGame(Game game, bool toEnd = false, BoardStyle? style = null, bool viewMode = false)
     {
         if (toEnd) game.ToEnd(); else game.ToStart();
         _computerRed = _computerBlack = false;
         ResetScripts();
         _board.Flipped = false;
-        BeginGame(game, style, flag);
+        BeginGame(game, style, viewMode);
     }
 
     private void BeginGame(Game game, BoardStyle? style, bool viewMode)

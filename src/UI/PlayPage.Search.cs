@@ -970,8 +970,8 @@ internal sealed partial class PlayPage
 
         // Against one computer side, undoing on the human's turn removes the computer's reply and
         // the human's own move; otherwise one move is undone.
-        bool altarna = !IsComputerTurn && (_computerRed || _computerBlack) && !(_computerRed && _computerBlack);
-        int steps = altarna ? 2 : 1;
+        bool undoPair = !IsComputerTurn && (_computerRed || _computerBlack) && !(_computerRed && _computerBlack);
+        int steps = undoPair ? 2 : 1;
         CancelSearch();
         for (int i = 0; i < steps && _game.Current.Parent != null; i++)
         {

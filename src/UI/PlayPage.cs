@@ -16,7 +16,7 @@ internal sealed partial class PlayPage : UserControl
     private bool _hintOn;
     private IconButton? _hintButton;
     private bool _syncingControls;
-    private readonly Dictionary<MoveNode, (int R, int B, int P)> _evals = new();
+    private readonly Dictionary<MoveNode, (int Score, int Depth, int Best)> _evals = new();
     private readonly Dictionary<MoveNode, (int Score, int Depth)> _curve = new();
     private List<MoveNode> _curveNodes = new(); // 曲线上各点对应的结点
     private readonly ComboBox _levelBox = new() { DropDownStyle = ComboBoxStyle.DropDownList };
@@ -205,7 +205,7 @@ internal sealed partial class PlayPage : UserControl
     private bool _watchSynced;
     private string _watchHostName = "";
     private string _watchGuestName = "";
-    private readonly Dictionary<string, (int Draws, int Atk)> _watchUndo = new();
+    private readonly Dictionary<string, (int Plies, int AtPly)> _watchUndo = new();
     private readonly Dictionary<string, (string Fen, int AtPly)> _watchAdjust = new();
     private readonly HashSet<string> _watchReady = new();
     private List<string> _watcherNames = new();
