@@ -674,7 +674,7 @@ internal sealed partial class PlayPage
         // A curve point is replaced only by a result of equal or greater depth, so a shallow
         // update arriving later cannot overwrite a deeper score; depth 0 (book) never enters the
         // curve.
-        if (info.Depth > 0 && (!_curve.TryGetValue(node, out var entry) || info.Depth >= entry.Item2))
+        if (info.Depth > 0 && (!_curve.TryGetValue(node, out var entry) || info.Depth >= entry.Depth))
         {
             _curve[node] = (redScore, info.Depth);
         }
@@ -696,8 +696,8 @@ internal sealed partial class PlayPage
         else if (book is int bookMove)
         {
             lines.Add(Piece.SideName(root.Side) + "推荐：" + Notation.ToChinese(root, bookMove) + "（开局常见走法里挑了一种）");
-            List<string> others = OpeningVariety.Candidates(root).Where(c => c.Item1 != bookMove).Take(5)
-                .Select(c => Notation.ToChinese(root, c.Item1)).ToList();
+            List<string> others = OpeningVariety.Candidates(root).Where(c => c.Move != bookMove).Take(5)
+                .Select(c => Notation.ToChinese(root, c.Move)).ToList();
             if (others.Count > 0)
             {
                 // 列出其余几种备选
@@ -776,8 +776,8 @@ internal sealed partial class PlayPage
         SyncReviewGame();
         // Review evaluations take precedence over live search scores; nodes with neither get a
         // gap.
-        _ai.Curve = path.Select(n => _reviewEval.TryGetValue(n, out var ev) ? ev.Item1
-            : _curve.TryGetValue(n, out var cb) ? cb.Item1 : (int?)null).ToArray();
+        _ai.Curve = path.Select(n => _reviewEval.TryGetValue(n, out var ev) ? ev.Score
+            : _curve.TryGetValue(n, out var cb) ? cb.Score : (int?)null).ToArray();
         _ai.CurveMarks = path.Select(n => _grades.TryGetValue(n, out var g) ? GradeColor(g.Grade) : (Color?)null).ToArray();
         _ai.Review = ReviewText();
         _ai.CurveCurrent = path.IndexOf(_game.Current);
@@ -836,7 +836,7 @@ internal sealed partial class PlayPage
 
         // Grading needs both evaluations at depth 4 or more; shallower scores are too noisy to
         // judge a move.
-        if (before.Item2 < 4 || after.Item2 < 4)
+        if (before.Depth < 4 || after.Depth < 4)
         {
             return null;
         }
@@ -845,16 +845,16 @@ internal sealed partial class PlayPage
         // Loss is signed from the mover's side: e.g. Red at +120 before and +20 after gives -100,
         // graded "疑问手"; for Black the sign is flipped, so a negative value always means the mover
         // got worse.
-        int loss = (Centipawns(after.Item1) - Centipawns(before.Item1)) * (red ? 1 : -1);
-        bool best = node.Move == before.Item3; // 走出了计算线首选的着法就是好棋
+        int loss = (Centipawns(after.Score) - Centipawns(before.Score)) * (red ? 1 : -1);
+        bool best = node.Move == before.Best; // 走出了计算线首选的着法就是好棋
         string tag = best ? "好棋（与 AI 首选一致）"
             : loss >= -30 ? "正常"
             : loss >= -80 ? "稍缓"
             : loss >= -200 ? "疑问手"
             : loss >= -400 ? "失误"
             : "败着";
-        string text = $"上一着（{(red ? "红" : "黑")}）{node.Notation}：{Score(before.Item1)} → {Score(after.Item1)}，{tag}";
-        if (!best && loss < -30 && before.Item3 != 0)
+        string text = $"上一着（{(red ? "红" : "黑")}）{node.Notation}：{Score(before.Score)} → {Score(after.Score)}，{tag}";
+        if (!best && loss < -30 && before.Best != 0)
         {
             // The position before the move is rebuilt from the start FEN along the path, so the
             // engine's preferred move can be written in Chinese notation; it is checked for
@@ -865,9 +865,9 @@ internal sealed partial class PlayPage
                 pos.MakeMove(m.Move);
             }
 
-            if (pos.IsLegal(before.Item3))
+            if (pos.IsLegal(before.Best))
             {
-                text += "，AI 首选 " + Notation.ToChinese(pos, before.Item3);
+                text += "，AI 首选 " + Notation.ToChinese(pos, before.Best);
             }
         }
 
