@@ -300,7 +300,7 @@ internal sealed partial class PlayPage : UserControl
                 after.MakeMove(move);
                 if (!after.HasLegalMove())
                 {
-                    scored.Add((move, 30000));
+                    scored.Add((move, EngineScore.Mate));
                     continue;
                 }
                 Task<SearchResult> search = engine.SearchAsync(after, new SearchLimits(0, 60, 0L, false, 0),

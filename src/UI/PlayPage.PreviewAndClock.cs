@@ -219,7 +219,7 @@ internal sealed partial class PlayPage : UserControl
             _ai.DepthText = "推演";
             // No legal move means the side to move has lost, so the red-view score is pinned to
             // the mate magnitude against that side: -30000 if red is stuck, +30000 if black is.
-            _ai.RedScore = root.Side == 0 ? -30000 : 30000;
+            _ai.RedScore = root.Side == 0 ? -EngineScore.Mate : EngineScore.Mate;
             _ai.EvalText = label + "无棋可走";
             _ai.ScoreText = "";
             _ai.EvalColor = Theme.Text;
@@ -296,11 +296,11 @@ internal sealed partial class PlayPage : UserControl
         sb.Append("局面推演：").Append(PreviewMovesText()).Append('\n');
         // Scores at or beyond 29000 are mate scores, and a difference against them would be
         // meaningless, so the change line is shown only when both ends are ordinary evaluations.
-        if (_previewMoves.Count > 0 && _previewStartRed is int before && Math.Abs(redScore) < 29000 && Math.Abs(before) < 29000)
+        if (_previewMoves.Count > 0 && _previewStartRed is int before && Math.Abs(redScore) < EngineScore.MateThreshold && Math.Abs(before) < EngineScore.MateThreshold)
             sb.Append($"形势：{_ai.EvalText}（推演起点 {before / 100.0:+0.0;-0.0;0.0}，变化 {(redScore - before) / 100.0:+0.0;-0.0;0.0}，红方视角）\n");
         else
             sb.Append($"形势：{_ai.EvalText}（红方视角，正数红优）\n");
-        if (_previewMoves.Count > 0 && _previewMoves[^1].evalBefore is int evalBefore && Math.Abs(evalBefore) < 29000)
+        if (_previewMoves.Count > 0 && _previewMoves[^1].evalBefore is int evalBefore && Math.Abs(evalBefore) < EngineScore.MateThreshold)
         {
             var (pos, _, san, _, bestNow) = _previewMoves[^1];
             var stm = pos.Side == 0 ? 1 : -1;
@@ -480,7 +480,7 @@ internal sealed partial class PlayPage : UserControl
         sb.AppendLine($"红方：{PieceCounts(pos, 0)}");
         sb.AppendLine($"黑方：{PieceCounts(pos, 1)}");
         int red = 0, black = 0;
-        for (int sq = 0; sq < 90; sq++)
+        for (int sq = 0; sq < Sq.Count; sq++)
         {
             sbyte pc = pos[sq];
             if (pc > 0) red += Evaluation.BaseValue[Piece.TypeOf(pc)];

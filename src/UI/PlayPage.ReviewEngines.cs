@@ -116,7 +116,7 @@ internal sealed partial class PlayPage
         var game = _game;
         var (location, threadsEach, hash) = ReviewEngineSetup();
         var workers = Math.Min(jobs.Count, ReviewWorkers);
-        var budget = location != null ? 500 : ReviewMsBuiltin;  // 内建引擎按固定用时
+        var budget = location != null ? ReviewMsPikafish : ReviewMsBuiltin;  // 内建引擎按固定用时
         // In quick mode the total time is shared across workers. For example, with a total of 3000
         // ms, 2 workers and 10 jobs, each move gets 600 ms, kept between QuickMinMs and the normal
         // budget.
@@ -175,7 +175,7 @@ internal sealed partial class PlayPage
         });
     }
 
-    private int ReviewWorkers => Math.Clamp(_settings.EngineThreads, 1, 4);
+    private int ReviewWorkers => Math.Clamp(_settings.EngineThreads, 1, MaxReviewWorkers);
 
     /// <summary>外部引擎的位置（没有或不可用时为空），以及每路审核引擎的线程数和哈希大小。</summary>
     private (EngineLocation? Location, int ThreadsEach, int Hash) ReviewEngineSetup()
@@ -222,7 +222,7 @@ internal sealed partial class PlayPage
         {
             // At most 4 engines are kept, matching the maximum number of workers. Engines with an
             // old key or on a closed page are disposed instead of pooled.
-            if (!IsDisposed && _reviewPool.Count < 4 && _reviewPoolKey == engine.PoolKey)
+            if (!IsDisposed && _reviewPool.Count < MaxReviewWorkers && _reviewPoolKey == engine.PoolKey)
             {
                 _reviewPool.Add(engine);
                 return;
