@@ -145,9 +145,9 @@ internal sealed partial class PlayPage : UserControl
             _status.Text = "局面推演：AI 还在计算最佳变化，稍等一下再点。";
             return;
         }
-        // The demo plays at most ReportMinPlies moves of the current best line, copied so later
+        // The demo plays at most 10 moves of the current best line, copied so later
         // analysis can't change it mid-demo.
-        _previewDemo = _previewBestPv.Take(ReportMinPlies).ToArray();
+        _previewDemo = _previewBestPv.Take(10).ToArray();
         _previewDemoStep = 0;
         // A demo plays moves without analysing them; bumping the generation throws away results
         // from the search still running.
@@ -291,7 +291,7 @@ internal sealed partial class PlayPage : UserControl
         (_ai.EvalText, _ai.ScoreText, _ai.EvalColor) = DescribeScore(redScore);
 
         // 这一步是不是走差了：把它走完之后的形势和 AI 当初推荐的走法比一下，差得远就是败着/失误。
-        var pv = PvToChinese(root, info.Pv, ReportMinPlies);
+        var pv = PvToChinese(root, info.Pv, 10);
         var sb = new StringBuilder();
         sb.Append("局面推演：").Append(PreviewMovesText()).Append('\n');
         // Scores at or beyond 29000 are mate scores, and a difference against them would be

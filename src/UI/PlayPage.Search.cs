@@ -376,7 +376,7 @@ internal sealed partial class PlayPage
             SearchPurpose.Evaluate => new SearchLimits(_settings.AnalysisDepth, 500, 0),
             SearchPurpose.PlayForSide => new SearchLimits(0, 300, 0),
             _ => new SearchLimits(_settings.AnalysisDepth,
-                Math.Max(_settings.HintSeconds * ReviewMsBuiltin, AppSettings.Levels[^1].BuiltinTimeMs), 0), // 推荐：按设定秒数充分计算
+                Math.Max(_settings.HintSeconds * 1000, AppSettings.Levels[^1].BuiltinTimeMs), 0), // 推荐：按设定秒数充分计算
         };
 
         Stopwatch started = Stopwatch.StartNew();
@@ -472,7 +472,7 @@ internal sealed partial class PlayPage
                 // 走开局库一步也稍作停顿，并等语音说完再走。
                 try
                 {
-                    await Task.Delay(NoThinkDelayForTest ? 0 : _openingRng.Next(500, QuickBudgetMs), cts.Token);
+                    await Task.Delay(NoThinkDelayForTest ? 0 : _openingRng.Next(500, 1200), cts.Token);
                 }
                 catch (TaskCanceledException)
                 {
@@ -661,7 +661,7 @@ internal sealed partial class PlayPage
         {
             if (info.Pv.Length > 0)
             {
-                AddAnalysisRow(info, DescribeScore(root.Side == 0 ? info.Score : -info.Score).ScoreText, PvToChinese(root, info.Pv, ReportMinPlies));
+                AddAnalysisRow(info, DescribeScore(root.Side == 0 ? info.Score : -info.Score).ScoreText, PvToChinese(root, info.Pv, 10));
             }
 
             return;
@@ -684,7 +684,7 @@ internal sealed partial class PlayPage
         _ai.RedScore = redScore;
         (_ai.EvalText, _ai.ScoreText, _ai.EvalColor) = DescribeScore(redScore);
 
-        List<string> pvText = PvToChinese(root, info.Pv, ReportMinPlies);
+        List<string> pvText = PvToChinese(root, info.Pv, 10);
         // Book suggestions replace engine lines only in Analysis and Hint mode while showing moves
         // is on.
         int? book = _hintOn && purpose is SearchPurpose.Analysis or SearchPurpose.Hint ? OpeningHint(root, node) : null;
