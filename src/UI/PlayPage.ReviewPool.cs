@@ -10,7 +10,7 @@ internal sealed partial class PlayPage : UserControl
     /// <summary>局域网等待对局页的阶段。</summary>
     private enum LobbyPhase { None, Waiting, Talking }
 
-    /// <summary>并行启动若干复盘引擎，记下池键后放回复盘池；结束时清除预热标记（gameplan74）。</summary>
+    /// <summary>并行启动若干复盘引擎，记下池键后放回复盘池；结束时清除预热标记。</summary>
     private async Task WarmReviewPoolAsync(string key, int need, int threads, int hash, EngineLocation location)
     {
         // The warming flag is cleared in finally, so a failed or faulted warm-up never leaves the
@@ -44,7 +44,7 @@ internal sealed partial class PlayPage : UserControl
     }
 }
 
-/// <summary>局域网对弈的连接与房间信息（gameplan73）。</summary>
+/// <summary>局域网对弈的连接与房间信息。</summary>
 internal sealed record NetLobby(
     Chess.Net.NetSession Session,   // 已建立的局域网会话（连接成功后交给对局窗口）
     bool IsHost,                    // 本机是否房主
