@@ -423,7 +423,7 @@ internal sealed partial class PlayPage : UserControl
             string text = ((string)msg["text"] ?? "").Trim();
             // Chat is trimmed before the cut, so a message of only spaces is dropped and never
             // shown as blank. After trimming, at most 500 characters are kept.
-            if (text.Length > 500) text = text.Substring(0, 500);
+            if (text.Length > MaxChatLength) text = text.Substring(0, MaxChatLength);
             if (text.Length == 0) return;
             string name = from == "watcher"
                 ? ((string)msg["name"] ?? "观众") + "（观众）"

@@ -99,7 +99,7 @@ internal sealed partial class PlayPage : UserControl
         _chatInputRow = new Panel { Dock = DockStyle.Bottom, Height = Theme.S(38), BackColor = Theme.Card };
         _chatInput.Dock = DockStyle.Fill;
         _chatInput.Font = Theme.Font(10.5f);
-        _chatInput.MaxLength = 500;
+        _chatInput.MaxLength = MaxChatLength;
         _chatInput.PlaceholderText = "输入聊天内容，回车发送";
         _chatInput.KeyDown += (_, e) =>
         {
@@ -296,7 +296,7 @@ internal sealed partial class PlayPage : UserControl
         text = text.Trim();
         // Chat is trimmed before being capped at 500 characters, matching the input box's
         // MaxLength for text that arrives in other ways.
-        if (text.Length > 500) text = text[..500];
+        if (text.Length > MaxChatLength) text = text[..MaxChatLength];
         // Text typed in a room before a game exists goes to the room; once a game session exists
         // it always goes to the game connection.
         if (text.Length > 0 && _net == null && InLobby)

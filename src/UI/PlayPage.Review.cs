@@ -176,7 +176,7 @@ internal sealed partial class PlayPage
             // but not after is a missed kill. A mate against the side that appears only after the
             // move is a kill given away. Anything else is shown in pawns, e.g. a loss of 250 reads
             // "少 2.5 兵".
-            int mate = 29000;
+            int mate = EngineScore.MateThreshold;
             string kind = rm.Before >= mate && rm.After < mate ? "漏杀"
                 : rm.After <= -mate && rm.Before > -mate ? "送杀"
                 : $"少 {rm.Loss / 100.0:0.0} 兵";
@@ -331,8 +331,8 @@ internal sealed partial class PlayPage
         session.Send(new JsonObject
         {
             ["t"] = "hello",
-            ["v"] = 4,
-            ["game"] = 4,
+            ["v"] = NetSession.ProtocolVersion,
+            ["game"] = NetSession.GameVersion,
             ["name"] = lobby.LocalName,
             ["years"] = _settings.ChessYears,
             ["sect"] = _settings.Sect,
@@ -366,8 +366,8 @@ internal sealed partial class PlayPage
         {
             case "hello":
                 // Both the protocol version and the game version must match, or the lobby ends.
-                if ((int?)msg["v"] != 4
-                    || (int?)msg["game"] != 4)
+                if ((int?)msg["v"] != NetSession.ProtocolVersion
+                    || (int?)msg["game"] != NetSession.GameVersion)
                 {
                     EndLobby("对方的程序版本不同，请双方都更新到最新版。", true);
                     break;
@@ -452,7 +452,7 @@ internal sealed partial class PlayPage
                 var text = ((string?)msg["text"] ?? "").Trim();
                 // Text is cut to 500 characters after trimming. A message that is blank after
                 // trimming is dropped.
-                if (text.Length > 500) text = text[..500];
+                if (text.Length > MaxChatLength) text = text[..MaxChatLength];
                 if (text.Length == 0) break;
                 bool watcher = (string?)msg["from"] == "watcher";
                 AppendChat(watcher ? ((string?)msg["name"] ?? "观众") + "（观众）"
