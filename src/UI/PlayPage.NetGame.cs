@@ -74,7 +74,7 @@ internal sealed partial class PlayPage : UserControl
     // ------------------------------------------------------------------
     private Control BuildChatPanel()
     {
-        _chatCard = new CardPanel { Dock = DockStyle.Bottom, Height = Theme.S(382), Padding = Theme.S(12, 6, 12, ReportMinPlies), Visible = false };
+        _chatCard = new CardPanel { Dock = DockStyle.Bottom, Height = Theme.S(382), Padding = Theme.S(12, 6, 12, 10), Visible = false };
         _chatTitle = new Label { Dock = DockStyle.Top, Height = Theme.S(32), Font = Theme.Font(10.5f, FontStyle.Bold), ForeColor = Theme.Text, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
         _requestBar = new Panel { Dock = DockStyle.Top, Height = Theme.S(46), BackColor = Theme.AccentLight, Padding = Theme.S(8, 5, 8, 5), Visible = false };
         _requestText = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Theme.AccentDark, Font = Theme.Font(10.5f), AutoEllipsis = true };
@@ -124,15 +124,15 @@ internal sealed partial class PlayPage : UserControl
         };
         _rematchButton = new IconButton("\uE72C", "再来一局", ButtonKind.Primary) { Height = Theme.S(38), Visible = false }.FitWidth(110);
         _disconnectButton = new IconButton("\uE8CD", "结束网络对弈", ButtonKind.Outline) { Height = Theme.S(38) }.FitWidth(130);
-        _rematchButton.Margin = new Padding(0, 0, Theme.S(ReportMinPlies), 0);
+        _rematchButton.Margin = new Padding(0, 0, Theme.S(10), 0);
         _disconnectButton.Margin = new Padding(0);
         _rematchButton.Click += (_, _) => NetRequestRematch();
         _disconnectButton.Click += (_, _) => DisconnectClicked();
         _copyCodeButton = new IconButton("\uE8C8", "复制房间号", ButtonKind.Primary) { Height = Theme.S(38), Visible = false }.FitWidth(120);
-        _copyCodeButton.Margin = new Padding(0, 0, Theme.S(ReportMinPlies), 0);
+        _copyCodeButton.Margin = new Padding(0, 0, Theme.S(10), 0);
         _copyCodeButton.Click += (_, _) => CopyRoomCode();
         _swapButton = new IconButton("\uE8AB", "红黑交换", ButtonKind.Primary) { Height = Theme.S(38), Visible = false }.FitWidth(120);
-        _swapButton.Margin = new Padding(0, 0, Theme.S(ReportMinPlies), 0);
+        _swapButton.Margin = new Padding(0, 0, Theme.S(10), 0);
         _swapButton.Click += (_, _) => { if (InLobby) LobbySwap(); else NetRequestSwap(); };
         controls.Controls.Add(_copyCodeButton);
         controls.Controls.Add(_swapButton);
