@@ -224,7 +224,7 @@ internal sealed partial class PlayPage
             Say("电脑拒绝和棋");
             // The score is turned to red's view for DescribeScore, and the side names are removed
             // from the text. The score is shown in pawns, e.g. 150 becomes "+1.50".
-            Info($"电脑拒绝和棋：它认为自己{DescribeScore(computer == 0 ? score.Value : -score.Value).Item1.Replace("红方", "").Replace("黑方", "")}（评分 {score.Value / 100.0:+0.00;-0.00}）。");
+            Info($"电脑拒绝和棋：它认为自己{DescribeScore(computer == 0 ? score.Value : -score.Value).EvalText.Replace("红方", "").Replace("黑方", "")}（评分 {score.Value / 100.0:+0.00;-0.00}）。");
             ScheduleEngine(true);
         }
     }
@@ -265,7 +265,7 @@ internal sealed partial class PlayPage
             int redScore = root.Side == 0 ? result.Score : -result.Score;
             _fullEvals[node] = redScore;
             // A curve point is only replaced by a search that is at least as deep.
-            if (!_curve.TryGetValue(node, out var old) || result.Depth >= old.Item2)
+            if (!_curve.TryGetValue(node, out var old) || result.Depth >= old.Depth)
             {
                 _curve[node] = (redScore, result.Depth);
                 UpdateCurve();
