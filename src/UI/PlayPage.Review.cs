@@ -97,7 +97,7 @@ internal sealed partial class PlayPage
         _reportNodes = new List<MoveNode> { _game.Root };
         _reportNodes.AddRange(PathTo(end));
 
-        var dlg = new GameReportDialog(ReportSides()) { };
+        var dlg = new GameReportDialog(ReportSides());
         dlg.JumpRequested += JumpBeforeMove;
         dlg.DetailRequested += side => ShowBlunders(side);
         // The field is only cleared if it still points at this dialog. A newer dialog opened in
