@@ -422,16 +422,16 @@ internal sealed partial class PlayPage
         int movedSide = pos.Side ^ 1;
         OnClockMove(movedSide);
         WarmReviewEngines();
-        int e = _settings.EffectsMode;
+        int effects = _settings.EffectsMode;
         bool play = _settings.PlaySounds, voice = _settings.PlayVoice;
         sbyte captured = pos.LastCaptured;
 
         // Clear effects from the last move before new ones start.
         _board.ClearEffects();
 
-        if (e > 0)
+        if (effects > 0)
             _board.AnimateMove(Core.Mv.From(move), Core.Mv.To(move), pos[Core.Mv.To(move)],
-                               captured, e == 2);
+                               captured, effects == 2);
 
         bool inCheck = pos.InCheck;
         // There is no legal reply only after the game is marked over. With check this is mate,
@@ -445,45 +445,45 @@ internal sealed partial class PlayPage
         {
             string? mateName = MateNames.Recognize(pos);
             int dur = 150;
-            if (mateName != null && e > 0)
+            if (mateName != null && effects > 0)
             {
                 _board.ShowMateName(mateName, MateNames.All.FirstOrDefault(info => info.Name == mateName)?.English ?? "", 150);
                 // Showing the mate name adds 1600 ms, so the checkmate effects last until the name
                 // is done.
                 dur += 1600;
             }
-            if (e == 2) _board.ShowCheckmate(king, dur);
-            if (e > 0) { _board.FlashKing(king, dur); _board.ShowBanner("绝杀！", Color.FromArgb(255, 205, 80), dur); }
-            if (play) SoundFx.Play(e == 2 ? Sfx.Checkmate : Sfx.Defeat);
+            if (effects == 2) _board.ShowCheckmate(king, dur);
+            if (effects > 0) { _board.FlashKing(king, dur); _board.ShowBanner("绝杀！", Color.FromArgb(255, 205, 80), dur); }
+            if (play) SoundFx.Play(effects == 2 ? Sfx.Checkmate : Sfx.Defeat);
             verb = mateName != null ? mateName + "，绝杀" : "绝杀";
         }
         else if (mated)
         {
-            if (e > 0) _board.ShowBanner("困毙，判负", Color.FromArgb(255, 220, 160), 150);
+            if (effects > 0) _board.ShowBanner("困毙，判负", Color.FromArgb(255, 220, 160), 150);
             if (play) SoundFx.Play(Sfx.GameOver);
             verb = "困毙";
         }
         else if (inCheck)
         {
-            if (e > 0) _board.FlashKing(king, 150);
+            if (effects > 0) _board.FlashKing(king, 150);
             // If this side also gave check within the last 3 plies, it is repeated checking. An
             // arrow and an alert sound are used instead of the banner.
             if (pos.GaveCheckPliesAgo(3))
             {
-                if (e > 0) { var k = pos.Checkers(movedSide); if (k.Count > 0) _board.ShowCheckArrow(k[0], king); }
+                if (effects > 0) { var checkers = pos.Checkers(movedSide); if (checkers.Count > 0) _board.ShowCheckArrow(checkers[0], king); }
                 if (play) SoundFx.Play(Sfx.Alert);
                 verb = "将军";
             }
             else
             {
-                if (e > 0) _board.ShowBanner("将军！", Color.FromArgb(255, 90, 70), 150);
+                if (effects > 0) _board.ShowBanner("将军！", Color.FromArgb(255, 90, 70), 150);
                 if (play) SoundFx.Play(captured == 0 ? Sfx.Move : Sfx.Capture);
                 verb = "将军";
             }
         }
         else
         {
-            if (captured != 0 && e > 0) _board.ShowBanner("吃", Color.FromArgb(255, 220, 120), 150);
+            if (captured != 0 && effects > 0) _board.ShowBanner("吃", Color.FromArgb(255, 220, 120), 150);
             if (play) SoundFx.Play(captured == 0 ? Sfx.Move : Sfx.Capture);
             if (captured != 0) verb = CaptureWords(captured);
         }
@@ -534,41 +534,41 @@ internal sealed partial class PlayPage
         string result = _game.Headers.TryGetValue("Result", out var r) ? r! : "*";
         // Only a decisive result is learned from. A draw or an unknown result gives null and
         // nothing is learned.
-        bool? cl = result == "1-0" ? computer == 1 : result == "0-1" ? computer == 0 : null;
-        if (cl is not { } lost) return;
+        bool? computerLost = result == "1-0" ? computer == 1 : result == "0-1" ? computer == 0 : null;
+        if (computerLost is not { } lost) return;
         _learnedAt = _game.Current;
 
         var path = new Stack<MoveNode>();
         // The stack yields the moves from the start position to the end.
         for (var n = _game.Current; n.Parent is not null; n = n.Parent) path.Push(n);
         var p = new Position(_game.StartFen);
-        var pm = new List<(ulong Hash, int Move)>();
+        var pairs = new List<(ulong Hash, int Move)>();
         foreach (var n in path)
         {
-            if (p.Side == computer) pm.Add((p.Hash, n.Move));
+            if (p.Side == computer) pairs.Add((p.Hash, n.Move));
             // Stop replaying at the first move that can't be made. Pairs collected up to that
             // point are still learned.
             if (!p.MakeMove(n.Move)) break;
         }
-        LossMemory.Learn(pm, lost);
+        LossMemory.Learn(pairs, lost);
     }
 
     /// <summary>电脑输了棋、且"赢棋后升一级"开着、棋力没封顶：把一级记成下一局待用，返回预告词。</summary>
     private string? LevelUpAfterLoss()
     {
-        int i = _settings.AiLevel;
+        int level = _settings.AiLevel;
         if (!_settings.AutoLevelUp || _net is not null || _viewMode || _computerRed == _computerBlack
             || ReferenceEquals(_leveledAt, _game.Current)) return null;
         if (_game.Headers.TryGetValue("Library", out var lib) && lib.EndsWith("试下")) return null;
         int computer = _computerRed ? 0 : 1;
         string result = _game.Headers.TryGetValue("Result", out var r) ? r! : "*";
         // Level up only when the computer lost and it is not already at the top level.
-        if (result != (computer == 0 ? "0-1" : "1-0") || i >= AppSettings.Levels.Length - 1) return null;
+        if (result != (computer == 0 ? "0-1" : "1-0") || level >= AppSettings.Levels.Length - 1) return null;
         _leveledAt = _game.Current;
         // Both levels are stored, so a later change to the level setting cancels the level-up.
-        _pendingLevelUp = (i, i + 1);
-        var nl = AppSettings.Levels[i + 1];
-        return "下一局电脑棋力升到「" + (nl.Realm.Length > 0 ? nl.Realm : nl.Name) + "」";
+        _pendingLevelUp = (level, level + 1);
+        var next = AppSettings.Levels[level + 1];
+        return "下一局电脑棋力升到「" + (next.Realm.Length > 0 ? next.Realm : next.Name) + "」";
     }
 
     /// <summary>让待升的一级生效；期间棋力若已被改过就作废。</summary>

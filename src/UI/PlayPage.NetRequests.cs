@@ -55,8 +55,8 @@ internal sealed partial class PlayPage
 
         var them = net.RemoteName;
         // Sides are 0 and 1, so XOR with 1 gives the opponent's side. For example, a local side of
-        // 0 makes them1 equal 1.
-        var them1 = net.LocalSide ^ 1;
+        // 0 makes theirSide equal 1.
+        var theirSide = net.LocalSide ^ 1;
         // A missing "accept" counts as false, so a reply without the field is treated as a
         // refusal.
         var accept = msg["accept"]?.GetValue<bool>() == true;
@@ -216,11 +216,11 @@ internal sealed partial class PlayPage
                 }
 
                 AppendSystem($"{them} 认输。");
-                var rlose = Piece.SideName(them1);
-                var rwin = Piece.SideName(net.LocalSide);
+                var loser = Piece.SideName(theirSide);
+                var winner = Piece.SideName(net.LocalSide);
                 // The result string is written from red's point of view. If the loser is side 0 it
                 // gives "0-1", otherwise "1-0".
-                ForceEnd(them1 == 0 ? "0-1" : "1-0", $"{rlose}认输，{rwin}胜", $"{rlose}认输");
+                ForceEnd(theirSide == 0 ? "0-1" : "1-0", $"{loser}认输，{winner}胜", $"{loser}认输");
                 break;
             case "timeout":
                 {
@@ -229,13 +229,13 @@ internal sealed partial class PlayPage
                         break;
                     }
 
-                    var r2 = (string?)msg["reason"];
+                    var reason = (string?)msg["reason"];
                     // Only the two known reason texts are shown as received. Any other value from
                     // the peer falls back to a generic text, so arbitrary strings are never
                     // displayed.
-                    var why = r2 == "局时用完" || r2 == "单步超时" ? (string?)msg["reason"] : "超时";
+                    var why = reason == "局时用完" || reason == "单步超时" ? (string?)msg["reason"] : "超时";
                     AppendSystem($"{them} {why}。");
-                    Timeout(them1, why!);
+                    Timeout(theirSide, why!);
                     break;
                 }
             case "rematch_req":

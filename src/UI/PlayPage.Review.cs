@@ -137,7 +137,7 @@ internal sealed partial class PlayPage
         int mover = red ? 1 : -1;
         // Red's moves sit at odd plies (ply 1 is red's first move) and black's at even plies.
         var plies = _reportNodes.Skip(1).Where(n => n.Ply % 2 == (red ? 1 : 0)).ToList();
-        var rmoves = new List<ReportMove>();
+        var reportMoves = new List<ReportMove>();
         foreach (var node in plies)
         {
             // If any grade or evaluation for this side is still missing, the method returns null.
@@ -147,15 +147,15 @@ internal sealed partial class PlayPage
                 || !_reviewEval.TryGetValue(node, out var after)) return null;
             // The engine scores are from red's point of view. Multiplying by mover turns them into
             // this side's view, so positive always means good for the side being reported.
-            rmoves.Add(new ReportMove(g.Grade, g.Loss, mover * before.Score, mover * after.Score,
+            reportMoves.Add(new ReportMove(g.Grade, g.Loss, mover * before.Score, mover * after.Score,
                 ReferenceEquals(_thinkGame, _game) ? _thinkMs.GetValueOrDefault(node) : 0));
         }
-        if (rmoves.Count == 0) return null;
+        if (reportMoves.Count == 0) return null;
 
         string result = _game.Headers.TryGetValue("Result", out var r) ? r : "*";
         // A missing Result header is treated as "*", so neither side counts as having won.
         bool won = result == (red ? "1-0" : "0-1");
-        var rep = GameReport.Compute(rmoves, won);
+        var report = GameReport.Compute(reportMoves, won);
 
         var end = _reportNodes[^1];
         string verdict = result switch
@@ -167,39 +167,39 @@ internal sealed partial class PlayPage
         string biggest = "无", biggestGo = "", longest = "—", longestGo = "这盘棋没有用时记录";
         MoveNode? worstNode = null;
         int worstBest = 0;
-        if (rep.WorstIndex >= 0)
+        if (report.WorstIndex >= 0)
         {
-            worstNode = plies[rep.WorstIndex];
-            var rm = rmoves[rep.WorstIndex];
+            worstNode = plies[report.WorstIndex];
+            var worst = reportMoves[report.WorstIndex];
             worstBest = _grades[worstNode].Best;
             // Scores at or beyond ±29000 mean a forced mate. A mate the side had before the move
             // but not after is a missed kill. A mate against the side that appears only after the
             // move is a kill given away. Anything else is shown in pawns, e.g. a loss of 250 reads
             // "少 2.5 兵".
             int mate = EngineScore.MateThreshold;
-            string kind = rm.Before >= mate && rm.After < mate ? "漏杀"
-                : rm.After <= -mate && rm.Before > -mate ? "送杀"
-                : $"少 {rm.Loss / 100.0:0.0} 兵";
+            string kind = worst.Before >= mate && worst.After < mate ? "漏杀"
+                : worst.After <= -mate && worst.Before > -mate ? "送杀"
+                : $"少 {worst.Loss / 100.0:0.0} 兵";
             biggest = Move(worstNode);
             biggestGo = $"{worstNode.Notation} · {kind}";
         }
-        if (rep.LongestIndex >= 0)
+        if (report.LongestIndex >= 0)
         {
-            var ln = plies[rep.LongestIndex];
-            longest = Move(ln);
-            longestGo = $"{ln.Notation} · {FormatThink(rmoves[rep.LongestIndex].ThinkMs)}";
+            var longestNode = plies[report.LongestIndex];
+            longest = Move(longestNode);
+            longestGo = $"{longestNode.Notation} · {FormatThink(reportMoves[report.LongestIndex].ThinkMs)}";
         }
         var notes = new List<string>();
-        if (rep.Mistakes == 0) notes.Add("全盘没有明显失误，走得稳健。");
+        if (report.Mistakes == 0) notes.Add("全盘没有明显失误，走得稳健。");
         else if (worstNode != null) notes.Add($"{Move(worstNode)}{worstNode.Notation}损失最大，值得重点复盘（点“看最大失误”）。");
-        if (rep.MissedChances > 0) notes.Add($"有 {rep.MissedChances} 次赢棋机会没把握住，领先时要稳扎稳打。");
-        else if (rep.Chances > 0 && won) notes.Add("抓住了赢棋机会，把优势转化成了胜势。");
+        if (report.MissedChances > 0) notes.Add($"有 {report.MissedChances} 次赢棋机会没把握住，领先时要稳扎稳打。");
+        else if (report.Chances > 0 && won) notes.Add("抓住了赢棋机会，把优势转化成了胜势。");
         // This triggers when best-move grades reach half of all moves. For example, 10 of 20 moves
         // qualifies.
-        if (rep.GradeCounts[0] * 2 >= rep.Moves) notes.Add("一半以上的着法和 AI 最佳着法一致。");
+        if (report.GradeCounts[0] * 2 >= report.Moves) notes.Add("一半以上的着法和 AI 最佳着法一致。");
 
         // Only the first two notes are kept so the summary line stays short.
-        return new ReportCard(rep, line1, biggest, biggestGo, longest, longestGo,
+        return new ReportCard(report, line1, biggest, biggestGo, longest, longestGo,
             string.Join("", notes.Take(2)), worstNode, worstBest);
     }
 
@@ -411,9 +411,9 @@ internal sealed partial class PlayPage
                     }
                     else
                     {
-                        int myNow = received.HostSide ^ 1;
-                        ShowNetRequest("setup", msg, $"{_lobbyRemote} 提议：你执{Piece.SideName(myNow)}" +
-                            $"（{(myNow == 0 ? "先走" : "后走")}），{received.TimerText}", true);
+                        int mySide = received.HostSide ^ 1;
+                        ShowNetRequest("setup", msg, $"{_lobbyRemote} 提议：你执{Piece.SideName(mySide)}" +
+                            $"（{(mySide == 0 ? "先走" : "后走")}），{received.TimerText}", true);
                     }
                 }
                 break;
@@ -537,11 +537,11 @@ internal sealed partial class PlayPage
         {
             // The dialog works with your own side. The result is converted back to the host's side
             // when the counter-offer is built.
-            int myNow = lobby.IsHost ? offer.HostSide : offer.HostSide ^ 1;
+            int mySide = lobby.IsHost ? offer.HostSide : offer.HostSide ^ 1;
             using var dlg = new NewGameTimeDialog("修改先后手、开局和计时（发给对方确认）",
                 offer.TimerOn, offer.Minutes, offer.MoveSeconds, offer.Byoyomi,
                 "改好后发给对方，对方同意就开局；对方也可以再改。开局可选让子，或棋盘摆谱页摆好的局面。",
-                myNow, true, SetupFenProvider?.Invoke(), offer.StartLabel, SavedPositionsProvider?.Invoke());
+                mySide, true, SetupFenProvider?.Invoke(), offer.StartLabel, SavedPositionsProvider?.Invoke());
             if (dlg.ShowDialog(FindForm()) != DialogResult.OK)
             {
                 // Cancelling puts the request bar back, with the question suffix removed, so the
@@ -665,12 +665,12 @@ internal sealed partial class PlayPage
     private void UpdateLobbyStatus()
     {
         string where = _lobbyCode != null ? "Internet对战 · 房间 " + _lobbyCode : _lobbyTitle;
-        string gs = _lobbyPhase == LobbyPhase.Waiting
+        string state = _lobbyPhase == LobbyPhase.Waiting
             ? "等待对手加入…（把房间号发给好友）"
             : !_lobbyHello ? "正在连接…"
             : _requestBar.Visible ? "对手 " + _lobbyRemote + " · 请确认计时"
             : "对手 " + _lobbyRemote + " · 等待对方确认计时…";
-        _status.Text = where + "    " + gs;
+        _status.Text = where + "    " + state;
         _status.ForeColor = StatusColor;
     }
 }
