@@ -233,7 +233,7 @@ internal sealed partial class PlayPage
                     // Only the two known reason texts are shown as received. Any other value from
                     // the peer falls back to a generic text, so arbitrary strings are never
                     // displayed.
-                    var why = reason == "局时用完" || reason == "单步超时" ? (string?)msg["reason"] : "超时";
+                    var why = reason == "局时用完" || reason == "单步超时" ? reason : "超时";
                     AppendSystem($"{them} {why}。");
                     Timeout(theirSide, why!);
                     break;
