@@ -8,6 +8,6 @@ namespace Chess.UI;
 /// <summary>棋盘走子页面。</summary>
 internal sealed partial class PlayPage : UserControl
 {
-    /// <summary>分析评级；Best：当时最优着法的分数。</summary>
-    private sealed record Graded(MoveGrade Grade, int Loss, int Best);
+    /// <summary>分析评级；BestMove：当时的最优着法。</summary>
+    private sealed record Graded(MoveGrade Grade, int Loss, int BestMove);
 }

@@ -75,13 +75,13 @@ internal sealed partial class PlayPage : UserControl
             else
             {
                 string bestText = "";
-                if (node.Parent is not null && graded.Best != 0)
+                if (node.Parent is not null && graded.BestMove != 0)
                 {
                     var position = PositionAt(node.Parent);
                     // The stored best move is shown only if it is still legal in the rebuilt
                     // position, because PositionAt returns null when a move on the path fails.
-                    if (position is not null && position.IsLegal(graded.Best))
-                        bestText = "，最佳 " + Notation.ToChinese(position, graded.Best);
+                    if (position is not null && position.IsLegal(graded.BestMove))
+                        bestText = "，最佳 " + Notation.ToChinese(position, graded.BestMove);
                 }
                 // Loss is in hundredths of a pawn. For example, a loss of 250 prints as "2.5"
                 // pawns.

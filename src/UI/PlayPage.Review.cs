@@ -171,7 +171,7 @@ internal sealed partial class PlayPage
         {
             worstNode = plies[report.WorstIndex];
             var worst = reportMoves[report.WorstIndex];
-            worstBest = _grades[worstNode].Best;
+            worstBest = _grades[worstNode].BestMove;
             // Scores at or beyond ±29000 mean a forced mate. A mate the side had before the move
             // but not after is a missed kill. A mate against the side that appears only after the
             // move is a kill given away. Anything else is shown in pawns, e.g. a loss of 250 reads
