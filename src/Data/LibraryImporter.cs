@@ -5,7 +5,7 @@ namespace Chess.Data;
 /// Returns (imported, skipped, id) — the id of the last entry inserted.
 public static class LibraryImporter
 {
-    public static (int Imported, List<string> Skipped, long? GroupId) ImportFiles(
+    public static (int Imported, List<string> Skipped, long? LastId) ImportFiles(
         ChessDb db, LibraryKind kind, string group, IEnumerable<string> files)
     {
         int imported = 0;
@@ -31,7 +31,7 @@ public static class LibraryImporter
 
     /// Whole folder, subfolders included: one group per directory,
     /// named by the directory's own name.
-    public static (int Imported, List<string> Skipped, long? GroupId) ImportFolder(
+    public static (int Imported, List<string> Skipped, long? LastId) ImportFolder(
         ChessDb db, LibraryKind kind, string folder)
     {
         int imported = 0;

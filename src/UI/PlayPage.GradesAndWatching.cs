@@ -490,7 +490,7 @@ internal sealed partial class PlayPage : UserControl
     internal static int DrawAnswerSeconds { get; set; } = 10;
 
     /// <summary>评分钳在 ±15 兵。</summary>
-    internal static int oc(int s) => Math.Clamp(s, -1500, 1500);
+    internal static int ClampScore(int s) => Math.Clamp(s, -1500, 1500);
 
     private sealed partial record TimeOffer(int HostSide, bool TimerOn, int Minutes, int MoveSeconds, int Byoyomi, string Fen = "", string StartLabel = "标准开局")
     {

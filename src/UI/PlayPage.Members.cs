@@ -499,7 +499,7 @@ internal sealed partial class PlayPage
     /// <summary>比最优少两个兵以上，算要避开的坏着。</summary>
     private static bool IsAvoidable((int Move, int Score) s, int best) => Centipawns(best) - Centipawns(s.Score) > 200;
 
-    private static int Centipawns(int score) => oc(score);
+    private static int Centipawns(int score) => ClampScore(score);
 
     /// <summary>一方还剩哪些子，如“车2 马2 炮2 仕2 相2 兵5”。</summary>
     private static string PieceCounts(Position pos, int side)
@@ -513,5 +513,5 @@ internal sealed partial class PlayPage
     }
 
     /// <summary>点评里的着法位置，如“第 12 回合”。</summary>
-    private new string Move(MoveNode node) => $"第 {_game.MoveNumber(node)} 回合";
+    private string MoveNumberText(MoveNode node) => $"第 {_game.MoveNumber(node)} 回合";
 }

@@ -180,18 +180,18 @@ internal sealed partial class PlayPage
             string kind = worst.Before >= mate && worst.After < mate ? "漏杀"
                 : worst.After <= -mate && worst.Before > -mate ? "送杀"
                 : $"少 {worst.Loss / 100.0:0.0} 兵";
-            biggest = Move(worstNode);
+            biggest = MoveNumberText(worstNode);
             biggestGo = $"{worstNode.Notation} · {kind}";
         }
         if (report.LongestIndex >= 0)
         {
             var longestNode = plies[report.LongestIndex];
-            longest = Move(longestNode);
+            longest = MoveNumberText(longestNode);
             longestGo = $"{longestNode.Notation} · {FormatThink(reportMoves[report.LongestIndex].ThinkMs)}";
         }
         var notes = new List<string>();
         if (report.Mistakes == 0) notes.Add("全盘没有明显失误，走得稳健。");
-        else if (worstNode != null) notes.Add($"{Move(worstNode)}{worstNode.Notation}损失最大，值得重点复盘（点“看最大失误”）。");
+        else if (worstNode != null) notes.Add($"{MoveNumberText(worstNode)}{worstNode.Notation}损失最大，值得重点复盘（点“看最大失误”）。");
         if (report.MissedChances > 0) notes.Add($"有 {report.MissedChances} 次赢棋机会没把握住，领先时要稳扎稳打。");
         else if (report.Chances > 0 && won) notes.Add("抓住了赢棋机会，把优势转化成了胜势。");
         // This triggers when best-move grades reach half of all moves. For example, 10 of 20 moves
