@@ -57,11 +57,11 @@ public sealed record CpuFeatures(ISet<string> Flags, bool SlowBmi2)
         var (_, vb, vc, vd) = X86Base.CpuId(0, 0);
         int maxLeaf = Leaf0Max();
 
-        var (sig, bf, r2c, r2d) = X86Base.CpuId(1, 0);
-        if (Bit(r2c, 0))  flags.Add("sse3");
-        if (Bit(r2c, 9))  flags.Add("ssse3");
-        if (Bit(r2c, 19)) flags.Add("sse41");
-        if (Bit(r2c, 23)) flags.Add("popcnt");
+        var (sig, _, leaf1Ecx, _) = X86Base.CpuId(1, 0);
+        if (Bit(leaf1Ecx, 0))  flags.Add("sse3");
+        if (Bit(leaf1Ecx, 9))  flags.Add("ssse3");
+        if (Bit(leaf1Ecx, 19)) flags.Add("sse41");
+        if (Bit(leaf1Ecx, 23)) flags.Add("popcnt");
 
         if (maxLeaf >= 7)
         {
@@ -95,10 +95,10 @@ public sealed record CpuFeatures(ISet<string> Flags, bool SlowBmi2)
         // EBX, EDX, ECX of leaf 0 hold the vendor string in that order; these three words are
         // compared against the AMD vendor.
         bool amd = vb == 0x68747541 && vd == 0x69746E65 && vc == 0x444D4163;
-        int family = (int)((sig >> 8) & 0xF);
+        int family = (sig >> 8) & 0xF;
         // An extended family is added only when the base family is 0xF, e.g. base 0xF plus
         // extended 0x08 gives 0x17.
-        if (family == 0xF) family += (int)((sig >> 20) & 0xFF);
+        if (family == 0xF) family += (sig >> 20) & 0xFF;
         return new CpuFeatures(flags, amd && family is 0x15 or 0x17);   // Bulldozer/Piledriver 与 Zen/Zen 2
     }
 
