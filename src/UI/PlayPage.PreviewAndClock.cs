@@ -131,7 +131,7 @@ internal sealed partial class PlayPage : UserControl
         _previewBestPv = Array.Empty<int>();
         // With no tries left, the last-move marker falls back to the real game's last move, or
         // none at the game root.
-        RefreshPreviewBoard(_previewMoves.Count > 0 ? _previewMoves[^1].move : (_game.Current.Parent != null ? _game.Current.Move : 0));
+        RefreshPreviewBoard(_previewMoves.Count > 0 ? _previewMoves[^1].Move : (_game.Current.Parent != null ? _game.Current.Move : 0));
         AnalyzePreview();
     }
 
@@ -178,7 +178,7 @@ internal sealed partial class PlayPage : UserControl
             return;
         }
         PreviewTry(_previewDemo[_previewDemoStep++], analyze: false);
-        _status.Text = $"演示最佳变化 {_previewDemoStep}/{_previewDemo.Length}：{_previewMoves[^1].san}";
+        _status.Text = $"演示最佳变化 {_previewDemoStep}/{_previewDemo.Length}：{_previewMoves[^1].San}";
     }
 
     /// <summary>把推演局面铺到棋盘上，并在推演条上列出最近的试走。</summary>
@@ -189,7 +189,7 @@ internal sealed partial class PlayPage : UserControl
         _board.LastMove = lastMove;
         _board.HintMove = 0;
         _previewLabel.Text = _previewMoves.Count > 0
-            ? $"试走 {_previewMoves.Count} 步：{string.Join(" ", _previewMoves.TakeLast(8).Select(m => m.san))}"
+            ? $"试走 {_previewMoves.Count} 步：{string.Join(" ", _previewMoves.TakeLast(8).Select(m => m.San))}"
             : "推演起点";
     }
 
@@ -271,7 +271,7 @@ internal sealed partial class PlayPage : UserControl
 
     private string PreviewMovesText() =>
         _previewMoves.Count > 0
-            ? "试走 " + string.Join(" ", _previewMoves.Select(m => m.san))
+            ? "试走 " + string.Join(" ", _previewMoves.Select(m => m.San))
             : "推演起点（还没试走）";
 
     private void ShowPreviewInfo(Position root, SearchInfo info, bool done)
@@ -300,7 +300,7 @@ internal sealed partial class PlayPage : UserControl
             sb.Append($"形势：{_ai.EvalText}（推演起点 {before / 100.0:+0.0;-0.0;0.0}，变化 {(redScore - before) / 100.0:+0.0;-0.0;0.0}，红方视角）\n");
         else
             sb.Append($"形势：{_ai.EvalText}（红方视角，正数红优）\n");
-        if (_previewMoves.Count > 0 && _previewMoves[^1].evalBefore is int evalBefore && Math.Abs(evalBefore) < EngineScore.MateThreshold)
+        if (_previewMoves.Count > 0 && _previewMoves[^1].EvalBefore is int evalBefore && Math.Abs(evalBefore) < EngineScore.MateThreshold)
         {
             var (pos, _, san, _, bestNow) = _previewMoves[^1];
             var stm = pos.Side == 0 ? 1 : -1;

@@ -84,7 +84,7 @@ internal sealed partial class PlayPage : UserControl
     private int[] _previewDemo = Array.Empty<int>();
     private Task<SearchResult> _previewTask = Task.FromResult<SearchResult>(null!);
     private readonly System.Windows.Forms.Timer _previewTimer = new() { Interval = 900 };
-    private readonly List<(Position At, int move, string san, int? evalBefore, string BestNow)> _previewMoves = new();
+    private readonly List<(Position At, int Move, string San, int? EvalBefore, string BestNow)> _previewMoves = new();
     private int _previewGen;
     private int[] _previewBestPv = Array.Empty<int>();
     private IconButton _previewButton;
