@@ -51,9 +51,8 @@ namespace Chess.Engine
                     return res;
                 });
 
-            // A time-only limit still needs a depth bound; 64 matches the main engine's table size
-            // argument.
-            int depth = limits.Depth > 0 ? limits.Depth : 64;
+            // A time-only limit still needs a depth bound; the search clamps it below MaxPly.
+            int depth = limits.Depth > 0 ? limits.Depth : SearchWorker.MaxPly;
             // Without a time limit the search runs until depth, node limit or cancellation ends
             // it.
             long time = limits.TimeMs > 0 ? limits.TimeMs : long.MaxValue;

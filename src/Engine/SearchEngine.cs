@@ -183,15 +183,15 @@ namespace Chess.Engine
         // ===================================================================
 
         /// <summary>
-        /// Quiescence score of a position, using the same evaluation path as the main search.
-        /// </summary>
-        [ThreadStatic] private static SearchWorker _qWorker;
-        /// <summary>
         /// Each calling thread gets its own worker and a 1 MB table, so concurrent QuiescenceScore
         /// calls never share search state with each other or with Search.
         /// </summary>
+        [ThreadStatic] private static SearchWorker _qWorker;
         [ThreadStatic] private static SearchShared _qShared;
 
+        /// <summary>
+        /// Quiescence score of a position, using the same evaluation path as the main search.
+        /// </summary>
         public static int QuiescenceScore(Position position)
         {
             _qWorker ??= new SearchWorker();
