@@ -86,7 +86,7 @@ public static class MateNames
                 // The king is moved onto the exit on a copy, so a rook or cannon line that the
                 // king itself was blocking counts as attacking that square.
                 var b = (sbyte[])_b.Clone();
-                b[sq] = b[_king]; b[_king] = P.Empty;
+                b[sq] = b[_king]; b[_king] = Piece.Empty;
                 _exits.Add((sq, false, AttackersOf(b, sq)));
             }
         }
@@ -102,10 +102,10 @@ public static class MateNames
         private readonly List<(int sq, bool own, List<int> attackers)> _exits = new();
 
         // Rows measured from the defender's side.
-        private int Row(int sq) => _def == P.Black ? Sq.Row(sq) : 9 - Sq.Row(sq);
+        private int Row(int sq) => _def == Piece.Black ? Sq.Row(sq) : 9 - Sq.Row(sq);
         private static int Col(int sq) => Sq.Col(sq);
         private int Type(int sq) => Piece.TypeOf(_b[sq]);
-        private bool IsAtt(int sq) => _b[sq] != P.Empty && Piece.SideOf(_b[sq]) == _att;
+        private bool IsAtt(int sq) => _b[sq] != Piece.Empty && Piece.SideOf(_b[sq]) == _att;
         private IEnumerable<int> Att(int type) => Enumerable.Range(0, Sq.Count).Where(s => IsAtt(s) && Type(s) == type);
         private bool Is(int sq, int type) => IsAtt(sq) && Type(sq) == type;
 
@@ -149,15 +149,15 @@ public static class MateNames
                     int t = Piece.TypeOf(p);
                     if (!jumped)
                     {
-                        if (att && t == P.Rook) list.Add(Sq.Make(rr, cc));
+                        if (att && t == Piece.Rook) list.Add(Sq.Make(rr, cc));
                         // The kings only attack each other along a column (dc == 0), which is how
                         // the flying general shows up as an attacker.
-                        if (att && t == P.King && dc == 0) list.Add(Sq.Make(rr, cc));
+                        if (att && t == Piece.King && dc == 0) list.Add(Sq.Make(rr, cc));
                         jumped = true;
                     }
                     else
                     {
-                        if (att && t == P.Cannon) list.Add(Sq.Make(rr, cc));
+                        if (att && t == Piece.Cannon) list.Add(Sq.Make(rr, cc));
                         break;
                     }
                 }
@@ -170,12 +170,12 @@ public static class MateNames
                 int rr = r - dr, cc = c - dc;
                 if (!Sq.OnBoard(rr, cc)) continue;
                 sbyte p = b[Sq.Make(rr, cc)];
-                if (p == 0 || Piece.SideOf(p) != _att || Piece.TypeOf(p) != P.Knight) continue;
+                if (p == 0 || Piece.SideOf(p) != _att || Piece.TypeOf(p) != Piece.Knight) continue;
                 int mr = rr + (Math.Abs(dr) == 2 ? dr / 2 : 0), mc = cc + (Math.Abs(dc) == 2 ? dc / 2 : 0);
                 if (b[Sq.Make(mr, mc)] == 0) list.Add(Sq.Make(rr, cc));
             }
             // A soldier one step behind the square, or beside it once across the river.
-            int fwd = _att == P.Red ? -1 : 1;
+            int fwd = _att == Piece.Red ? -1 : 1;
             if (Sq.OnBoard(r - fwd, c) && Pawn(b, Sq.Make(r - fwd, c))) list.Add(Sq.Make(r - fwd, c));
             foreach (int dc in new[] { -1, 1 })
             {
@@ -183,12 +183,12 @@ public static class MateNames
                 int sqr = Sq.Make(r, c + dc);
                 // Rows 0 to 4 are the far side of the river for Red and rows 5 to 9 for Black, so
                 // only there does a soldier attack sideways.
-                if ((_att == P.Red ? r <= 4 : r >= 5) && Pawn(b, sqr)) list.Add(sqr);
+                if ((_att == Piece.Red ? r <= 4 : r >= 5) && Pawn(b, sqr)) list.Add(sqr);
             }
             return list;
         }
 
-        private bool Pawn(sbyte[] b, int sq) => b[sq] != 0 && Piece.SideOf(b[sq]) == _att && Piece.TypeOf(b[sq]) == P.Pawn;
+        private bool Pawn(sbyte[] b, int sq) => b[sq] != 0 && Piece.SideOf(b[sq]) == _att && Piece.TypeOf(b[sq]) == Piece.Pawn;
 
         private int? Screen(int cannon)
         {
@@ -200,36 +200,36 @@ public static class MateNames
 
         public string? Name()
         {
-            var cannons = Att(P.Cannon).ToList();
-            var rooks = Att(P.Rook).ToList();
-            var knights = Att(P.Knight).ToList();
-            var pawns = Att(P.Pawn).ToList();
-            var cannonCheckers = _checkers.Where(s => Is(s, P.Cannon)).ToList();
-            var rookCheckers = _checkers.Where(s => Is(s, P.Rook)).ToList();
-            var knightCheckers = _checkers.Where(s => Is(s, P.Knight)).ToList();
+            var cannons = Att(Piece.Cannon).ToList();
+            var rooks = Att(Piece.Rook).ToList();
+            var knights = Att(Piece.Knight).ToList();
+            var pawns = Att(Piece.Pawn).ToList();
+            var cannonCheckers = _checkers.Where(s => Is(s, Piece.Cannon)).ToList();
+            var rookCheckers = _checkers.Where(s => Is(s, Piece.Rook)).ToList();
+            var knightCheckers = _checkers.Where(s => Is(s, Piece.Knight)).ToList();
             int kingCol = Col(_king);
 
             // Checks run from most to least specific and the first match wins, so moving a test
             // earlier changes which name a mate gets. A capture of the advisor on the palace
             // centre square, followed by check from that square, is judged before anything else.
-            if (Row(_to) == 1 && Col(_to) == 4 && _captured == P.Advisor && _checkers.Contains(_to))
+            if (Row(_to) == 1 && Col(_to) == 4 && _captured == Piece.Advisor && _checkers.Contains(_to))
             {
-                if (_moved == P.Pawn) return "小刀剜心";
+                if (_moved == Piece.Pawn) return "小刀剜心";
                 // When an attacking cannon stands on the centre file with only attacking pieces
                 // between it and the capture square, the rook sacrifice counts as the bold
                 // breakthrough rather than the dagger.
-                if (_moved == P.Rook)
+                if (_moved == Piece.Rook)
                     return cannons.Any(c => Col(c) == 4 &&
                             Between(c, _to).All(s => s == _to || IsAtt(s))) ? "大胆穿心" : "大刀剜心";
                 return "大胆穿心";
             }
             // Two or more rooks take part, and some exit is covered only by the attacking king.
-            if (rooks.Count(Involved) >= 2 && _exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], P.King)))
+            if (rooks.Count(Involved) >= 2 && _exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], Piece.King)))
                 return "三车闹士";
             foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
-                if (screen is int sc && Is(sc, P.Cannon)) return "重炮";
+                if (screen is int sc && Is(sc, Piece.Cannon)) return "重炮";
             }
             if (cannonCheckers.Count > 0 && cannons.Count >= 2 &&
                 cannons.Any(c => Col(c) == kingCol && Between(c, _king).Count >= 1) &&
@@ -238,19 +238,19 @@ public static class MateNames
             foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
-                if (screen is int sc && Is(sc, P.Knight)) return "马后炮";
+                if (screen is int sc && Is(sc, Piece.Knight)) return "马后炮";
             }
             foreach (int cannon in cannonCheckers)
             {
                 int? screen = Screen(cannon);
                 if (screen is int sc && rookCheckers.Contains(sc)) return "夹车炮";
             }
-            if (_checkers.Any(s => (Is(s, P.Rook) || Is(s, P.Pawn)) && Row(s) == Row(_king) &&
+            if (_checkers.Any(s => (Is(s, Piece.Rook) || Is(s, Piece.Pawn)) && Row(s) == Row(_king) &&
                     Math.Abs(Col(s) - kingCol) == 1) &&
                 cannons.Any(c => Col(c) == kingCol && Between(c, _king).Count >= 1))
                 return "铁门栓";
-            if (_moved == P.Cannon && _checkers.Contains(_to) && Row(_from) == 0 && Row(_to) == 0 &&
-                (_captured == P.Advisor || _captured == P.Bishop))
+            if (_moved == Piece.Cannon && _checkers.Contains(_to) && Row(_from) == 0 && Row(_to) == 0 &&
+                (_captured == Piece.Advisor || _captured == Piece.Elephant))
                 return "炮碾丹砂";
             foreach (int cannon in cannonCheckers)
             {
@@ -264,10 +264,10 @@ public static class MateNames
             if (cannonCheckers.Count > 0 && cannons.Count(Involved) >= 2) return "双杯献酒";
             // A discovered check: a rook or cannon that did not move, checking along a line, with
             // the square the move came from lying strictly between it and the king.
-            if (_checkers.Where(s => s != _to && (Is(s, P.Rook) || Is(s, P.Cannon)) &&
+            if (_checkers.Where(s => s != _to && (Is(s, Piece.Rook) || Is(s, Piece.Cannon)) &&
                     OnLine(s, _king) && OnLine(s, _from) && OnLine(_from, _king) &&
                     IsBetween(_from, s, _king)).ToList() is { Count: > 0 })
-                return _moved == P.Knight ? "拔簧马" : "车炮抽杀";
+                return _moved == Piece.Knight ? "拔簧马" : "车炮抽杀";
             // Only the first knight that gives check is set aside here. Any other knight that
             // covers an exit makes the double-horse name.
             if (knightCheckers.Count > 0 && knights.Count(k => k != knightCheckers[0] && Controls(k) > 0) > 0) return "双马饮泉";
@@ -289,7 +289,7 @@ public static class MateNames
             if (rookCheckers.Any(r => Col(r) == kingCol && Row(r) < Row(_king))) return "海底捞月";
             if (rookCheckers.Count > 0 && rooks.Count(r => !_checkers.Contains(r) && Controls(r) > 0) > 0) return "双车错";
             if (pawns.Any(p => Row(p) <= 2 && Col(p) == 3) && pawns.Any(p => Row(p) <= 2 && Col(p) == 5)) return "二鬼拍门";
-            if (_exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], P.King))) return "白脸将";
+            if (_exits.Any(e => !e.own && e.attackers.Count == 1 && Is(e.attackers[0], Piece.King))) return "白脸将";
             if (_exits.Count > 0 && _exits.All(e => e.own)) return "闷杀";
             if (_quietBefore)
             {
@@ -298,7 +298,7 @@ public static class MateNames
                 if (ri && cannons.Any(Involved)) return "车炮冷着";
             }
             var onDefenderHalf = Enumerable.Range(0, Sq.Count)
-                .Where(s => IsAtt(s) && Type(s) is P.Rook or P.Cannon or P.Knight && Row(s) <= 4).ToList();
+                .Where(s => IsAtt(s) && Type(s) is Piece.Rook or Piece.Cannon or Piece.Knight && Row(s) <= 4).ToList();
             if (onDefenderHalf.Count(s => Col(s) <= 3) >= 3 || onDefenderHalf.Count(s => Col(s) >= 5) >= 3) return "三子归边";
             return null;
         }

@@ -36,15 +36,6 @@ public static class Piece
     public static string NotationName(sbyte piece) => (piece > 0 ? RedNames : BlackNames)[TypeOf(piece)];
 }
 
-/// <summary>MateNames 用的棋子常量别名，象记作 Bishop。</summary>
-public static class P
-{
-    public const sbyte Empty = Piece.Empty;
-    public const int Red = Piece.Red, Black = Piece.Black;
-    public const int King = Piece.King, Advisor = Piece.Advisor, Bishop = Piece.Elephant, Knight = Piece.Knight,
-        Rook = Piece.Rook, Cannon = Piece.Cannon, Pawn = Piece.Pawn;
-}
-
 /// <summary>行棋方常量。</summary>
 public static class Side
 {
