@@ -33,17 +33,9 @@ internal sealed class GameReportDialog : Form {
         // here.
         _sides = sides.ToArray();
         Side = _sides[0];
-        Text = "棋局点评";
-        Icon = AppIcon.Create();
-        StartPosition = FormStartPosition.CenterParent;
-        AutoScaleMode = AutoScaleMode.None;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
+        SimpleDialog.Dress(this, "棋局点评");
         Font = Theme.Font(10);
-        BackColor = Paper;
         ClientSize = new(Theme.S(560), Theme.S(484));
-        Load += (_, _) => PaperTheme.CenterOnOwner(this);
 
         _view = new CardView(this) { Dock = DockStyle.Fill };
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft,
