@@ -536,7 +536,7 @@ internal sealed class MainForm : Form
         // The comparison is only against the key taken when the game started. Side, chosen start
         // name or opening id each trigger a restart only when they differ from that key. Any other
         // saved setting leaves the game alone.
-        if (!InAiGame || played != _play.Game || side == _settings.AiHumanSide && start == AiStartKey().Label && openingId == AiStartKey().OpeningId) return;
+        if (!InAiGame || played != _play.Game || side == _settings.AiHumanSide && (start, openingId) == AiStartKey()) return;
         // A game with no moves yet restarts without asking. Choosing to continue keeps this game,
         // and _aiStarted stays unchanged.
         if (_play.Game.HasMoves && !PaperBox.Ask(this, "人机对战", "执子方、开局或电脑开局改了，按新设置重新开一局吗？\n\n选“接着下”就继续这一局，下次开局再按新设置。", "重新开局", "接着下", false)) return;
